@@ -176,6 +176,7 @@ namespace BranoRo
         public OdbcCommand GetOdbcCommandCurveVertices(string sPipeId)
         {
             OdbcCommand pCommand = new OdbcCommand("SELECT * FROM CurvePipeVertices WHERE PipeID = ?");
+            pCommand.Connection = m_Conn;
             long iPipeId;
             if (long.TryParse(sPipeId, out iPipeId))
                 pCommand.Parameters.AddWithValue("PipeID", iPipeId);

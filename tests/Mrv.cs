@@ -1,0 +1,41 @@
+using System;
+using System.Data.Odbc;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests
+{
+    // MRV files made from the schema, as the CAD program would write them.
+    static class Mrv
+    {
+        static readonly string s_Folder = Path.Combine(Path.GetTempPath(), "mrv-tests-" + Process.GetCurrentProcess().Id);
+
+        // A new MRV file from the schema, then the given SQL (rows, or changes to the schema).
+        public static string Create(string sql = "")
+        {
+            Directory.CreateDirectory(s_Folder);
+            string file = Path.Combine(s_Folder, Guid.NewGuid().ToString("N") + ".mrv");
+            string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RDataDist.sql"));
+            ProcessStartInfo psi = new ProcessStartInfo("sqlite3", "\"" + file + "\"") { RedirectStandardInput = true, UseShellExecute = false };
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Write(schema + "\n" + sql);
+                p.StandardInput.Close();
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                    throw new InvalidOperationException("sqlite3 failed on the schema or: " + sql);
+            }
+            return file;
+        }
+
+        // The first column of the query's first row, read through the Access driver as the add-ins read.
+        public static object Scalar(string file, string sql)
+        {
+            using (OdbcConnection conn = new OdbcConnection("Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + file + ";"))
+            {
+                conn.Open();
+                return new OdbcCommand(sql, conn).ExecuteScalar();
+            }
+        }
+    }
+}
