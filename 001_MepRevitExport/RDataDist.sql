@@ -12,7 +12,7 @@ CREATE TABLE ContractorInfo (CompanyName VARCHAR(255), Address1 VARCHAR(255), Ad
 CREATE TABLE isMetric (isDrawingMetric TINYINT);
 CREATE TABLE tblMEPDBElts (EltId INTEGER, DbCode INTEGER, DbSize INTEGER);
 CREATE TABLE Layers (LayerName VARCHAR(255));
-CREATE TABLE Colors (ColorID INTEGER, RVal TINYINT, GVal TINYINT, BVal TINYINT, Transparent TINYINT);
+CREATE TABLE Colors (ColorID INTEGER PRIMARY KEY, RVal TINYINT, GVal TINYINT, BVal TINYINT, Transparent TINYINT);
 CREATE TABLE Pipes (StartX DOUBLE, StartY DOUBLE, StartZ DOUBLE, EndX DOUBLE, EndY DOUBLE, EndZ DOUBLE, Diameter DOUBLE, EltId INTEGER,
   ColorID INTEGER, Manuf VARCHAR(255), Material VARCHAR(255), Finish VARCHAR(255), Description VARCHAR(255), EndPrep1 VARCHAR(255),
   EndPrep2 VARCHAR(255), PipeClass VARCHAR(255), LayerID INTEGER, PipeTypeGroup VARCHAR(255), AssemblyCode VARCHAR(255),
@@ -157,3 +157,8 @@ CREATE TABLE TriangleDetails (ParentID INTEGER, ColorID INTEGER, LayerID INTEGER
 CREATE TABLE Triangles (Tri0X DOUBLE, Tri0Y DOUBLE, Tri0Z DOUBLE, Tri1X DOUBLE, Tri1Y DOUBLE, Tri1Z DOUBLE, Tri2X DOUBLE, Tri2Y DOUBLE,
   Tri2Z DOUBLE, ParentID INTEGER);
 CREATE TABLE TrianglesBin (Data BLOB);
+-- The layer of each fitting kind, shown and edited in the export's layer names dialog.
+CREATE TABLE Settings (ID INTEGER PRIMARY KEY, VarName VARCHAR(255), VarValue VARCHAR(255));
+INSERT INTO Settings (VarName, VarValue) VALUES ('LayerElbow', 'Elbows'), ('LayerCap', 'Caps'), ('LayerTee', 'Tees'),
+  ('LayerCross', 'Crosses'), ('LayerFlange', 'Flanges'), ('LayerUnion', 'Unions'), ('LayerValve', 'Valves'),
+  ('LayerTransition', 'Transitions'), ('LayerSensor', 'Sensors');

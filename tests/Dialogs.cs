@@ -1,25 +1,33 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
+// WinForms under Mono draws through libgdiplus and pango, which one thread at a time must use.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     // Answers the dialogs a command opens, as a user would: a WinForms timer on the test's thread (it ticks
-    // inside each modal loop) finds each newly shown form and hands it to the next answer.
+    // inside each modal loop) finds the next expected form, by a part of its caption or text, and answers it.
+    // Forms that are not expected next (a progress window) are left alone; one left waiting too long is closed.
     sealed class Dialogs : IDisposable
     {
-        readonly Timer m_Timer = new Timer { Interval = 150 };
-        readonly Queue<Action<Form>> m_Answers;
+        readonly Timer m_Timer = new Timer { Interval = 100 };
+        readonly Queue<KeyValuePair<string, Action<Form>>> m_Answers = new Queue<KeyValuePair<string, Action<Form>>>();
         readonly HashSet<Form> m_Answered = new HashSet<Form>();
+        readonly Stopwatch m_SinceLast = Stopwatch.StartNew();
 
         // The caption and text of each dialog answered, in order.
         public List<string> Seen { get; } = new List<string>();
 
-        public Dialogs(params Action<Form>[] answers)
+        // Pairs of the text that tells the dialog (caption or message) and its answer.
+        public Dialogs(params object[] expected)
         {
-            m_Answers = new Queue<Action<Form>>(answers);
+            for (int i = 0; i < expected.Length; i += 2)
+                m_Answers.Enqueue(new KeyValuePair<string, Action<Form>>((string)expected[i], (Action<Form>)expected[i + 1]));
             m_Timer.Tick += (s, e) => AnswerOpenForms();
             m_Timer.Start();
         }
@@ -28,15 +36,26 @@ namespace Tests
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
-                if (!f.Visible || m_Answered.Contains(f) || m_Answers.Count == 0)
+                if (!f.Visible || m_Answered.Contains(f))
                     continue;
-                m_Answered.Add(f);
-                Seen.Add(f.Text + ": " + MessageText(f));
-                Action<Form> answer = m_Answers.Dequeue();
-                if (f.InvokeRequired)
-                    f.BeginInvoke(answer, f);
-                else
-                    answer(f);
+                string text = f.Text + ": " + MessageText(f);
+                if (m_Answers.Count > 0 && text.Contains(m_Answers.Peek().Key))
+                {
+                    m_Answered.Add(f);
+                    Seen.Add(text);
+                    Action<Form> answer = m_Answers.Dequeue().Value;
+                    m_SinceLast.Restart();
+                    if (f.InvokeRequired)
+                        f.BeginInvoke(answer, f);
+                    else
+                        answer(f);
+                }
+                else if (f.Modal && m_SinceLast.Elapsed.TotalSeconds > 30)
+                {
+                    Seen.Add("unexpected, closed: " + text);
+                    m_Answered.Add(f);
+                    f.Close();
+                }
             }
         }
 
@@ -51,6 +70,16 @@ namespace Tests
         public static Action<Form> Click(string buttonText)
         {
             return f => Controls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == buttonText).PerformClick();
+        }
+
+        // Types the file name into a file dialog and clicks its Save or Open button.
+        public static Action<Form> FileName(string path, string buttonText)
+        {
+            return f =>
+            {
+                Controls(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                Click(buttonText)(f);
+            };
         }
 
         public static IEnumerable<Control> Controls(Control parent)

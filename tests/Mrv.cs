@@ -37,5 +37,23 @@ namespace Tests
                 return new OdbcCommand(sql, conn).ExecuteScalar();
             }
         }
+
+        // The first row of the query, its values joined by "|" (invariant culture).
+        public static string Row(string file, string sql)
+        {
+            using (OdbcConnection conn = new OdbcConnection("Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + file + ";"))
+            {
+                conn.Open();
+                using (OdbcDataReader reader = new OdbcCommand(sql, conn).ExecuteReader())
+                {
+                    if (!reader.Read())
+                        return null;
+                    string[] values = new string[reader.FieldCount];
+                    for (int i = 0; i < values.Length; i++)
+                        values[i] = Convert.ToString(reader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
+                    return string.Join("|", values);
+                }
+            }
+        }
     }
 }

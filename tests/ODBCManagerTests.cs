@@ -32,7 +32,7 @@ namespace Tests
             string file = Mrv.Create("DROP TABLE tblVersion;");
             DateTime version;
             ODBCManager db;
-            using (Dialogs dialogs = new Dialogs(Dialogs.Click("OK")))
+            using (Dialogs dialogs = new Dialogs("tblVersion", Dialogs.Click("OK")))
             {
                 db = new ODBCManager(file, out version);
                 Assert.Contains("tblVersion", dialogs.Seen[0]);

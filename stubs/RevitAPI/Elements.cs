@@ -219,11 +219,21 @@ namespace Autodesk.Revit.DB
 
     public class Categories : CategoryNameMap
     {
+        static readonly Dictionary<BuiltInCategory, string> s_Names = new Dictionary<BuiltInCategory, string>
+        {
+            { BuiltInCategory.OST_GenericModel, "Generic Models" }, { BuiltInCategory.OST_TextNotes, "Text Notes" },
+            { BuiltInCategory.OST_RoomTags, "Room Tags" }, { BuiltInCategory.OST_DetailComponents, "Detail Items" },
+            { BuiltInCategory.OST_MEPSpaces, "Spaces" }, { BuiltInCategory.OST_PipeCurves, "Pipes" },
+            { BuiltInCategory.OST_PipeFitting, "Pipe Fittings" }, { BuiltInCategory.OST_FlexPipeCurves, "Flex Pipes" },
+            { BuiltInCategory.OST_PipeAccessory, "Pipe Accessories" }, { BuiltInCategory.OST_PipeSchedules, "Pipe Schedules" },
+            { BuiltInCategory.OST_PipeSegments, "Pipe Segments" }, { BuiltInCategory.OST_PipingSystem, "Piping Systems" }
+        };
+
         internal Categories()
         {
             foreach (BuiltInCategory c in Enum.GetValues(typeof(BuiltInCategory)))
                 if (c != BuiltInCategory.INVALID)
-                    m_Categories.Add(new Category(c, c.ToString().Substring(4)));
+                    m_Categories.Add(new Category(c, s_Names.ContainsKey(c) ? s_Names[c] : c.ToString().Substring(4)));
         }
         public Category get_Item(BuiltInCategory category) { return m_Categories.FirstOrDefault(c => c.Id.IntegerValue == (int)category); }
     }

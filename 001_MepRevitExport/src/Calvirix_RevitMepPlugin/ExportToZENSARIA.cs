@@ -9,8 +9,6 @@ using System.Data.Odbc;
 
 namespace MepRevitExport
 {
-    [TransactionAttribute(TransactionMode.Manual)]
-    [RegenerationAttribute(RegenerationOption.Manual)]
 
     public partial class ExportToZENSARIA : IExternalCommand
     {

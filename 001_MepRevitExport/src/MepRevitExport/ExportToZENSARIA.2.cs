@@ -135,8 +135,8 @@ namespace MepRevitExport
 
             LocationCurve lc = curPipe.Location as LocationCurve;
 
-            pnt1 = lc.Curve.GetEndPoint(0);
-            pnt2 = lc.Curve.GetEndPoint(1);
+            pnt1 = exInfo.m_tModelXForm.OfPoint(lc.Curve.GetEndPoint(0));
+            pnt2 = exInfo.m_tModelXForm.OfPoint(lc.Curve.GetEndPoint(1));
             conSet = GetConnectors(curPipe);
             if (conSet != null)
             {
@@ -144,7 +144,7 @@ namespace MepRevitExport
                 {
                     if (dCon.Domain == Domain.DomainPiping)
                     {
-                        if (pnt1 == exInfo.m_tModelXForm.OfPoint(dCon.Origin))
+                        if (FuzzyEquals(pnt1, exInfo.m_tModelXForm.OfPoint(dCon.Origin)))
                         {
                             if (dCon.IsConnected)
                             {
@@ -159,7 +159,7 @@ namespace MepRevitExport
                                 }
                             }
                         }
-                        else if (pnt2 == exInfo.m_tModelXForm.OfPoint(dCon.Origin))
+                        else if (FuzzyEquals(pnt2, exInfo.m_tModelXForm.OfPoint(dCon.Origin)))
                         {
                             if (dCon.IsConnected)
                             {

@@ -748,7 +748,8 @@ namespace MepRevitExport
                     lRate = 500; // min of 500 rows per second
                 }
                 m_iTimeLeft = (int)((1.3 * (m_iTriCount + m_iSolidCount)) / lRate);
-                progressDialog.m_iEstTime = m_iTimeLeft;
+                if (progressDialog != null)
+                    progressDialog.m_iEstTime = m_iTimeLeft;
                 // do an initial write
                 UpdateTimeLeft(m_iTimeLeft / 60, m_iTimeLeft % 60);
 

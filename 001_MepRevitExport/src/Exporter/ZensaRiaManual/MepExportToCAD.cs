@@ -187,8 +187,8 @@ namespace MepRevitExport
                 if (modelInfo.Schema != null)
                 {
                     iID = modelInfo.Get<int>("EltId");
-                    iDBCode = modelInfo.Get<int>("DbCode");
-                    iDBSize = modelInfo.Get<int>("DbSize");
+                    iDBCode = modelInfo.Get<int>("DBCode");
+                    iDBSize = modelInfo.Get<int>("DBSize");
                     row.ItemArray = new object[] {
                                                 curElt.Id.IntegerValue,
                                                 iDBCode,

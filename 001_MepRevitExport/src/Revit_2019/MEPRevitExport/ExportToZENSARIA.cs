@@ -4,7 +4,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
-using MEPRevit;
 
 namespace MepRevitExport
 {

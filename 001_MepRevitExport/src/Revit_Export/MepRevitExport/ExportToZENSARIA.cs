@@ -91,13 +91,15 @@ namespace MepRevitExport
         }
         private void UpdateProgressDialog()
         {
-            if (progressDialog != null) {
+            if (progressDialog != null && progressDialog.IsHandleCreated) {
                 progressDialog.Invoke(progressDialog.progressDelegate);     // this removes the "don't respond messages"            
             }
         }
         private void CloseProgressDialog()
         {
-            if (progressDialog != null && progressDialog.CloseProgressDelegate != null) {
+            while (backgroundWorker.IsBusy && (progressDialog == null || !progressDialog.IsHandleCreated))
+                System.Threading.Thread.Sleep(10);      // the dialog is still opening
+            if (progressDialog != null && progressDialog.IsHandleCreated && progressDialog.CloseProgressDelegate != null) {
                 progressDialog.Invoke(progressDialog.CloseProgressDelegate);              // close the dialog
             }
         }
@@ -328,9 +330,8 @@ namespace MepRevitExport
                 string sOutDirectory2 = saveFileDialog.FileName;
 
                 string outFile = sOutDirectory2;            // actual export file we will use
-                string appPath2 = System.IO.Path.GetDirectoryName (Assembly.GetAssembly (typeof(ExportToZENSARIA)).CodeBase);
-                appPath2 += "\\RDataDist.mrv";
-                appPath2 = appPath2.Remove (0, 6);
+                string appPath2 = System.IO.Path.GetDirectoryName (Assembly.GetAssembly (typeof(ExportToZENSARIA)).Location);
+                appPath2 = System.IO.Path.Combine (appPath2, "RDataDist.mrv");
 
                 // we will limit exporting to the selected levels but we should always export the database entries
 

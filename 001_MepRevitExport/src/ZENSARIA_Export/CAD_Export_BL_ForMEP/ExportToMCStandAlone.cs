@@ -381,7 +381,10 @@ namespace MepRevitExport
                             DataRow poRow = dsPipeOutlet.Tables[0].NewRow();
                             object[] poItems = GetPipeOutletAsRowItem(curFitting, curDocInfo, lLayerID);
                             if (poItems == null)
-                                break;
+                            {
+                                iter.MoveNext();
+                                continue;
+                            }
                             poRow.ItemArray = poItems;
                             dsPipeOutlet.Tables[0].Rows.Add(poRow);
                         }
