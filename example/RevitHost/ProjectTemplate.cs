@@ -17,9 +17,10 @@ namespace RevitHost
             Level level = doc.AddElement(new Level { Name = "Level 1", Category = Category(doc, BuiltInCategory.OST_Levels) });
             doc.ActiveView = doc.AddElement(new View { Name = "Level 1", ViewType = ViewType.FloorPlan, GenLevel = level });
             doc.AddElement(new View3D { Name = "{3D}" });
+            doc.AddElement(new ViewFamilyType { Name = "3D View", ViewFamily = ViewFamily.ThreeDimensional });
 
-            Material steel = doc.AddElement(new Material { Name = "Carbon Steel", Color = new Color(90, 90, 90) });
-            doc.AddElement(new Material { Name = "Default" });
+            Material steel = doc.AddElement(new Material { Name = "Carbon Steel", Color = new Color(90, 90, 90), Category = Category(doc, BuiltInCategory.OST_Materials) });
+            doc.AddElement(new Material { Name = "Default", Category = Category(doc, BuiltInCategory.OST_Materials) });
             doc.AddElement(new PipingSystemType { Name = "Wet Fire Protection System", Category = Category(doc, BuiltInCategory.OST_PipingSystem) });
             PipeScheduleType schedule = doc.AddElement(new PipeScheduleType { Name = "Schedule 40", Category = Category(doc, BuiltInCategory.OST_PipeSchedules) });
             PipeSegment.Create(doc, steel.Id, schedule.Id, new List<MEPSize> { new MEPSize(1.0 / 12, 1.049 / 12, 1.315 / 12, true, true), new MEPSize(2.0 / 12, 2.067 / 12, 2.375 / 12, true, true) })

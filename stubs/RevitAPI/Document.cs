@@ -136,8 +136,23 @@ namespace Autodesk.Revit.DB
 
     public class View3D : View
     {
-        public View3D() { ViewType = ViewType.ThreeD; ViewDirection = new XYZ(-1, 1, -1).Normalize(); }
+        public View3D()
+        {
+            ViewType = ViewType.ThreeD;
+            ViewDirection = new XYZ(-1, 1, -1).Normalize();
+            AddParameter(new Parameter(BuiltInParameter.VIEW_GRID_BUBBLES_PARAM.ToString(), StorageType.Integer, 0));
+            AddParameter(new Parameter(BuiltInParameter.VIEW_GRID_BUBBLE_END_PARAM.ToString(), StorageType.Integer, 0));
+        }
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType))
+                throw new ArgumentException("The id is not of a view family type.");
+            return document.AddElement(new View3D { Name = "{3D} " + document.NextId });
+        }
     }
+
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Drafting }
+    public class ViewFamilyType : ElementType { public ViewFamily ViewFamily { get; set; } }
 
     public abstract class ElementFilter
     {

@@ -174,7 +174,7 @@ namespace Autodesk.Revit.DB
         // A copy under a new name, as Duplicate makes it; names of one class are unique.
         internal T DuplicateAs<T>(T source, string name) where T : Element
         {
-            if (Document.Elements.Any(e => e.GetType() == GetType() && e.Name == name))
+            if (Document.Elements.Any(e => e.GetType() == GetType() && e.Name == name && SharesNamesWith(e)))
                 throw new ArgumentException("The name \"" + name + "\" is already in use.");
             T copy = (T)MemberwiseClone();
             copy.m_Parameters = m_Parameters.Select(p => new Parameter(p.Definition.Name, p.StorageType, ParameterValue(p), p.Definition.ParameterType, p.Definition.ParameterGroup)).ToList();
@@ -182,6 +182,8 @@ namespace Autodesk.Revit.DB
             copy.Name = name;
             return Document.AddElement(copy);
         }
+        // Types of a family are named uniquely within their family.
+        internal virtual bool SharesNamesWith(Element other) { return true; }
         static object ParameterValue(Parameter p)
         {
             switch (p.StorageType)
@@ -274,6 +276,7 @@ namespace Autodesk.Revit.DB
         public Family Family { get; set; }
         public override string FamilyName { get { return Family == null ? "" : Family.Name; } }
         public bool IsActive { get; private set; }
+        internal override bool SharesNamesWith(Element other) { return ((FamilySymbol)other).Family == Family; }
         public void Activate() { IsActive = true; }
         // The connectors each instance of this type gets, in the instance's own coordinates.
         public List<Connector> ConnectorTemplates { get; } = new List<Connector>();

@@ -219,7 +219,7 @@ namespace MepRevitExport
         /// search for the Schema we need to start saving Revit AutoSPRINK settings and values
         /// </summary>
         /// <returns></returns>
-        private Schema GetDBSchema () {
+        public static Schema GetDBSchema () {
             Schema lSchema = Schema.Lookup (new Guid ("2839892F-615C-4042-9926-95EB3D8B3DCF"));
             if (lSchema == null) {
                 SchemaBuilder lSchemaBuilder = new SchemaBuilder (new Guid ("2839892F-615C-4042-9926-95EB3D8B3DCF"));

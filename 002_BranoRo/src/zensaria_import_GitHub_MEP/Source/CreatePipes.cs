@@ -373,6 +373,7 @@ namespace BranoRo
             if (m_pCreationConfig.bCancelled == true)
             {
                 tr.RollBack();
+                CloseProgressDialog();
                 MessageBox.Show("Import Cancelled.");
 
 				return Result.Cancelled;

@@ -192,7 +192,7 @@ namespace BranoRo
                             {
                                 trans3.Start();
 
-                                List<Connector> connectors = GetConnectors(pInst);
+                                ConnectorSet connectors = GetConnectors(pInst);
 
                                 foreach (Connector conn in connectors)
                                 {
@@ -393,7 +393,7 @@ namespace BranoRo
                         {
                             trans3.Start();
 
-                            List<Connector> connectors = GetConnectors(pInst);
+                            ConnectorSet connectors = GetConnectors(pInst);
 
                             foreach (Connector conn in connectors)
                             {
@@ -754,7 +754,7 @@ namespace BranoRo
                         {
                             trans3.Start();
 
-                            List<Connector> connectors = GetConnectors(pInst);
+                            ConnectorSet connectors = GetConnectors(pInst);
 
                             foreach (Connector conn in connectors)
                             {
