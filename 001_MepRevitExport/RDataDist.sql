@@ -1,18 +1,18 @@
 -- The MRV format: every table and column that the export writes and the import reads.
 -- The build makes RDataDist.mrv, the template the export copies, from this text (sqlite3).
--- Types follow the readers: DOUBLE is read with GetDouble, INTEGER with GetInt32, TINYINT with GetByte,
+-- Types follow the readers: DOUBLE is read with GetDouble, INTEGER with GetInt32, TINYINT UNSIGNED (Access's Byte) with GetByte,
 -- VARCHAR with GetString, DATETIME with GetDateTime.
 CREATE TABLE tblVersion (ReleaseDate DATETIME);
-INSERT INTO tblVersion VALUES ('2015-06-02 00:00:00');
+INSERT INTO tblVersion VALUES ('2015-06-02 09:18:28');
 CREATE TABLE IsFromZENSARIA (IsFromZENSARIA INTEGER);
 CREATE TABLE TotalEntries (Total INTEGER);
 CREATE TABLE DetailSheetLocs (EltId INTEGER, Location VARCHAR(255));
 CREATE TABLE ContractorInfo (CompanyName VARCHAR(255), Address1 VARCHAR(255), Address2 VARCHAR(255), Address3 VARCHAR(255),
   ContractorName VARCHAR(255), Title VARCHAR(255), Phone VARCHAR(255), Extension VARCHAR(255), FAX VARCHAR(255), Email VARCHAR(255), URL VARCHAR(255));
-CREATE TABLE isMetric (isDrawingMetric TINYINT);
+CREATE TABLE isMetric (isDrawingMetric TINYINT UNSIGNED);
 CREATE TABLE tblMEPDBElts (EltId INTEGER, DbCode INTEGER, DbSize INTEGER);
 CREATE TABLE Layers (LayerName VARCHAR(255));
-CREATE TABLE Colors (ColorID INTEGER PRIMARY KEY, RVal TINYINT, GVal TINYINT, BVal TINYINT, Transparent TINYINT);
+CREATE TABLE Colors (ColorID INTEGER PRIMARY KEY, RVal TINYINT UNSIGNED, GVal TINYINT UNSIGNED, BVal TINYINT UNSIGNED, Transparent TINYINT UNSIGNED);
 CREATE TABLE Pipes (StartX DOUBLE, StartY DOUBLE, StartZ DOUBLE, EndX DOUBLE, EndY DOUBLE, EndZ DOUBLE, Diameter DOUBLE, EltId INTEGER,
   ColorID INTEGER, Manuf VARCHAR(255), Material VARCHAR(255), Finish VARCHAR(255), Description VARCHAR(255), EndPrep1 VARCHAR(255),
   EndPrep2 VARCHAR(255), PipeClass VARCHAR(255), LayerID INTEGER, PipeTypeGroup VARCHAR(255), AssemblyCode VARCHAR(255),
@@ -138,13 +138,13 @@ CREATE TABLE Pumps (LocationX DOUBLE, LocationY DOUBLE, LocationZ DOUBLE, Connec
 CREATE TABLE PipeOutlets (FamilyName VARCHAR(255), ParentPipeID INTEGER, ConnectedEltID INTEGER, DirectionX DOUBLE, DirectionY DOUBLE,
   DirectionZ DOUBLE, OffsetLen DOUBLE, OutletLen DOUBLE, OutletRadius DOUBLE, TakeOffLen DOUBLE, PipeStartX DOUBLE, PipeStartY DOUBLE,
   PipeStartZ DOUBLE, Type VARCHAR(255), Manuf VARCHAR(255), [End Prep] VARCHAR(255), Description VARCHAR(255), MadeOn VARCHAR(255),
-  Size VARCHAR(255), FamilyTypeName VARCHAR(255), SubCat VARCHAR(255), OutletAngle DOUBLE, ReduceEndPreps TINYINT);
+  Size VARCHAR(255), FamilyTypeName VARCHAR(255), SubCat VARCHAR(255), OutletAngle DOUBLE, ReduceEndPreps TINYINT UNSIGNED);
 CREATE TABLE SwayBraces (StartX DOUBLE, StartY DOUBLE, StartZ DOUBLE, EndX DOUBLE, EndY DOUBLE, EndZ DOUBLE, Size DOUBLE, ClampSize DOUBLE,
   ColorID INTEGER, EltId INTEGER, Label VARCHAR(255), Orientation VARCHAR(255));
 CREATE TABLE Notes (LocationX DOUBLE, LocationY DOUBLE, LocationZ DOUBLE, AnnNote VARCHAR(255), AnnHeight DOUBLE, VectorX DOUBLE,
-  VectorY DOUBLE, VectorZ DOUBLE, HALIGN TINYINT, VALIGN TINYINT, LineCount INTEGER, TextWidth DOUBLE, ColorID INTEGER);
+  VectorY DOUBLE, VectorZ DOUBLE, HALIGN TINYINT UNSIGNED, VALIGN TINYINT UNSIGNED, LineCount INTEGER, TextWidth DOUBLE, ColorID INTEGER);
 CREATE TABLE ColumnLines (StartX DOUBLE, StartY DOUBLE, StartZ DOUBLE, EndX DOUBLE, EndY DOUBLE, EndZ DOUBLE, EltId INTEGER,
-  BubbleText VARCHAR(255), BubbleEnd TINYINT);
+  BubbleText VARCHAR(255), BubbleEnd TINYINT UNSIGNED);
 CREATE TABLE Dimensions (StartX DOUBLE, StartY DOUBLE, StartZ DOUBLE, EndX DOUBLE, EndY DOUBLE, EndZ DOUBLE, EltId INTEGER, LocX DOUBLE,
   LocY DOUBLE, LocZ DOUBLE, DimType VARCHAR(255));
 CREATE TABLE Lines (StartX DOUBLE, StartY DOUBLE, StartZ DOUBLE, EndX DOUBLE, EndY DOUBLE, EndZ DOUBLE, EltId INTEGER, ColorID INTEGER);

@@ -10,12 +10,13 @@ using System.Windows.Forms;
 
 namespace Tests
 {
-    // Answers the dialogs a command opens, as a user would: a WinForms timer on the test's thread (it ticks
-    // inside each modal loop) finds the next expected form, by a part of its caption or text, and answers it.
-    // Forms that are not expected next (a progress window) are left alone; one left waiting too long is closed.
+    // Answers the dialogs a command opens, as a user would: a timer finds the next expected form, by a part of
+    // its caption or text, and answers it on the form's own thread. Forms that are not expected next (a progress
+    // window) are left alone; a modal one left waiting too long is closed.
     sealed class Dialogs : IDisposable
     {
-        readonly Timer m_Timer = new Timer { Interval = 100 };
+        readonly System.Threading.Timer m_Timer;
+        bool m_bDisposed;
         readonly Queue<KeyValuePair<string, Action<Form>>> m_Answers = new Queue<KeyValuePair<string, Action<Form>>>();
         readonly HashSet<Form> m_Answered = new HashSet<Form>();
         readonly Stopwatch m_SinceLast = Stopwatch.StartNew();
@@ -28,11 +29,28 @@ namespace Tests
         {
             for (int i = 0; i < expected.Length; i += 2)
                 m_Answers.Enqueue(new KeyValuePair<string, Action<Form>>((string)expected[i], (Action<Form>)expected[i + 1]));
-            m_Timer.Tick += (s, e) => AnswerOpenForms();
-            m_Timer.Start();
+            m_Timer = new System.Threading.Timer(s => AnswerOpenForms(), null, 100, System.Threading.Timeout.Infinite);
         }
 
         void AnswerOpenForms()
+        {
+            lock (m_Answers)
+            {
+                if (m_bDisposed)
+                    return;
+                try
+                {
+                    AnswerOpenFormsOnce();
+                }
+                catch (InvalidOperationException)
+                {
+                    // a form closed while it was looked at: look again next time
+                }
+                m_Timer.Change(100, System.Threading.Timeout.Infinite);
+            }
+        }
+
+        void AnswerOpenFormsOnce()
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
@@ -45,25 +63,22 @@ namespace Tests
                     Seen.Add(text);
                     Action<Form> answer = m_Answers.Dequeue().Value;
                     m_SinceLast.Restart();
-                    if (f.InvokeRequired)
-                        f.BeginInvoke(answer, f);
-                    else
-                        answer(f);
+                    f.BeginInvoke(answer, f);
                 }
                 else if (f.Modal && m_SinceLast.Elapsed.TotalSeconds > 30)
                 {
                     Seen.Add("unexpected, closed: " + text);
                     m_Answered.Add(f);
-                    f.Close();
+                    f.BeginInvoke(new Action(f.Close));
                 }
             }
         }
 
-        // The text of a message box (Mono keeps it in a field), else the form's own text.
+        // The text of a message box (Mono keeps it in a field), else the texts of the form's labels.
         public static string MessageText(Form f)
         {
             FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-            return text != null ? (string)text.GetValue(f) : f.Text;
+            return text != null ? (string)text.GetValue(f) : string.Join(" ", Controls(f).OfType<Label>().Select(l => l.Text));
         }
 
         // Clicks the form's button with this text (a message box's OK, a dialog's Cancel…).
@@ -94,8 +109,11 @@ namespace Tests
 
         public void Dispose()
         {
-            m_Timer.Stop();
-            m_Timer.Dispose();
+            lock (m_Answers)
+            {
+                m_bDisposed = true;
+                m_Timer.Dispose();
+            }
         }
     }
 }

@@ -273,19 +273,17 @@ namespace Tests
         public void CancelInTheProgressDialogStopsTheExport()
         {
             Document doc = NewProject();
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; i < 3000; i++)
                 Scene.Pipe(doc, new XYZ(0, i, 0), new XYZ(5, i, 0), 0.1);
-            Scene.Fitting(doc, "Sight Glass", 99, new XYZ(10, 0, 0), 0.05, new XYZ(-1, 0, 0));
             string file = NewFile();
             string progress = null;
 
             Result result = Export(doc, Answers(file, null, null,
-                "Exporting Revit Elements", (Action<Form>)(f =>
+                "Exporting: Pipe", (Action<Form>)(f =>
                 {
                     progress = Dialogs.Controls(f).OfType<Label>().Single().Text;
                     Dialogs.Click("Cancel")(f);
                 }),
-                "Skipped Elements", Dialogs.Click("OK"),
                 "Export Cancelled.", Dialogs.Click("OK")));
 
             Assert.Equal(Result.Cancelled, result);

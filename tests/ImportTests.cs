@@ -52,18 +52,217 @@ namespace Tests
 
         const string FromCad = "INSERT INTO IsFromZENSARIA VALUES (1);";
 
-        [Fact]
-        public void PipesSuppliesCurvePipesAndFlexDrops()
+        static string Pipe(int id, double x1, double y1, double x2, double y2)
         {
-            FamilyFolder("MEP - Supply.rfa", "MEP - Cap - Generic.rfa");
+            return "INSERT INTO Pipes (StartX, StartY, StartZ, EndX, EndY, EndZ, Diameter, EltId, ColorID, Material, PipeTypeGroup, Manuf) VALUES ("
+                + x1 + ", " + y1 + ", 10, " + x2 + ", " + y2 + ", 10, 0.1666667, " + id + ", 1, 'CPVC', 'Branch Line', 'Allied');";
+        }
+
+        const string Sprinkler = "INSERT INTO Sprinklers (LocationX, LocationY, LocationZ, Connect1, EltId, FamilyName, FamilyTypeName, Type, Manuf, Finish, Description, "
+            + "RotationX, RotationY, RotationZ, Size, Radius, SymRadius, TotalLength, SINNumber, PartNo, NodeID, KFactor, OrificeSize, TempRating, Response, Coverage, "
+            + "PressureClass, Symbol) VALUES (5, 5, 9, 0, 31, 'Pendent.rfa', 'K5.6', 'Pendent', 'Tyco', 'Chrome', 'TY-B', 0, 0, 0, '1/2', 0.25, 0.5, 3, 'TY315', 'P-1', 7, 5.6, "
+            + "0.5, 155, 'Quick', 'Standard', '175', 2);";
+
+        [Fact]
+        public void WithoutTheFamilyFolderNothingIsImported()
+        {
+            string folder = FamilyFolder();
+            Directory.Delete(folder);
+            Dialogs dialogs = new Dialogs("Missing path", Dialogs.Click("OK"));
+            Assert.Equal(Result.Failed, Import(NewProject(), dialogs));
+            Assert.Contains(folder, dialogs.Seen.Single());
+        }
+
+        [Fact]
+        public void CancellingTheOpenDialogImportsNothing()
+        {
+            FamilyFolder();
             Document doc = NewProject();
-            string file = Mrv.Create(FromCad
-                + "INSERT INTO Pipes (StartX, StartY, StartZ, EndX, EndY, EndZ, Diameter, EltId, ColorID, Material, PipeTypeGroup) VALUES (0, 0, 10, 10, 0, 10, 0.1666667, 11, 1, 'Steel', 'Branch Line');"
-                + "INSERT INTO Pipes (StartX, StartY, StartZ, EndX, EndY, EndZ, Diameter, EltId, ColorID, Material) VALUES (10, 0, 10, 10, 5, 10, 0.1666667, 12, 1, 'Steel');");
+            int before = doc.Elements.Count();
+            Assert.Equal(Result.Cancelled, Import(doc, new Dialogs("Open", Dialogs.Click("Cancel"))));
+            Assert.Equal(before, doc.Elements.Count());
+        }
+
+        [Fact]
+        public void InsertionPointAndCreationOptionsFromTheDialog()
+        {
+            FamilyFolder("Pendent.rfa");
+            string file = Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + Sprinkler);
+            Document doc = NewProject();
+            doc.ActiveProjectLocation.Position = new ProjectPosition(100, 50, 0, 0);
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
+            Assert.Equal(0.0, ((LocationCurve)doc.Elements.OfType<Pipe>().Single().Location).Curve.GetEndPoint(0).X);
+            Assert.NotEmpty(doc.Elements.OfType<FilledRegion>());
+
+            doc = NewProject();
+            doc.ActiveProjectLocation.Position = new ProjectPosition(100, 50, 0, 0);
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(file, f =>
+            {
+                ((RadioButton)Dialogs.Controls(f).First(c => c.Text == "Project origin")).Checked = true;
+                ((CheckBox)Dialogs.Controls(f).First(c => c.Text == "Sprinkler plan symbols")).Checked = false;
+                Dialogs.Click("OK")(f);
+            }, "Import Complete.", Dialogs.Click("OK"))));
+            XYZ start = ((LocationCurve)doc.Elements.OfType<Pipe>().Single().Location).Curve.GetEndPoint(0);
+            Assert.Equal("-100 -50", start.X + " " + start.Y);
+            Assert.Empty(doc.Elements.OfType<FilledRegion>());
+            Assert.Empty(doc.Elements.OfType<DetailCurve>());
+        }
+
+        [Fact]
+        public void AFileNotFromTheCadProgramOrWithoutAVersionIsNotImported()
+        {
+            FamilyFolder();
+            Document doc = NewProject();
+            int before = doc.Elements.Count();
+            Dialogs dialogs = Answers(Mrv.Create(Pipe(11, 0, 0, 10, 0)), null, "not valid for this application", Dialogs.Click("OK"));
+            Assert.Equal(Result.Succeeded, Import(doc, dialogs));
+            Assert.Equal(before, doc.Elements.Count());
+
+            dialogs = Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + "DROP TABLE tblVersion;"), null, "tblVersion", Dialogs.Click("OK"),
+                "Import Complete.", Dialogs.Click("OK"));
+            Assert.Equal(Result.Succeeded, Import(doc, dialogs));
+            Assert.Empty(doc.Elements.OfType<Pipe>());
+        }
+
+        [Fact]
+        public void EachImportHasItsOwnViewShowingOnlyWhatItBrought()
+        {
+            FamilyFolder();
+            Document doc = NewProject();
+            Pipe existing = Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0)))));
+            View3D first = (View3D)doc.ActiveView;
+            Pipe firstPipe = doc.Elements.OfType<Pipe>().Last();
+            Assert.StartsWith("Import from AutoSPRINK", first.Name);
+            Assert.True(existing.IsHidden(first));
+            Assert.False(firstPipe.IsHidden(first));
+
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(12, 0, 5, 10, 5)))));
+            Pipe secondPipe = doc.Elements.OfType<Pipe>().Last();
+            Assert.NotSame(first, doc.ActiveView);
+            Assert.True(secondPipe.IsHidden(first));
+            Assert.True(firstPipe.IsHidden(doc.ActiveView));
+            Assert.False(secondPipe.IsHidden(doc.ActiveView));
+        }
+
+        [Fact]
+        public void UnitsColoursContractorSheetLocationsAndStoredEntries()
+        {
+            FamilyFolder("Pendent.rfa");
+            string file = Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + Sprinkler
+                + "INSERT INTO isMetric VALUES (1); INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (1, 200, 10, 10);"
+                + "INSERT INTO ContractorInfo (CompanyName, ContractorName, Phone, Extension, URL) VALUES ('Acme Fire', 'J. Smith', '555', '12', 'acme.test');"
+                + "INSERT INTO DetailSheetLocs VALUES (11, 'FP-101'); INSERT INTO tblMEPDBElts VALUES (11, 1204, 3);");
+            Document doc = NewProject();
 
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
 
-            Assert.Equal(2, doc.Elements.OfType<Pipe>().Count());
+            Assert.Equal(DisplayUnit.METRIC, doc.DisplayUnitSystem);
+            Material red = doc.Elements.OfType<Material>().Single(m => m.Name == "MEP-200_10_10");
+            Assert.Equal("200 10 10", red.Color.Red + " " + red.Color.Green + " " + red.Color.Blue);
+            Pipe pipe = doc.Elements.OfType<Pipe>().Single();
+            Assert.Equal("FP-101", pipe.LookupParameter("Detail Sheet Location").AsString());
+            Assert.Contains("Branch Line", doc.Elements.OfType<Material>().Select(m => m.Name).First(n => n.StartsWith("MEP Branch")));
+            FamilyInstance sprinkler = doc.Elements.OfType<FamilyInstance>().Single(f => f.Symbol.Family.Name == "Pendent");
+            Assert.Equal("Acme Fire|J. Smith|555 x12", sprinkler.LookupParameter("Contractor Company").AsString() + "|"
+                + sprinkler.LookupParameter("Contractor Name").AsString() + "|" + sprinkler.LookupParameter("Phone").AsString());
+            Assert.Equal("acme.test", sprinkler.Symbol.LookupParameter("URL").AsString());
+            var entry = pipe.GetEntity(MepRevitExport.ExportToZENSARIA.GetDBSchema());
+            Assert.Equal("11 1204 3", entry.Get<int>("EltId") + " " + entry.Get<int>("DBCode") + " " + entry.Get<int>("DBSize"));
+        }
+
+        [Fact]
+        public void PipesSuppliesCurvePipesAndFlexDrops()
+        {
+            FamilyFolder("MEP - Supply.rfa");
+            Document doc = NewProject();
+            Scene.Family(doc, "MEP - Cap - Generic", 9, 0, 0.05, new XYZ(1, 0, 0));
+            string file = Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + Pipe(12, 10, 0, 20, 0)
+                + "INSERT INTO Supplies VALUES (0, 0, 0, 21, 11, 65, 50, 500, 250, 6);"
+                + "INSERT INTO CurvePipes VALUES (20, 0, 10, 30, 0, 10, 1, 41, 'Flexhead', 'Flexhead 1in', '', 'Braided', '', '', 1.3, 1.0);"
+                + "INSERT INTO CurvePipeVertices VALUES (41, 20, 0, 10), (41, 25, 2, 10), (41, 30, 0, 10), (42, 99, 99, 99);"
+                + "INSERT INTO FlexDrops VALUES (51, 0, 0, 'Flexhead Drop', 0.5, 0.6);"
+                + "INSERT INTO FlexDropVerts VALUES (51, 1, 40, 0, 10), (51, 2, 40, 0, 5), (51, 3, 42, 0, 5);");
+
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
+
+            Pipe p1 = doc.Elements.OfType<Pipe>().First(), p2 = doc.Elements.OfType<Pipe>().Last();
+            Assert.Equal("AutoSPRINK Pipe", p1.PipeType.Name);
+            Assert.Equal("Allied", p1.PipeType.LookupParameter("Manufacturer").AsString());
+            Segment segment = (Segment)doc.GetElement(p1.LookupParameter("Pipe Segment").AsElementId());
+            Assert.Equal("MEP Branch Line CPVC - CPVC", segment.Name);
+            Assert.Contains(segment.GetSizes(), s => Math.Abs(s.NominalDiameter - 0.1666667) < 1e-6);
+            Assert.Equal(0.1666667, p1.Diameter, 6);
+            Connector end = Scene.ConnectorSet(p1).Cast<Connector>().First(c => c.Origin.X == 10);
+            Assert.Same(p2, end.AllRefs.Cast<Connector>().Single().Owner);
+
+            FamilyInstance supply = doc.Elements.OfType<FamilyInstance>().Single(f => f.Symbol.Family.Name == "MEP - Supply");
+            Assert.Equal(65.0, supply.LookupParameter("Static Pressure").AsDouble());
+            Assert.Equal(0.5, supply.LookupParameter("Radius").AsDouble(), 6);
+
+            FlexPipe curve = doc.Elements.OfType<FlexPipe>().First();
+            Assert.Equal("20 25 30", string.Join(" ", curve.FlexPoints.Select(p => p.X)));
+            Assert.Equal("Flexhead 1in", curve.FlexPipeType.Name);
+            FlexPipe drop = doc.Elements.OfType<FlexPipe>().Last();
+            Assert.Equal("Flexhead Drop", drop.FlexPipeType.Name);
+            Assert.Equal("40 40 42", string.Join(" ", drop.FlexPoints.Select(p => p.X)));
+            Assert.Equal(1.0 / 12, drop.Diameter, 6);
+        }
+
+        [Fact]
+        public void SprinklersNotesGridsAndSwayBraces()
+        {
+            FamilyFolder("Pendent.rfa", "MEP - Sway Brace - Lateral.rfa");
+            string file = Mrv.Create(FromCad + Sprinkler
+                + "INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (4, 0, 0, 255);"
+                + "INSERT INTO Notes VALUES (1, 2, 0, 'MAIN RISER', 0.125, 1, 0, 0, 0, 1, 1, 2, 4);"
+                + "INSERT INTO ColumnLines VALUES (0, 0, 0, 0, 40, 0, 1, 'A', 3);"
+                + "INSERT INTO SwayBraces VALUES (0, 0, 10, 0, 3, 13, 1.0, 2.0, 0, 61, 'SB-1', 'Lateral');");
+            Document doc = NewProject();
+
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
+
+            FamilyInstance sprinkler = doc.Elements.OfType<FamilyInstance>().Single(f => f.Symbol.Family.Name == "Pendent");
+            Assert.Equal("K5.6", sprinkler.Symbol.Name);
+            Assert.Equal("Tyco|TY315|7", sprinkler.Symbol.LookupParameter("Manufacturer").AsString() + "|"
+                + sprinkler.LookupParameter("SIN No").AsString() + "|" + sprinkler.LookupParameter("Node ID").AsDouble());
+            Assert.Equal(0.25 / 12, sprinkler.Symbol.LookupParameter("Radius").AsDouble(), 6);
+            Assert.NotEmpty(doc.Elements.OfType<FilledRegion>().Where(r => r.OwnerViewId == doc.Elements.First(v => v.Name == "Level 1" && v is Autodesk.Revit.DB.View).Id));
+
+            TextNote note = doc.Elements.OfType<TextNote>().Single();
+            Assert.Equal("MAIN RISER", note.Text);
+            Assert.Equal("1.5_00255", note.TextNoteType.Name);
+            Assert.Equal(1.5 / 12, note.TextNoteType.LookupParameter("Text Size").AsDouble(), 6);
+            Assert.Equal(255 << 16, note.TextNoteType.LookupParameter("Color").AsInteger());
+
+            Grid grid = doc.Elements.OfType<Grid>().Single();
+            Assert.Equal("A", grid.Name);
+            Assert.Equal("1 1", grid.GridType.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_1).AsInteger() + " "
+                + grid.GridType.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_2).AsInteger());
+
+            FamilyInstance brace = doc.Elements.OfType<FamilyInstance>().Single(f => f.Symbol.Family.Name == "MEP - Sway Brace - Lateral");
+            Assert.Equal(0.5, brace.LookupParameter("BraceRad").AsDouble());
+            Assert.Equal(Math.Sqrt(9 + 2.5 * 2.5), brace.LookupParameter("BraceLength").AsDouble(), 6);
+        }
+
+        [Fact]
+        public void CancelInTheProgressDialogKeepsNothing()
+        {
+            FamilyFolder();
+            Document doc = NewProject();
+            int before = doc.Elements.Count();
+            string file = Mrv.Create(FromCad + string.Concat(Enumerable.Range(1, 400).Select(i => Pipe(i, 0, i, 10, i))));
+            string progress = null;
+
+            Result result = Import(doc, Answers(file, null, "Importing: Pipe", (Action<Form>)(f =>
+            {
+                progress = Dialogs.Controls(f).OfType<Label>().Single().Text;
+                Dialogs.Click("Cancel")(f);
+            }), "Import Cancelled.", Dialogs.Click("OK")));
+
+            Assert.Equal(Result.Cancelled, result);
+            Assert.StartsWith("Progress: ", progress);
+            Assert.Equal(before, doc.Elements.Count());
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Tests
             ODBCManager db = new ODBCManager(file, out version);
 
             Assert.True(db.IsInitOk);
-            Assert.Equal(new DateTime(2015, 6, 2), version);
+            Assert.Equal(new DateTime(2015, 6, 2, 9, 18, 28), version);
             using (var reader = db.odbcCommandPipes.ExecuteReader())
             {
                 Assert.True(reader.Read());

@@ -22,17 +22,25 @@ namespace Tests
         // A pipe fitting of a family with this part type code, whose connectors face the given directions.
         public static FamilyInstance Fitting(Document doc, string familyName, int partCode, XYZ location, double radius, params XYZ[] directions)
         {
-            Category category = doc.Settings.Categories.get_Item(BuiltInCategory.OST_PipeFitting);
-            Family family = doc.AddElement(new Family { Name = familyName, Category = category });
-            family.AddParameter(new Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE.ToString(), StorageType.Integer, partCode));
-            FamilySymbol symbol = doc.AddElement(new FamilySymbol { Name = "Standard", Family = family, Category = category });
-            foreach (XYZ d in directions)
-                symbol.ConnectorTemplates.Add(new Connector(d * 0.25, d, radius));
+            FamilySymbol symbol = Family(doc, familyName, partCode, 0.25, radius, directions);
+            symbol.AnswersAnyParameter = false;
             FamilyInstance fi = doc.Create.NewFamilyInstance(location, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
             fi.LevelId = Level(doc, "Level 1").Id;
             fi.AddParameter(new Parameter("Manufacturer", StorageType.String, "Victaulic"));
             fi.AddParameter(new Parameter("Description", StorageType.String, familyName));
             return fi;
+        }
+
+        // A loaded pipe fitting family with a "Standard" type whose connectors stand at this distance from its origin.
+        public static FamilySymbol Family(Document doc, string familyName, int partCode, double distance, double radius, params XYZ[] directions)
+        {
+            Category category = doc.Settings.Categories.get_Item(BuiltInCategory.OST_PipeFitting);
+            Family family = doc.AddElement(new Family { Name = familyName, Category = category });
+            family.AddParameter(new Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE.ToString(), StorageType.Integer, partCode));
+            FamilySymbol symbol = doc.AddElement(new FamilySymbol { Name = "Standard", Family = family, Category = category, AnswersAnyParameter = true });
+            foreach (XYZ d in directions)
+                symbol.ConnectorTemplates.Add(new Connector(d * distance, d, radius));
+            return symbol;
         }
 
         // Connects the nearest free connectors of two elements.

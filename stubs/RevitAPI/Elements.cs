@@ -393,7 +393,11 @@ namespace Autodesk.Revit.DB
         public TextAlignFlags Align { get; set; }
     }
 
-    public class TextNote : TextElement { public TextNoteType TextNoteType { get; set; } }
+    public class TextNote : TextElement
+    {
+        public TextNoteType TextNoteType { get; set; }
+        public ElementId ChangeTypeId(ElementId typeId) { TextNoteType = (TextNoteType)Document.GetElement(typeId); return Id; }
+    }
     public class TextNoteType : ElementType { }
 
     public class ReferenceArray

@@ -61,7 +61,7 @@ namespace BranoRo
 
         private void CloseProgressDialog()
         {
-            while (m_pBackgroundWorker != null && m_pBackgroundWorker.IsBusy && (m_pProgressDialog == null || !m_pProgressDialog.IsHandleCreated))
+            while (m_pBackgroundWorker != null && (m_pProgressDialog == null || !(m_pProgressDialog.IsHandleCreated || m_pProgressDialog.IsDisposed)))
                 System.Threading.Thread.Sleep(10);      // the dialog is still opening
             if (m_pProgressDialog != null && m_pProgressDialog.IsHandleCreated && m_pProgressDialog.CloseProgressDelegate != null)
             {

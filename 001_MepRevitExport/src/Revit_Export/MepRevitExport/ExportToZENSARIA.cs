@@ -97,7 +97,7 @@ namespace MepRevitExport
         }
         private void CloseProgressDialog()
         {
-            while (backgroundWorker.IsBusy && (progressDialog == null || !progressDialog.IsHandleCreated))
+            while (progressDialog == null || !(progressDialog.IsHandleCreated || progressDialog.IsDisposed))
                 System.Threading.Thread.Sleep(10);      // the dialog is still opening
             if (progressDialog != null && progressDialog.IsHandleCreated && progressDialog.CloseProgressDelegate != null) {
                 progressDialog.Invoke(progressDialog.CloseProgressDelegate);              // close the dialog

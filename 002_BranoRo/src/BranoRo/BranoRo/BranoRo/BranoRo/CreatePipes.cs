@@ -157,6 +157,7 @@ namespace BranoRo
                        (FlagH | FlagV),
                          sAnnNote
                         );
+                    pTextNote.ChangeTypeId(pTextNoteType.Id);
 
                     lCount++;
                 }
