@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Microsoft.Win32;
 
 namespace RevitHost
 {
@@ -26,6 +27,7 @@ namespace RevitHost
         public static int Main(string[] args)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
+            SetFamilyFolder(Path.Combine(folder, "families"));
             Dictionary<string, IExternalCommand> commands = LoadCommands(folder);
             Application app = new Application();
             UIApplication uiApp = new UIApplication(app);
@@ -49,6 +51,14 @@ namespace RevitHost
             return 0;
         }
 
+        // As an installer would: the importer's family folder, where it is not set yet.
+        static void SetFamilyFolder(string families)
+        {
+            RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015");
+            if (key.GetValue("FAMILYFOLDER") == null)
+                key.SetValue("FAMILYFOLDER", families);
+        }
+
         // The commands named by the .addin manifests in the folder, by their class names.
         public static Dictionary<string, IExternalCommand> LoadCommands(string folder)
         {
@@ -68,7 +78,7 @@ namespace RevitHost
         // What the document holds: a count by kind, then a line for each pipe and family instance.
         public static string Describe(Document doc)
         {
-            var model = doc.Elements.Where(e => !(e is ElementType) && !(e is View) && !(e is Family) && !(e is Material) && e.Category != null).ToList();
+            var model = doc.Elements.Where(e => !(e is ElementType || e is View || e is Family || e is Material || e is Segment) && e.Category != null).ToList();
             string text = string.Join("", model.GroupBy(e => e.Category.Name).OrderBy(g => g.Key).Select(g => "  " + g.Key + ": " + g.Count() + "\n"));
             foreach (Element e in model.Where(x => x.Location != null))
             {

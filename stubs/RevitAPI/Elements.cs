@@ -294,6 +294,7 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Instance
     {
         public FamilySymbol Symbol { get; set; }
+        public override string Name { get { return Symbol != null ? Symbol.Name : base.Name; } set { base.Name = value; } }
         public MEPModel MEPModel { get; internal set; }
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
         public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
