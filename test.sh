@@ -6,7 +6,7 @@ dotnet build tests/Tests.csproj -nologo -v:q
 out=tests/bin/Debug/net48
 log=$(mktemp)
 set +e
-(cd "$out" && ODBCSYSINI="$PWD" xvfb-run -a mono runner/xunit.console.exe Tests.dll -noshadow) 2>&1 | tee "$log"
+(cd "$out" && ODBCSYSINI="$PWD" MONO_WINFORMS_XIM_STYLE=disabled xvfb-run -a mono runner/xunit.console.exe Tests.dll -noshadow) 2>&1 | tee "$log"
 rc=$?
 set -e
 summary=$(grep -E "Total: [0-9]+" "$log" | tail -1)

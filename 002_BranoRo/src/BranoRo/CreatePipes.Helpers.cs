@@ -67,6 +67,8 @@ namespace BranoRo
             {
                 m_pProgressDialog.Invoke(m_pProgressDialog.CloseProgressDelegate);
             }
+            while (m_pProgressDialog != null && !m_pProgressDialog.IsDisposed)
+                System.Threading.Thread.Sleep(10);      // until its thread has taken it down
         }
 
         #endregion

@@ -102,6 +102,8 @@ namespace MepRevitExport
             if (progressDialog != null && progressDialog.IsHandleCreated && progressDialog.CloseProgressDelegate != null) {
                 progressDialog.Invoke(progressDialog.CloseProgressDelegate);              // close the dialog
             }
+            while (!progressDialog.IsDisposed)
+                System.Threading.Thread.Sleep(10);      // until its thread has taken it down
         }
         private void timer_tickC(Object stateInfo) {
             AnimateDialogProgress();  
