@@ -32,7 +32,8 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000260, OST_Views = -2000279, OST_TextNotes = -2000300, OST_RoomTags = -2000480,
         OST_Materials = -2000700, OST_DetailComponents = -2002000, OST_MEPSpaces = -2003600,
         OST_PipeCurves = -2008044, OST_PipeFitting = -2008049, OST_FlexPipeCurves = -2008050, OST_PipeAccessory = -2008055,
-        OST_Sprinklers = -2008099, OST_PipeSchedules = -2008105, OST_PipeSegments = -2008163, OST_PipingSystem = -2008043
+        OST_Sprinklers = -2008099, OST_PipeSchedules = -2008105, OST_PipeSegments = -2008163, OST_PipingSystem = -2008043,
+        OST_PipeTags = -2008182, OST_GenericModelTags = -2005020, OST_RvtLinks = -2001352
     }
 
     public enum BuiltInParameter
@@ -228,7 +229,9 @@ namespace Autodesk.Revit.DB
             { BuiltInCategory.OST_MEPSpaces, "Spaces" }, { BuiltInCategory.OST_PipeCurves, "Pipes" },
             { BuiltInCategory.OST_PipeFitting, "Pipe Fittings" }, { BuiltInCategory.OST_FlexPipeCurves, "Flex Pipes" },
             { BuiltInCategory.OST_PipeAccessory, "Pipe Accessories" }, { BuiltInCategory.OST_PipeSchedules, "Pipe Schedules" },
-            { BuiltInCategory.OST_PipeSegments, "Pipe Segments" }, { BuiltInCategory.OST_PipingSystem, "Piping Systems" }
+            { BuiltInCategory.OST_PipeSegments, "Pipe Segments" }, { BuiltInCategory.OST_PipingSystem, "Piping Systems" },
+            { BuiltInCategory.OST_PipeTags, "Pipe Tags" }, { BuiltInCategory.OST_GenericModelTags, "Generic Model Tags" },
+            { BuiltInCategory.OST_RvtLinks, "RVT Links" }
         };
 
         internal Categories()
@@ -365,7 +368,12 @@ namespace Autodesk.Revit.DB
         public IList<CompoundStructureLayer> GetLayers() { return m_Layers.ToList(); }
     }
 
-    public class SpatialElement : Element { public string Number { get; set; } = ""; }
+    // A room, space or area: its name, as Revit gives it, ends with its number.
+    public class SpatialElement : Element
+    {
+        public string Number { get; set; } = "";
+        public override string Name { get { return Number == "" ? base.Name : base.Name + " " + Number; } set { base.Name = value; } }
+    }
     public class Area : SpatialElement { }
     public class SpatialElementTag : Element { }
     public class AreaTag : SpatialElementTag { public Area Area { get; set; } }
