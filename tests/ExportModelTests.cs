@@ -4,7 +4,6 @@ using System.Linq;
 
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using MepRevitExport;
@@ -100,11 +99,7 @@ namespace Tests
             sprinkler.AddParameter(new Parameter("Description", StorageType.String, "Quick response pendent"));
             Connector top = Scene.ConnectorSet(sprinkler).Cast<Connector>().Single();
             top.ConnectTo(Scene.ConnectorSet(pipe).Cast<Connector>().Last());
-            Entity entry = new Entity(ExportToZENSARIA.GetDBSchema());
-            entry.Set("EltId", 9);
-            entry.Set("DBCode", 77);
-            entry.Set("DBSize", 1);
-            sprinkler.SetEntity(entry);
+            Scene.StoreEntry(sprinkler, 9, 77, 1);
 
             string file = Export(doc);
 

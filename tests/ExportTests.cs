@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using MepRevitExport;
@@ -231,21 +230,7 @@ namespace Tests
         {
             Document doc = NewProject();
             Pipe pipe = Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
-            Guid guid = new Guid("2839892F-615C-4042-9926-95EB3D8B3DCF");
-            Schema schema = Schema.Lookup(guid);
-            if (schema == null)
-            {
-                SchemaBuilder builder = new SchemaBuilder(guid);
-                builder.AddSimpleField("EltId", typeof(int));
-                builder.AddSimpleField("DBCode", typeof(int));
-                builder.AddSimpleField("DBSize", typeof(int));
-                schema = builder.Finish();
-            }
-            Entity entry = new Entity(schema);
-            entry.Set("EltId", 7);
-            entry.Set("DBCode", 1204);
-            entry.Set("DBSize", 3);
-            pipe.SetEntity(entry);
+            Scene.StoreEntry(pipe, 7, 1204, 3);
             string file = NewFile();
 
             Assert.Equal(Result.Succeeded, Export(doc, Answers(file)));

@@ -43,6 +43,16 @@ namespace Tests
             return symbol;
         }
 
+        // The AutoSPRINK database entry stored on an element, as an earlier import left it.
+        public static void StoreEntry(Element e, int eltId, int dbCode, int dbSize)
+        {
+            Autodesk.Revit.DB.ExtensibleStorage.Entity entry = new Autodesk.Revit.DB.ExtensibleStorage.Entity(MepRevitExport.ExportToZENSARIA.GetDBSchema());
+            entry.Set("EltId", eltId);
+            entry.Set("DBCode", dbCode);
+            entry.Set("DBSize", dbSize);
+            e.SetEntity(entry);
+        }
+
         // Connects the nearest free connectors of two elements.
         public static void Connect(Element a, Element b)
         {
