@@ -16,7 +16,7 @@ namespace Tests
     public class ImportTests
     {
         // A family folder with blank placeholder families of these file names, where the importer looks for it.
-        static string FamilyFolder(params string[] files)
+        internal static string FamilyFolder(params string[] files)
         {
             string folder = Path.Combine(Path.GetTempPath(), "families-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -26,12 +26,12 @@ namespace Tests
             return folder;
         }
 
-        static Document NewProject()
+        internal static Document NewProject()
         {
             return RevitHost.ProjectTemplate.NewProject(new Application(), Path.Combine(Path.GetTempPath(), "Project1.rvt"));
         }
 
-        static Result Import(Document doc, Dialogs dialogs)
+        internal static Result Import(Document doc, Dialogs dialogs)
         {
             UIApplication uiApp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
             string message = "";
@@ -45,14 +45,14 @@ namespace Tests
             return new Dialogs(new object[] { "Open", Dialogs.FileName(file, "Open"), "Insertion Point", insertion ?? Dialogs.Click("OK") }.Concat(more).ToArray());
         }
 
-        static Dialogs Answers(string file)
+        internal static Dialogs Answers(string file)
         {
             return Answers(file, null, "Import Complete.", Dialogs.Click("OK"));
         }
 
-        const string FromCad = "INSERT INTO IsFromZENSARIA VALUES (1);";
+        internal const string FromCad = "INSERT INTO IsFromZENSARIA VALUES (1);";
 
-        static string Pipe(int id, double x1, double y1, double x2, double y2)
+        internal static string Pipe(int id, double x1, double y1, double x2, double y2)
         {
             return "INSERT INTO Pipes (StartX, StartY, StartZ, EndX, EndY, EndZ, Diameter, EltId, ColorID, Material, PipeTypeGroup, Manuf) VALUES ("
                 + x1 + ", " + y1 + ", 10, " + x2 + ", " + y2 + ", 10, 0.1666667, " + id + ", 1, 'CPVC', 'Branch Line', 'Allied');";

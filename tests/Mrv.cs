@@ -2,6 +2,7 @@ using System;
 using System.Data.Odbc;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Tests
 {
@@ -35,6 +36,29 @@ namespace Tests
             {
                 conn.Open();
                 return new OdbcCommand(sql, conn).ExecuteScalar();
+            }
+        }
+
+        // Adds a row to the table: the given columns' values, and for every other column 2 (a number) or 'x' (text).
+        public static void Insert(string file, string table, params object[] columnsAndValues)
+        {
+            using (OdbcConnection conn = new OdbcConnection("Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + file + ";"))
+            {
+                conn.Open();
+                OdbcCommand insert = new OdbcCommand("", conn);
+                using (OdbcDataReader reader = new OdbcCommand("SELECT * FROM " + table, conn).ExecuteReader())
+                {
+                    string[] columns = new string[reader.FieldCount];
+                    for (int i = 0; i < columns.Length; i++)
+                    {
+                        columns[i] = "[" + reader.GetName(i) + "]";
+                        int given = Array.IndexOf(columnsAndValues, reader.GetName(i));
+                        object value = given >= 0 && given % 2 == 0 ? columnsAndValues[given + 1] : reader.GetDataTypeName(i).StartsWith("VARCHAR") ? (object)"x" : 2;
+                        insert.Parameters.AddWithValue("p" + i, value);
+                    }
+                    insert.CommandText = "INSERT INTO " + table + " (" + string.Join(", ", columns) + ") VALUES (" + string.Join(", ", columns.Select(c => "?")) + ")";
+                }
+                insert.ExecuteNonQuery();
             }
         }
 

@@ -151,6 +151,9 @@ namespace BranoRo
                     }
                 }
 
+                if (fsEndPrep == null)
+                    continue;       // the family file is not in the family folder
+
                 Element eltPipeParent = null;
 
                 if (iPipeId != 0 && iPipeId != ElementId.InvalidElementId.IntegerValue)

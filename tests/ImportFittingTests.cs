@@ -1,0 +1,84 @@
+using System;
+using System.Linq;
+
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Xunit;
+
+namespace Tests
+{
+    public class ImportFittingTests
+    {
+        // Each fitting kind: a row whose family file is missing is skipped; the next row becomes an instance of its
+        // family and type, where the row puts it, with its sizes and data, its colour and the contractor's details,
+        // connected to the pipe its Connect1 column names. The family's connector faces the pipe once the family is
+        // turned as its kind is (elbows half a turn, pumps a quarter); elbows have a second one; hangers have none.
+        [Theory]
+        [InlineData("Elbows", "NomRad1", 2.0, 1, 0)]
+        [InlineData("Caps", "Nominal Radius", 2.0, -1, 0)]
+        [InlineData("Tees", "Nominal Radius 1", 2.0, -1, 0)]
+        [InlineData("FDC", "OutletNomRad", 2.0, -1, 0)]
+        [InlineData("Bushing", "Nominal Radius 1", 2.0, -1, 0)]
+        [InlineData("Cross", "Nominal Radius 1", 2.0, -1, 0)]
+        [InlineData("Flange", "Nominal Radius", 2.0, -1, 0)]
+        [InlineData("MechCross", "Ring Width Half", 1.0, -1, 0)]
+        [InlineData("MechTee", "Ring Width Half", 1.0, -1, 0)]
+        [InlineData("ReducerAdapters", "Nominal Radius 1", 2.0, -1, 0)]
+        [InlineData("Saddles", "Ring Width Half", 1.0, -1, 0)]
+        [InlineData("Unions", "Nominal Radius 1", 2.0, -1, 0)]
+        [InlineData("Valves", "Nominal Radius 1", 2.0, -1, 0)]
+        [InlineData("FlowDevice", "Outlet Nominal Radius", 2.0, -1, 0)]
+        [InlineData("Hangers", "CrossMemberRad", 2.0, 0, 0)]
+        [InlineData("Hoses", "Nominal Radius", 2.0, -1, 0)]
+        [InlineData("Nozzles", "Spray Start Radius", 2.0, -1, 0)]
+        [InlineData("Strainers", "Strainer Length 1", 2.0, -1, 0)]
+        [InlineData("Hydrants", "Hydrant Top Height", 2.0, -1, 0)]
+        [InlineData("Pumps", "Run1OffsetZ", 2.0, 0, 1)]
+        [InlineData("Couplings", "Nominal Radius", 2.0, -1, 0)]
+        public void EachKindOfFitting(string table, string sizeParameter, double inches, double connectorX, double connectorZ)
+        {
+            ImportTests.FamilyFolder("Fitting.rfa");
+            Document doc = ImportTests.NewProject();
+            if (connectorX != 0 || connectorZ != 0)
+                Scene.Family(doc, "Fitting", 0, 0, 1.0 / 12, new[] { new XYZ(connectorX, 0, connectorZ), new XYZ(0, 1, 0) }.Take(table == "Elbows" ? 2 : 1).ToArray());
+            string file = Mrv.Create(ImportTests.FromCad + "INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (1, 200, 30, 30);"
+                + "INSERT INTO ContractorInfo (CompanyName) VALUES ('Acme Fire');" + ImportTests.Pipe(1, 0, 0, 10, 0));
+            Mrv.Insert(file, table, "FamilyName", "Missing.rfa", "EltId", 101, "Connect1", 0, "Connect2", 0, "Connect3", 0, "Connect4", 0);
+            Mrv.Insert(file, table, "FamilyName", "Fitting.rfa", "FamilyTypeName", "T1", "EltId", 100, "ColorID", 1, "Manuf", "Victaulic",
+                "LocationX", 10, "LocationY", 0, "LocationZ", 10, "RotationX", 0, "RotationY", 0, "RotationZ", 0,
+                "Connect1", 1, "Connect2", 0, "Connect3", 0, "Connect4", 0, "Connect5", 0, "Connect6", 0, "Connect7", 0);
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, ImportTests.Import(doc, ImportTests.Answers(file)));
+
+            FamilyInstance fitting = doc.Elements.OfType<FamilyInstance>().Single();
+            Assert.Equal("Fitting", fitting.Symbol.Family.Name);
+            Assert.StartsWith("T1", fitting.Symbol.Name);
+            Assert.True(((LocationPoint)fitting.Location).Point.IsAlmostEqualTo(new XYZ(10, 0, 10)));
+            Assert.Equal(inches / 12, fitting.Symbol.LookupParameter(sizeParameter).AsDouble(), 9);
+            Assert.Equal("Victaulic", fitting.Symbol.LookupParameter("Manufacturer").AsString());
+            Assert.Equal("MEP-200_30_30", doc.GetElement(fitting.LookupParameter("ColorMat").AsElementId()).Name);
+            Assert.Equal("Acme Fire", fitting.LookupParameter("Contractor Company").AsString());
+            if (connectorX != 0 || connectorZ != 0)
+                Assert.Same(doc.Elements.OfType<Pipe>().Single(), Scene.ConnectorSet(fitting).Cast<Connector>().SelectMany(c => c.AllRefs.Cast<Connector>()).Single().Owner);
+        }
+
+        [Fact]
+        public void PipeOutletsAreTakenOffTheirPipe()
+        {
+            ImportTests.FamilyFolder("Outlet.rfa");
+            Document doc = ImportTests.NewProject();
+            string file = Mrv.Create(ImportTests.FromCad + ImportTests.Pipe(1, 0, 0, 10, 0));
+            Mrv.Insert(file, "PipeOutlets", "FamilyName", "Missing.rfa", "ParentPipeID", 1, "ConnectedEltID", 0, "TakeOffLen", 1);
+            Mrv.Insert(file, "PipeOutlets", "FamilyName", "Outlet.rfa", "FamilyTypeName", "T1", "ParentPipeID", 1, "ConnectedEltID", 0,
+                "DirectionX", 0, "DirectionY", 1, "DirectionZ", 0, "OffsetLen", 60, "OutletRadius", 0.5, "TakeOffLen", 1, "Manuf", "Anvil",
+                "PipeStartX", 0, "PipeStartY", 0, "PipeStartZ", 10, "ReduceEndPreps", 0);
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, ImportTests.Import(doc, ImportTests.Answers(file)));
+
+            FamilyInstance outlet = doc.Elements.OfType<FamilyInstance>().Single();
+            Assert.Equal("Outlet T1", outlet.Symbol.Family.Name + " " + outlet.Symbol.Name);
+            Assert.Equal(0.5 / 12, outlet.Symbol.LookupParameter("Radius").AsDouble(), 9);
+            Assert.Equal("Anvil", outlet.Symbol.LookupParameter("Manufacturer").AsString());
+        }
+    }
+}
