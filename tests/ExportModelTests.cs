@@ -15,19 +15,10 @@ namespace Tests
     // The export of what is not piping: grid lines, annotations, sprinklers, the other geometry, linked models.
     public class ExportModelTests
     {
-        static Document NewProject(Application app = null, string name = "Project1.rvt")
-        {
-            return RevitHost.ProjectTemplate.NewProject(app ?? new Application(), Path.Combine(Path.GetTempPath(), name));
-        }
-
         static string Export(Document doc)
         {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mrv");
-            UIApplication uiApp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
-            string message = "";
-            using (new Dialogs("Save As", Dialogs.FileName(file, "Save"), "Export Options", Dialogs.Click("OK"), "Layer Names", Dialogs.Click("OK"),
-                "Export Complete.", Dialogs.Click("OK")))
-                Assert.Equal(Result.Succeeded, new ExportToZENSARIA().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet()));
+            string file = ExportTests.NewFile();
+            Assert.Equal(Result.Succeeded, ExportTests.Export(doc, ExportTests.Answers(file)));
             return file;
         }
 
@@ -48,7 +39,7 @@ namespace Tests
         [Fact]
         public void GridLinesWithTheirBubbles()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Grid grid = doc.Create.NewGrid(Line.CreateBound(new XYZ(0, 0, 0), new XYZ(0, 30, 0)));
             grid.Name = "B";
 
@@ -60,7 +51,7 @@ namespace Tests
         [Fact]
         public void TagsTextNotesAndDimensionsBecomeNotes()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Pipe pipe = Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
             Level level = Scene.Level(doc, "Level 1");
             doc.AddElement(new IndependentTag { Category = Category(doc, BuiltInCategory.OST_PipeTags), TagText = "2\" CM", TaggedLocalElementId = pipe.Id,
@@ -88,7 +79,7 @@ namespace Tests
         [Fact]
         public void SprinklersWithTheirDataAndStoredEntries()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Pipe pipe = Scene.Pipe(doc, new XYZ(0, 0, 10), new XYZ(5, 0, 10), 0.1);
             Family family = doc.AddElement(new Family { Name = "Pendent", Category = Category(doc, BuiltInCategory.OST_Sprinklers) });
             FamilySymbol symbol = doc.AddElement(new FamilySymbol { Name = "K5.6", Family = family, Category = family.Category });
@@ -113,7 +104,7 @@ namespace Tests
         [Fact]
         public void OtherElementsAsTrianglesLinesAndArcsOnce()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             doc.ActiveProjectLocation.Position = new ProjectPosition(100, 50, 3, 0);
             Material red = doc.AddElement(new Material { Name = "Red", Color = new Color(200, 0, 0) });
             GraphicsStyle style = doc.AddElement(new GraphicsStyle { Name = "Medium Lines" });
@@ -141,8 +132,8 @@ namespace Tests
         public void LinkedModelsAreExportedThroughTheirTransformOnce()
         {
             Application app = new Application();
-            Document doc = NewProject(app);
-            Document linked = NewProject(app, "Linked.rvt");
+            Document doc = Scene.NewProject(app);
+            Document linked = Scene.NewProject(app, "Linked.rvt");
             linked.ActiveView = null;
             Pipe linkedPipe = Scene.Pipe(linked, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
             for (int i = 0; i < 2; i++)

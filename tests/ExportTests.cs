@@ -15,14 +15,9 @@ namespace Tests
 {
     public class ExportTests
     {
-        static Document NewProject()
-        {
-            return RevitHost.ProjectTemplate.NewProject(new Application(), Path.Combine(Path.GetTempPath(), "Project1.rvt"));
-        }
+        internal static string NewFile() { return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mrv"); }
 
-        static string NewFile() { return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mrv"); }
-
-        static Result Export(Document doc, Dialogs dialogs)
+        internal static Result Export(Document doc, Dialogs dialogs)
         {
             UIApplication uiApp = new UIApplication(new Application()) { ActiveUIDocument = doc == null ? null : new UIDocument(doc) };
             string message = "";
@@ -37,7 +32,7 @@ namespace Tests
                 "Layer Names", layers ?? Dialogs.Click("OK") }.Concat(more).ToArray());
         }
 
-        static Dialogs Answers(string file, Action<Form> options = null, Action<Form> layers = null)
+        internal static Dialogs Answers(string file, Action<Form> options = null, Action<Form> layers = null)
         {
             return Answers(file, options, layers, "Export Complete.", Dialogs.Click("OK"));
         }
@@ -65,7 +60,7 @@ namespace Tests
         [Fact]
         public void CancellingTheSaveDialogExportsNothing()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
             string file = NewFile();
             Assert.Equal(Result.Cancelled, Export(doc, new Dialogs("Save As", Dialogs.Click("Cancel"))));
@@ -75,7 +70,7 @@ namespace Tests
         [Fact]
         public void PipesAreWrittenWithTheirEndsSizesAndData()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             PipeType type = (PipeType)doc.Elements.First(e => e is PipeType);
             type.LookupParameter("Manufacturer").Set("Allied");
             type.AddParameter(new Parameter("Finish", StorageType.String, "Black"));
@@ -121,7 +116,7 @@ namespace Tests
         [Fact]
         public void FittingsGoToTheTableOfTheirPartType()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Dictionary<string, FamilyInstance> fittings = FittingOfEachKind(doc);
             string file = NewFile();
 
@@ -150,7 +145,7 @@ namespace Tests
         [Fact]
         public void OptionsChooseLevelsFittingKindsAndGeometryFormat()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Level level2 = doc.AddElement(new Level { Name = "Level 2", Elevation = 10 });
             Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
             Scene.Pipe(doc, new XYZ(0, 0, 10), new XYZ(5, 0, 10), 0.1, level2);
@@ -182,7 +177,7 @@ namespace Tests
         [Fact]
         public void LayerNamesAreKeptInTheTemplateAndNameTheFittingLayers()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Scene.Fitting(doc, "Elbow", 5, new XYZ(10, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(0, 1, 0));
             string template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RDataDist.mrv");
             string file = NewFile();
@@ -210,7 +205,7 @@ namespace Tests
         [Fact]
         public void AFittingOfUnknownKindIsExportedAsTrianglesAndListedAsSkipped()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             FamilyInstance odd = Scene.Fitting(doc, "Sight Glass", 99, new XYZ(10, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(1, 0, 0));
             odd.Geometry.AddRange(Box(doc, (Material)doc.Elements.First(e => e.Name == "Carbon Steel"), Scene.Level(doc, "Level 1")).Geometry);
             string file = NewFile();
@@ -228,7 +223,7 @@ namespace Tests
         [Fact]
         public void StoredDatabaseEntriesAreExported()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Pipe pipe = Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
             Scene.StoreEntry(pipe, 7, 1204, 3);
             string file = NewFile();
@@ -241,7 +236,7 @@ namespace Tests
         [Fact]
         public void MetricFlagLayersAndColorsAreWritten()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             doc.SetUnits(new Units(UnitSystem.Metric));
             Material red = doc.AddElement(new Material { Name = "Red", Color = new Color(200, 10, 10) });
             Box(doc, red, Scene.Level(doc, "Level 1"));
@@ -257,7 +252,7 @@ namespace Tests
         [Fact]
         public void CancelInTheProgressDialogStopsTheExport()
         {
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             for (int i = 0; i < 3000; i++)
                 Scene.Pipe(doc, new XYZ(0, i, 0), new XYZ(5, i, 0), 0.1);
             string file = NewFile();

@@ -38,7 +38,7 @@ namespace Tests
         public void EachKindOfFitting(string table, string sizeParameter, double inches, double connectorX, double connectorZ)
         {
             ImportTests.FamilyFolder("Fitting.rfa");
-            Document doc = ImportTests.NewProject();
+            Document doc = Scene.NewProject();
             if (connectorX != 0 || connectorZ != 0)
                 Scene.Family(doc, "Fitting", 0, 0, 1.0 / 12, new[] { new XYZ(connectorX, 0, connectorZ), new XYZ(0, 1, 0) }.Take(table == "Elbows" ? 2 : 1).ToArray());
             string file = Mrv.Create(ImportTests.FromCad + "INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (1, 200, 30, 30);"
@@ -66,7 +66,7 @@ namespace Tests
         public void PipeOutletsAreTakenOffTheirPipe()
         {
             ImportTests.FamilyFolder("Outlet.rfa");
-            Document doc = ImportTests.NewProject();
+            Document doc = Scene.NewProject();
             string file = Mrv.Create(ImportTests.FromCad + ImportTests.Pipe(1, 0, 0, 10, 0));
             Mrv.Insert(file, "PipeOutlets", "FamilyName", "Missing.rfa", "ParentPipeID", 1, "ConnectedEltID", 0, "TakeOffLen", 1);
             Mrv.Insert(file, "PipeOutlets", "FamilyName", "Outlet.rfa", "FamilyTypeName", "T1", "ParentPipeID", 1, "ConnectedEltID", 0,

@@ -26,11 +26,6 @@ namespace Tests
             return folder;
         }
 
-        internal static Document NewProject()
-        {
-            return RevitHost.ProjectTemplate.NewProject(new Application(), Path.Combine(Path.GetTempPath(), "Project1.rvt"));
-        }
-
         internal static Result Import(Document doc, Dialogs dialogs)
         {
             UIApplication uiApp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
@@ -69,7 +64,7 @@ namespace Tests
             string folder = FamilyFolder();
             Directory.Delete(folder);
             Dialogs dialogs = new Dialogs("Missing path", Dialogs.Click("OK"));
-            Assert.Equal(Result.Failed, Import(NewProject(), dialogs));
+            Assert.Equal(Result.Failed, Import(Scene.NewProject(), dialogs));
             Assert.Contains(folder, dialogs.Seen.Single());
         }
 
@@ -77,7 +72,7 @@ namespace Tests
         public void CancellingTheOpenDialogImportsNothing()
         {
             FamilyFolder();
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             int before = doc.Elements.Count();
             Assert.Equal(Result.Cancelled, Import(doc, new Dialogs("Open", Dialogs.Click("Cancel"))));
             Assert.Equal(before, doc.Elements.Count());
@@ -88,13 +83,13 @@ namespace Tests
         {
             FamilyFolder("Pendent.rfa");
             string file = Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + Sprinkler);
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             doc.ActiveProjectLocation.Position = new ProjectPosition(100, 50, 0, 0);
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
             Assert.Equal(0.0, ((LocationCurve)doc.Elements.OfType<Pipe>().Single().Location).Curve.GetEndPoint(0).X);
             Assert.NotEmpty(doc.Elements.OfType<FilledRegion>());
 
-            doc = NewProject();
+            doc = Scene.NewProject();
             doc.ActiveProjectLocation.Position = new ProjectPosition(100, 50, 0, 0);
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file, f =>
             {
@@ -112,7 +107,7 @@ namespace Tests
         public void AFileNotFromTheCadProgramOrWithoutAVersionIsNotImported()
         {
             FamilyFolder();
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             int before = doc.Elements.Count();
             Dialogs dialogs = Answers(Mrv.Create(Pipe(11, 0, 0, 10, 0)), null, "not valid for this application", Dialogs.Click("OK"));
             Assert.Equal(Result.Succeeded, Import(doc, dialogs));
@@ -128,7 +123,7 @@ namespace Tests
         public void EachImportHasItsOwnViewShowingOnlyWhatItBrought()
         {
             FamilyFolder();
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Pipe existing = Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
             Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0)))));
             View3D first = (View3D)doc.ActiveView;
@@ -153,7 +148,7 @@ namespace Tests
                 + "INSERT INTO isMetric VALUES (1); INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (1, 200, 10, 10);"
                 + "INSERT INTO ContractorInfo (CompanyName, ContractorName, Phone, Extension, URL) VALUES ('Acme Fire', 'J. Smith', '555', '12', 'acme.test');"
                 + "INSERT INTO DetailSheetLocs VALUES (11, 'FP-101'); INSERT INTO tblMEPDBElts VALUES (11, 1204, 3);");
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
 
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
 
@@ -175,7 +170,7 @@ namespace Tests
         public void PipesSuppliesCurvePipesAndFlexDrops()
         {
             FamilyFolder("MEP - Supply.rfa");
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             Scene.Family(doc, "MEP - Cap - Generic", 9, 0, 0.05, new XYZ(1, 0, 0));
             string file = Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + Pipe(12, 10, 0, 20, 0)
                 + "INSERT INTO Supplies VALUES (0, 0, 0, 21, 11, 65, 50, 500, 250, 6);"
@@ -218,7 +213,7 @@ namespace Tests
                 + "INSERT INTO Notes VALUES (1, 2, 0, 'MAIN RISER', 0.125, 1, 0, 0, 0, 1, 1, 2, 4);"
                 + "INSERT INTO ColumnLines VALUES (0, 0, 0, 0, 40, 0, 1, 'A', 3);"
                 + "INSERT INTO SwayBraces VALUES (0, 0, 10, 0, 3, 13, 1.0, 2.0, 0, 61, 'SB-1', 'Lateral');");
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
 
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
 
@@ -249,7 +244,7 @@ namespace Tests
         public void CancelInTheProgressDialogKeepsNothing()
         {
             FamilyFolder();
-            Document doc = NewProject();
+            Document doc = Scene.NewProject();
             int before = doc.Elements.Count();
             string file = Mrv.Create(FromCad + string.Concat(Enumerable.Range(1, 400).Select(i => Pipe(i, 0, i, 10, i))));
             string progress = null;

@@ -8,6 +8,12 @@ namespace Tests
     // Elements put into a stand-in project the way Revit holds them once a user has drawn them.
     static class Scene
     {
+        // A new project from the example host's template.
+        public static Document NewProject(Autodesk.Revit.ApplicationServices.Application app = null, string name = "Project1.rvt")
+        {
+            return RevitHost.ProjectTemplate.NewProject(app ?? new Autodesk.Revit.ApplicationServices.Application(), System.IO.Path.Combine(System.IO.Path.GetTempPath(), name));
+        }
+
         public static Level Level(Document doc, string name) { return (Level)doc.Elements.First(e => e is Level && e.Name == name); }
 
         public static Pipe Pipe(Document doc, XYZ start, XYZ end, double diameter, Level level = null)

@@ -173,7 +173,7 @@ namespace Autodesk.Revit.DB
         public virtual bool IsExternalFileReference() { return false; }
         public virtual ExternalFileReference GetExternalFileReference() { return null; }
         // A copy under a new name, as Duplicate makes it; names of one class are unique.
-        internal T DuplicateAs<T>(T source, string name) where T : Element
+        internal T DuplicateAs<T>(string name) where T : Element
         {
             if (Document.Elements.Any(e => e.GetType() == GetType() && e.Name == name && SharesNamesWith(e)))
                 throw new ArgumentException("The name \"" + name + "\" is already in use.");
@@ -201,7 +201,7 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public virtual string FamilyName { get; set; } = "";
-        public ElementType Duplicate(string name) { return DuplicateAs(this, name); }
+        public ElementType Duplicate(string name) { return DuplicateAs<ElementType>(name); }
     }
 
     public class Category
@@ -267,7 +267,7 @@ namespace Autodesk.Revit.DB
     {
         public Color Color { get; set; } = new Color(127, 127, 127);
         public int Transparency { get; set; }
-        public Material Duplicate(string name) { return DuplicateAs(this, name); }
+        public Material Duplicate(string name) { return DuplicateAs<Material>(name); }
     }
 
     public class GraphicsStyle : Element { }

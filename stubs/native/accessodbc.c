@@ -21,18 +21,21 @@ typedef long SQLLEN;
 typedef unsigned long SQLULEN;
 typedef SQLRETURN (*driver_connect_fn)(SQLHDBC, SQLHWND, SQLCHAR *, SQLSMALLINT, SQLCHAR *, SQLSMALLINT, SQLSMALLINT *, SQLUSMALLINT);
 
+/* The SQLite driver's own function of this name (not the driver manager's, which the process also holds). */
+static void *SqliteFunction(const char *name)
+{
+    static void *driver;
+    if (!driver)
+        driver = dlopen(SQLITE_ODBC_DRIVER, RTLD_NOW | RTLD_LOCAL);
+    return driver ? dlsym(driver, name) : NULL;
+}
+
 SQLRETURN SQLDriverConnect(SQLHDBC hdbc, SQLHWND hwnd, SQLCHAR *connIn, SQLSMALLINT connInLen, SQLCHAR *connOut,
                            SQLSMALLINT connOutMax, SQLSMALLINT *connOutLen, SQLUSMALLINT completion)
 {
-    static driver_connect_fn sqliteConnect;
-    if (!sqliteConnect) {
-        void *driver = dlopen(SQLITE_ODBC_DRIVER, RTLD_NOW | RTLD_LOCAL);
-        if (!driver)
-            return -1;
-        sqliteConnect = (driver_connect_fn)dlsym(driver, "SQLDriverConnect");
-        if (!sqliteConnect)
-            return -1;
-    }
+    driver_connect_fn sqliteConnect = (driver_connect_fn)SqliteFunction("SQLDriverConnect");
+    if (!sqliteConnect)
+        return -1;
     size_t len = connInLen < 0 ? strlen((const char *)connIn) : (size_t)connInLen;
     char *conn = malloc(len * 3 + 1);
     size_t o = 0;
@@ -59,9 +62,8 @@ typedef SQLRETURN (*describe_col_fn)(SQLHSTMT, SQLUSMALLINT, SQLCHAR *, SQLSMALL
 static SQLRETURN ColumnAttribute(const char *name, SQLHSTMT stmt, SQLUSMALLINT column, SQLUSMALLINT field, void *charAttr,
                                  SQLSMALLINT bufLen, SQLSMALLINT *strLen, SQLLEN *numAttr)
 {
-    void *driver = dlopen(SQLITE_ODBC_DRIVER, RTLD_NOW | RTLD_LOCAL);
-    col_attribute_fn sqliteColAttribute = (col_attribute_fn)dlsym(driver, name);
-    describe_col_fn sqliteDescribeCol = (describe_col_fn)dlsym(driver, "SQLDescribeCol");
+    col_attribute_fn sqliteColAttribute = (col_attribute_fn)SqliteFunction(name);
+    describe_col_fn sqliteDescribeCol = (describe_col_fn)SqliteFunction("SQLDescribeCol");
     SQLRETURN ret = sqliteColAttribute(stmt, column, field, charAttr, bufLen, strLen, numAttr);
     SQLCHAR colName[256];
     SQLSMALLINT nameLen, type, digits, nullable;
