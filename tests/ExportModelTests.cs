@@ -128,23 +128,34 @@ namespace Tests
             Assert.Equal("0|0|0|2", Mrv.Row(file, "SELECT ROUND(CenterX, 6), ROUND(CenterY, 6), CenterZ, ROUND(Radius, 6) FROM Arcs WHERE EltId = " + box.Id));
         }
 
+        // A linked model placed twice, turned a quarter turn and moved, with its fittings and a model linked in it.
         [Fact]
-        public void LinkedModelsAreExportedThroughTheirTransformOnce()
+        public void LinkedModelsAreExportedThroughTheirTransformsOnce()
         {
             Application app = new Application();
             Document doc = Scene.NewProject(app);
-            Document linked = Scene.NewProject(app, "Linked.rvt");
-            linked.ActiveView = null;
-            Pipe linkedPipe = Scene.Pipe(linked, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
+            Document linked = Scene.NewProject(app, "Linked.rvt"), nested = Scene.NewProject(app, "Nested.rvt");
+            linked.ActiveView = nested.ActiveView = null;
+            Scene.Pipe(linked, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
+            Scene.Fitting(linked, "Elbow", 5, new XYZ(10, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(0, 1, 0));
+            Scene.Fitting(linked, "Valve", 20, new XYZ(20, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(1, 0, 0));
+            Scene.Pipe(nested, new XYZ(0, 0, 0), new XYZ(2, 0, 0), 0.1);
+            linked.AddElement(new RevitLinkInstance { LinkDocument = nested, Transform = Transform.CreateTranslation(new XYZ(0, 30, 0)),
+                Category = Category(linked, BuiltInCategory.OST_RvtLinks) });
+            Transform turned = Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 2, XYZ.Zero);
+            turned.Origin = new XYZ(100, 0, 0);
             for (int i = 0; i < 2; i++)
-                doc.AddElement(new RevitLinkInstance { LinkDocument = linked, Transform = Transform.CreateTranslation(new XYZ(100, 0, 0)),
-                    Category = Category(doc, BuiltInCategory.OST_RvtLinks) });
+                doc.AddElement(new RevitLinkInstance { LinkDocument = linked, Transform = turned, Category = Category(doc, BuiltInCategory.OST_RvtLinks) });
             Scene.Pipe(doc, new XYZ(0, 10, 0), new XYZ(5, 10, 0), 0.1);
 
             string file = Export(doc);
 
-            Assert.Equal(2L, Convert.ToInt64(Mrv.Scalar(file, "SELECT COUNT(*) FROM Pipes")));
-            Assert.Equal("100|0|0|105|0|0", Mrv.Row(file, "SELECT StartX, StartY, StartZ, EndX, EndY, EndZ FROM Pipes WHERE EltId = " + linkedPipe.Id));
+            string ends = "SELECT ROUND(StartX, 6) + 0, ROUND(StartY, 6) + 0, ROUND(EndX, 6) + 0, ROUND(EndY, 6) + 0 FROM Pipes WHERE ";
+            Assert.Equal(3L, Convert.ToInt64(Mrv.Scalar(file, "SELECT COUNT(*) FROM Pipes")));
+            Assert.Equal("100|0|100|5", Mrv.Row(file, ends + "StartX > 90"));
+            Assert.Equal("70|0|70|2", Mrv.Row(file, ends + "StartX BETWEEN 60 AND 80"));
+            Assert.Equal("100|10", Mrv.Row(file, "SELECT ROUND(LocationX, 6) + 0, ROUND(LocationY, 6) + 0 FROM Elbows"));
+            Assert.Equal("100|20|0|1", Mrv.Row(file, "SELECT ROUND(LocationX, 6) + 0, ROUND(LocationY, 6) + 0, ROUND(BasisXx, 6) + 0, ROUND(BasisXy, 6) + 0 FROM Valves"));
         }
     }
 }

@@ -76,8 +76,8 @@ namespace Tests
             type.AddParameter(new Parameter("Finish", StorageType.String, "Black"));
             Pipe p1 = Scene.Pipe(doc, new XYZ(0, 0, 10), new XYZ(9.75, 0, 10), 2.0 / 12);
             Pipe p2 = Scene.Pipe(doc, new XYZ(10, 0.25, 10), new XYZ(10, 8, 10), 2.0 / 12);
-            p1.LookupParameter("Description").Set("Main run");
-            p1.LookupParameter("Pipe Type").Set("BL");
+            p1.AddParameter(new Parameter("Description", StorageType.String, "Main run"));
+            p1.AddParameter(new Parameter("Pipe Type", StorageType.String, "BL"));
             p1.AddParameter(new Parameter("Assembly Code", StorageType.String, "D4010"));
             FamilyInstance elbow = Scene.Fitting(doc, "Elbow - Grooved", 5, new XYZ(10, 0, 10), 1.0 / 12, new XYZ(-1, 0, 0), new XYZ(0, 1, 0));
             Scene.Connect(p1, elbow);
@@ -151,7 +151,7 @@ namespace Tests
             Scene.Pipe(doc, new XYZ(0, 0, 10), new XYZ(5, 0, 10), 0.1, level2);
             Scene.Fitting(doc, "Elbow", 5, new XYZ(10, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(0, 1, 0));
             Scene.Fitting(doc, "Tee", 6, new XYZ(20, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(1, 0, 0), new XYZ(0, 1, 0));
-            Box(doc, (Material)doc.Elements.First(e => e.Name == "Carbon Steel"), Scene.Level(doc, "Level 1"));
+            Element box = Box(doc, (Material)doc.Elements.First(e => e.Name == "Carbon Steel"), Scene.Level(doc, "Level 1"));
             string file = NewFile();
 
             Assert.Equal(Result.Succeeded, Export(doc, Answers(file, Options(f =>
@@ -165,7 +165,10 @@ namespace Tests
             Assert.Equal(0L, Count(file, "Elbows"));
             Assert.Equal(1L, Count(file, "Tees"));
             Assert.Equal(0L, Count(file, "Triangles"));
-            Assert.NotEqual(0L, Count(file, "TrianglesBin"));
+            // the box's two triangles: nine coordinates and the element's id each
+            byte[] blob = (byte[])Mrv.Scalar(file, "SELECT Data FROM TrianglesBin ORDER BY length(Data) DESC");
+            Assert.Equal(2 * 76, blob.Length);
+            Assert.Equal("1 0 " + box.Id, BitConverter.ToDouble(blob, 24) + " " + BitConverter.ToDouble(blob, 76 + 48) + " " + BitConverter.ToInt32(blob, 76 + 72));
 
             file = NewFile();
             Assert.Equal(Result.Succeeded, Export(doc, Answers(file, Options(f => Check(f, "Export fittings", false)))));
@@ -200,6 +203,18 @@ namespace Tests
             {
                 Mrv.Scalar(template, "UPDATE Settings SET VarValue = 'Elbows' WHERE VarName = 'LayerElbow'");
             }
+
+            // after Cancel, the fittings are on the layers of the Settings table, whatever was typed
+            file = NewFile();
+            string[] labels = null;
+            Assert.Equal(Result.Succeeded, Export(doc, Answers(file, null, f =>
+            {
+                labels = Dialogs.Controls(f).OfType<Label>().Select(l => l.Text).ToArray();
+                Dialogs.Controls(f).OfType<TextBox>().First(t => t.Name == "LayerElbow").Text = "Typed Elbows";
+                Dialogs.Click("Cancel")(f);
+            })));
+            Assert.Contains("Crosses:", labels);
+            Assert.Equal("Elbows", Mrv.Scalar(file, "SELECT LayerName FROM Layers WHERE rowid = (SELECT LayerID FROM Elbows)"));
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Microsoft.Win32;
+using System.Linq;
 using Xunit;
 
 namespace Tests
@@ -11,7 +11,6 @@ namespace Tests
         public void TheExampleIsImportedThenExported()
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015").DeleteValue("FAMILYFOLDER", false);
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mrv");
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
@@ -20,7 +19,7 @@ namespace Tests
             using (new Dialogs("Open", Dialogs.FileName(Path.Combine(folder, "example.mrv"), "Open"), "Insertion Point", Dialogs.Click("OK"),
                 "Import Complete.", Dialogs.Click("OK"), "Save As", Dialogs.FileName(file, "Save"), "Export Options", Dialogs.Click("OK"),
                 "Layer Names", Dialogs.Click("OK"), "Export Complete.", Dialogs.Click("OK")))
-                exitCode = RevitHost.Program.Main(new[] { "import", "export" });
+                exitCode = ImportTests.WithFamilyFolder(null, () => RevitHost.Program.Main(new[] { "import", "export" }));
             Console.SetOut(console);
 
             Assert.Equal(0, exitCode);
@@ -28,7 +27,10 @@ namespace Tests
             Assert.Contains("Pipes: 3", output.ToString());
             Assert.Contains("export: Succeeded", output.ToString());
             Assert.Equal(3L, Convert.ToInt64(Mrv.Scalar(file, "SELECT COUNT(*) FROM Pipes")));
-            Assert.Equal(Path.Combine(folder, "families"), Registry.CurrentUser.OpenSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015").GetValue("FAMILYFOLDER"));
+            // the fittings and the sprinkler, each with the diameters of the pipes it is connected to
+            string diameter = "(SELECT ROUND(Diameter * 12, 3) FROM Pipes WHERE EltId = {0})";
+            Assert.Equal("2|2|1|2|2|1", Mrv.Row(file, "SELECT " + string.Join(", ", new[] { "Tees.Connect1", "Tees.Connect2", "Tees.Connect3",
+                "Elbows.Connect1", "Caps.Connect1", "Sprinklers.Connect1" }.Select(c => string.Format(diameter, c))) + " FROM Tees, Elbows, Caps, Sprinklers"));
         }
     }
 }

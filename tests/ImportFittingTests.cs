@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 
 using Autodesk.Revit.DB;
@@ -62,23 +63,34 @@ namespace Tests
                 Assert.Same(doc.Elements.OfType<Pipe>().Single(), Scene.ConnectorSet(fitting).Cast<Connector>().SelectMany(c => c.AllRefs.Cast<Connector>()).Single().Owner);
         }
 
+        // Outlets of two families whose types share a name, each taken off the pipe as its own family; the export
+        // finds each on its pipe.
         [Fact]
-        public void PipeOutletsAreTakenOffTheirPipe()
+        public void PipeOutletsAreTakenOffTheirPipeAndExportedOnIt()
         {
-            ImportTests.FamilyFolder("Outlet.rfa");
+            string folder = ImportTests.FamilyFolder("Outlet.rfa", "Other Outlet.rfa");
+            foreach (string family in new[] { "Outlet.rfa", "Other Outlet.rfa" })
+                File.WriteAllText(Path.Combine(folder, family), "Category: OST_PipeFitting\nPartType: 22\n");
             Document doc = Scene.NewProject();
             string file = Mrv.Create(ImportTests.FromCad + ImportTests.Pipe(1, 0, 0, 10, 0));
             Mrv.Insert(file, "PipeOutlets", "FamilyName", "Missing.rfa", "ParentPipeID", 1, "ConnectedEltID", 0, "TakeOffLen", 1);
-            Mrv.Insert(file, "PipeOutlets", "FamilyName", "Outlet.rfa", "FamilyTypeName", "T1", "ParentPipeID", 1, "ConnectedEltID", 0,
-                "DirectionX", 0, "DirectionY", 1, "DirectionZ", 0, "OffsetLen", 60, "OutletRadius", 0.5, "TakeOffLen", 1, "Manuf", "Anvil",
-                "PipeStartX", 0, "PipeStartY", 0, "PipeStartZ", 10, "ReduceEndPreps", 0);
+            foreach (var outlet in new[] { Tuple.Create("Outlet.rfa", 30), Tuple.Create("Other Outlet.rfa", 90) })
+                Mrv.Insert(file, "PipeOutlets", "FamilyName", outlet.Item1, "FamilyTypeName", "T1", "ParentPipeID", 1, "ConnectedEltID", 0,
+                    "DirectionX", 0, "DirectionY", 1, "DirectionZ", 0, "OffsetLen", outlet.Item2, "OutletRadius", 0.5, "TakeOffLen", 1, "Manuf", "Anvil",
+                    "PipeStartX", 0, "PipeStartY", 0, "PipeStartZ", 10, "ReduceEndPreps", 0);
 
             Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, ImportTests.Import(doc, ImportTests.Answers(file)));
 
-            FamilyInstance outlet = doc.Elements.OfType<FamilyInstance>().Single();
-            Assert.Equal("Outlet T1", outlet.Symbol.Family.Name + " " + outlet.Symbol.Name);
-            Assert.Equal(0.5 / 12, outlet.Symbol.LookupParameter("Radius").AsDouble(), 9);
-            Assert.Equal("Anvil", outlet.Symbol.LookupParameter("Manufacturer").AsString());
+            FamilyInstance[] outlets = doc.Elements.OfType<FamilyInstance>().ToArray();
+            Assert.Equal("Outlet T1|Other Outlet T1", string.Join("|", outlets.Select(o => o.Symbol.Family.Name + " " + o.Symbol.Name)));
+            Assert.Equal(0.5 / 12, outlets[0].Symbol.LookupParameter("Radius").AsDouble(), 9);
+            Assert.Equal("Anvil", outlets[0].Symbol.LookupParameter("Manufacturer").AsString());
+
+            string exported = ExportTests.NewFile();
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, ExportTests.Export(doc, ExportTests.Answers(exported)));
+            Pipe pipe = doc.Elements.OfType<Pipe>().Single();
+            Assert.Equal(pipe.Id + "|0|1|0", Mrv.Row(exported, "SELECT ParentPipeID, ROUND(DirectionX, 6), ROUND(DirectionY / ABS(DirectionY)), ROUND(DirectionZ, 6) FROM PipeOutlets"));
+            Assert.Equal(2L, Convert.ToInt64(Mrv.Scalar(exported, "SELECT COUNT(*) FROM PipeOutlets WHERE ParentPipeID = " + pipe.Id)));
         }
     }
 }

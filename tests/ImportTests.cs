@@ -15,15 +15,33 @@ namespace Tests
 {
     public class ImportTests
     {
-        // A family folder with blank placeholder families of these file names, where the importer looks for it.
+        static string s_FamilyFolder;
+
+        // A family folder with blank placeholder families of these file names, where the next imports look for it.
         internal static string FamilyFolder(params string[] files)
         {
             string folder = Path.Combine(Path.GetTempPath(), "families-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             foreach (string file in files)
                 File.WriteAllText(Path.Combine(folder, file), "");
-            Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015").SetValue("FAMILYFOLDER", folder);
-            return folder;
+            return s_FamilyFolder = folder;
+        }
+
+        // Runs with the importer's family folder value in Mono's registry set to 'folder' (none when null), then puts back the value found.
+        internal static T WithFamilyFolder<T>(string folder, Func<T> run)
+        {
+            RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015");
+            object found = key.GetValue("FAMILYFOLDER");
+            Action<object> set = value => { if (value == null) key.DeleteValue("FAMILYFOLDER", false); else key.SetValue("FAMILYFOLDER", value); };
+            set(folder);
+            try
+            {
+                return run();
+            }
+            finally
+            {
+                set(found);
+            }
         }
 
         internal static Result Import(Document doc, Dialogs dialogs)
@@ -31,7 +49,7 @@ namespace Tests
             UIApplication uiApp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
             string message = "";
             using (dialogs)
-                return new CreatePipes().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet());
+                return WithFamilyFolder(s_FamilyFolder, () => new CreatePipes().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet()));
         }
 
         // The user's answers: the file, the insertion point dialog (OK unless given), then what follows.
@@ -125,19 +143,24 @@ namespace Tests
             FamilyFolder();
             Document doc = Scene.NewProject();
             Pipe existing = Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
-            Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0)))));
+            string gridAndNote = "INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (4, 0, 0, 255); INSERT INTO ColumnLines VALUES (0, 0, 0, 0, 40, 0, 1, 'A', 3);"
+                + "INSERT INTO Notes VALUES (1, 2, 0, 'MAIN RISER', 0.125, 1, 0, 0, 0, 1, 1, 2, 4);";
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + gridAndNote))));
             View3D first = (View3D)doc.ActiveView;
             Pipe firstPipe = doc.Elements.OfType<Pipe>().Last();
             Assert.StartsWith("Import from AutoSPRINK", first.Name);
             Assert.True(existing.IsHidden(first));
             Assert.False(firstPipe.IsHidden(first));
 
-            Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(12, 0, 5, 10, 5)))));
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(12, 0, 5, 10, 5) + gridAndNote))));
             Pipe secondPipe = doc.Elements.OfType<Pipe>().Last();
             Assert.NotSame(first, doc.ActiveView);
             Assert.True(secondPipe.IsHidden(first));
             Assert.True(firstPipe.IsHidden(doc.ActiveView));
             Assert.False(secondPipe.IsHidden(doc.ActiveView));
+            // the second import's grid line and its note, in the colour of the file, by the types the first one made
+            Assert.Equal("A A0", string.Join(" ", doc.Elements.OfType<Grid>().Select(g => g.Name)));
+            Assert.Equal("1.5_00255", doc.Elements.OfType<TextNote>().Last().TextNoteType.Name);
         }
 
         [Fact]
@@ -176,8 +199,8 @@ namespace Tests
                 + "INSERT INTO Supplies VALUES (0, 0, 0, 21, 11, 65, 50, 500, 250, 6);"
                 + "INSERT INTO CurvePipes VALUES (20, 0, 10, 30, 0, 10, 1, 41, 'Flexhead', 'Flexhead 1in', '', 'Braided', '', '', 1.3, 1.0);"
                 + "INSERT INTO CurvePipeVertices VALUES (41, 20, 0, 10), (41, 25, 2, 10), (41, 30, 0, 10), (42, 99, 99, 99);"
-                + "INSERT INTO FlexDrops VALUES (51, 0, 0, 'Flexhead Drop', 0.5, 0.6);"
-                + "INSERT INTO FlexDropVerts VALUES (51, 1, 40, 0, 10), (51, 2, 40, 0, 5), (51, 3, 42, 0, 5);");
+                + "INSERT INTO FlexDrops VALUES (51, 0, 0, 'Flexhead Drop', 0.5, 0.6), (52, 0, 0, 'Flexhead Drop', 0.5, 0.6);"
+                + "INSERT INTO FlexDropVerts VALUES (51, 1, 40, 0, 10), (51, 2, 40, 0, 5), (51, 3, 42, 0, 5), (52, 4, 50, 0, 10), (52, 5, 50, 0, 5);");
 
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
 
@@ -198,21 +221,22 @@ namespace Tests
             FlexPipe curve = doc.Elements.OfType<FlexPipe>().First();
             Assert.Equal("20 25 30", string.Join(" ", curve.FlexPoints.Select(p => p.X)));
             Assert.Equal("Flexhead 1in", curve.FlexPipeType.Name);
-            FlexPipe drop = doc.Elements.OfType<FlexPipe>().Last();
-            Assert.Equal("Flexhead Drop", drop.FlexPipeType.Name);
-            Assert.Equal("40 40 42", string.Join(" ", drop.FlexPoints.Select(p => p.X)));
-            Assert.Equal(1.0 / 12, drop.Diameter, 6);
+            // two drops of a flex type the project did not have, each through its own vertices
+            FlexPipe[] drops = doc.Elements.OfType<FlexPipe>().Where(f => f.FlexPipeType.Name == "Flexhead Drop").ToArray();
+            Assert.Equal("40 40 42 | 50,0,10 50,0,5", string.Join(" ", drops[0].FlexPoints.Select(p => p.X)) + " | " + string.Join(" ", drops[1].FlexPoints.Select(p => p.X + "," + p.Y + "," + p.Z)));
+            Assert.Equal(1.0 / 12, drops[0].Diameter, 6);
         }
 
         [Fact]
         public void SprinklersNotesGridsAndSwayBraces()
         {
-            FamilyFolder("Pendent.rfa", "MEP - Sway Brace - Lateral.rfa");
+            FamilyFolder("Pendent.rfa", "MEP - Sway Brace - Lateral.rfa", "MEP - Sway Brace - Longitudinal.rfa");
             string file = Mrv.Create(FromCad + Sprinkler
                 + "INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (4, 0, 0, 255);"
                 + "INSERT INTO Notes VALUES (1, 2, 0, 'MAIN RISER', 0.125, 1, 0, 0, 0, 1, 1, 2, 4);"
                 + "INSERT INTO ColumnLines VALUES (0, 0, 0, 0, 40, 0, 1, 'A', 3);"
-                + "INSERT INTO SwayBraces VALUES (0, 0, 10, 0, 3, 13, 1.0, 2.0, 0, 61, 'SB-1', 'Lateral');");
+                + "INSERT INTO SwayBraces VALUES (0, 0, 10, 0, 3, 13, 1.0, 2.0, 0, 61, 'SB-1', 'Lateral'), (0, 0, 10, 0, -3, 13, 1.0, 2.0, 0, 62, 'SB-2', 'Lateral'),"
+                + " (0, 0, 10, -3, 0, 13, 1.0, 2.0, 0, 63, 'SB-3', 'Longitudinal');");
             Document doc = Scene.NewProject();
 
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
@@ -235,9 +259,13 @@ namespace Tests
             Assert.Equal("1 1", grid.GridType.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_1).AsInteger() + " "
                 + grid.GridType.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_2).AsInteger());
 
-            FamilyInstance brace = doc.Elements.OfType<FamilyInstance>().Single(f => f.Symbol.Family.Name == "MEP - Sway Brace - Lateral");
+            FamilyInstance brace = doc.Elements.OfType<FamilyInstance>().First(f => f.Symbol.Family.Name == "MEP - Sway Brace - Lateral");
             Assert.Equal(0.5, brace.LookupParameter("BraceRad").AsDouble());
             Assert.Equal(Math.Sqrt(9 + 2.5 * 2.5), brace.LookupParameter("BraceLength").AsDouble(), 6);
+            // each brace turned toward its end: a lateral family points to -X, a longitudinal one to +Y
+            var pointing = doc.Elements.OfType<FamilyInstance>().Where(f => f.Symbol.Family.Name.StartsWith("MEP - Sway Brace")).Select(f =>
+                f.Symbol.Family.Name.EndsWith("Lateral") ? f.GetTransform().BasisX.Negate() : f.GetTransform().BasisY);
+            Assert.Equal("0 1|0 -1|-1 0", string.Join("|", pointing.Select(v => Math.Round(v.X, 6) + 0 + " " + (Math.Round(v.Y, 6) + 0))));
         }
 
         [Fact]
@@ -245,6 +273,7 @@ namespace Tests
         {
             FamilyFolder();
             Document doc = Scene.NewProject();
+            Autodesk.Revit.DB.View view = doc.ActiveView;
             int before = doc.Elements.Count();
             string file = Mrv.Create(FromCad + string.Concat(Enumerable.Range(1, 400).Select(i => Pipe(i, 0, i, 10, i))));
             string progress = null;
@@ -258,6 +287,7 @@ namespace Tests
             Assert.Equal(Result.Cancelled, result);
             Assert.StartsWith("Progress: ", progress);
             Assert.Equal(before, doc.Elements.Count());
+            Assert.Same(view, doc.ActiveView);
         }
     }
 }

@@ -8,10 +8,12 @@ namespace Tests
     // Elements put into a stand-in project the way Revit holds them once a user has drawn them.
     static class Scene
     {
-        // A new project from the example host's template.
+        // A new project from the example host's template, in Revit set up as the host sets it up.
         public static Document NewProject(Autodesk.Revit.ApplicationServices.Application app = null, string name = "Project1.rvt")
         {
-            return RevitHost.ProjectTemplate.NewProject(app ?? new Autodesk.Revit.ApplicationServices.Application(), System.IO.Path.Combine(System.IO.Path.GetTempPath(), name));
+            app = app ?? new Autodesk.Revit.ApplicationServices.Application();
+            RevitHost.Program.SetSharedParameterFile(app, System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "MEPToRevitParameters.txt"));
+            return RevitHost.ProjectTemplate.NewProject(app, System.IO.Path.Combine(System.IO.Path.GetTempPath(), name));
         }
 
         public static Level Level(Document doc, string name) { return (Level)doc.Elements.First(e => e is Level && e.Name == name); }

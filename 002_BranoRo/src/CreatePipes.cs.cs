@@ -732,7 +732,7 @@ namespace BranoRo
 
 				try //for some reason this monster can cause an unhandled runtime error if this color was already Duplicated in SEED DB!!!
 				{
-					Autodesk.Revit.DB.Material material = defaultMaterial.Duplicate(colorName);
+					Autodesk.Revit.DB.Material material = new FilteredElementCollector(m_pDoc).OfClass(typeof(Autodesk.Revit.DB.Material)).FirstOrDefault(e => e.Name == colorName) as Autodesk.Revit.DB.Material ?? defaultMaterial.Duplicate(colorName);
 					material.Color = color;
 					material.Transparency = 0;
 

@@ -30,6 +30,7 @@ namespace RevitHost
             SetFamilyFolder(Path.Combine(folder, "families"));
             Dictionary<string, IExternalCommand> commands = LoadCommands(folder);
             Application app = new Application();
+            SetSharedParameterFile(app, Path.Combine(folder, "MEPToRevitParameters.txt"));
             UIApplication uiApp = new UIApplication(app);
             Document doc = ProjectTemplate.NewProject(app, Path.Combine(folder, "Project1.rvt"));
             uiApp.ActiveUIDocument = new UIDocument(doc);
@@ -57,6 +58,13 @@ namespace RevitHost
             RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015");
             if (key.GetValue("FAMILYFOLDER") == null)
                 key.SetValue("FAMILYFOLDER", families);
+        }
+
+        // As an installer would: Revit's shared parameter file, where none is set, is the one the import ships.
+        public static void SetSharedParameterFile(Application app, string file)
+        {
+            if (string.IsNullOrEmpty(app.SharedParametersFilename))
+                app.SharedParametersFilename = file;
         }
 
         // The commands named by the .addin manifests in the folder, by their class names.

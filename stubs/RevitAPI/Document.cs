@@ -76,20 +76,29 @@ namespace Autodesk.Revit.DB
                 return new List<ElementId>();
             foreach (Connector c in Connector.Of(e))
                 foreach (Connector other in c.AllRefs.Cast<Connector>().ToList())
+                {
                     c.DisconnectFrom(other);
+                    if (other.ConnectorType == ConnectorType.Curve)
+                        ((MEPCurve)other.Owner).ConnectorManager.Connectors.Erase(other);   // a tap's place on its pipe
+                }
             m_Elements.Remove(e);
             return new List<ElementId> { id };
         }
-        // Removes what was created from the id 'firstId' on (a rolled-back transaction or group).
-        internal void RemoveCreatedSince(int firstId)
+        // Removes what was created from the id 'firstId' on (a rolled-back transaction or group); where that removes
+        // the active view, the view active when it started is active again.
+        internal void RemoveCreatedSince(int firstId, View activeViewAtStart)
         {
             foreach (Element e in m_Elements.Where(x => x.Id.IntegerValue >= firstId).ToList())
                 Delete(e.Id);
+            if (ActiveView != null && !ActiveView.IsValidObject)
+                ActiveView = activeViewAtStart;
         }
         public Units GetUnits() { return m_Units; }
         public void SetUnits(Units units) { m_Units = units; }
 
-        // Loads a family file: a blank placeholder named after its file, with one type, "Standard".
+        // Loads a family file: a placeholder named after its file, with one type, "Standard". Its lines give what the
+        // add-ins read from a family: "Category: OST_PipeFitting", "PartType: 6", and a "Connector: x y z radius" each,
+        // offset from the insertion point (which gives its direction); an empty file is a blank Generic Model.
         public bool LoadFamily(string fileName, out Family family)
         {
             family = null;
@@ -98,8 +107,19 @@ namespace Autodesk.Revit.DB
             string name = Path.GetFileNameWithoutExtension(fileName);
             if (m_Elements.Any(e => e is Family && e.Name == name))
                 return false;
-            family = AddElement(new Family { Name = name, Category = Settings.Categories.get_Item(BuiltInCategory.OST_GenericModel) });
-            AddElement(new FamilySymbol { Name = "Standard", Family = family, Category = family.Category, AnswersAnyParameter = true });
+            Dictionary<string, List<string>> lines = File.ReadAllLines(fileName).Where(l => l.Contains(":"))
+                .GroupBy(l => l.Substring(0, l.IndexOf(':')).Trim(), l => l.Substring(l.IndexOf(':') + 1).Trim()).ToDictionary(g => g.Key, g => g.ToList());
+            BuiltInCategory category = lines.ContainsKey("Category") ? (BuiltInCategory)Enum.Parse(typeof(BuiltInCategory), lines["Category"][0]) : BuiltInCategory.OST_GenericModel;
+            family = AddElement(new Family { Name = name, Category = Settings.Categories.get_Item(category) });
+            if (lines.ContainsKey("PartType"))
+                family.AddParameter(new Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE.ToString(), StorageType.Integer, int.Parse(lines["PartType"][0])));
+            FamilySymbol symbol = AddElement(new FamilySymbol { Name = "Standard", Family = family, Category = family.Category, AnswersAnyParameter = true });
+            foreach (string connector in lines.ContainsKey("Connector") ? lines["Connector"] : new List<string>())
+            {
+                double[] v = connector.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+                XYZ offset = new XYZ(v[0], v[1], v[2]);
+                symbol.ConnectorTemplates.Add(new Connector(offset, offset, v[3]));
+            }
             return true;
         }
     }
@@ -207,33 +227,36 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    // Each filter narrows this collector in place and returns it.
+    // Each filter narrows this collector in place and returns it; the filters are applied, as Revit applies them, to
+    // the document as it stands when the collector is iterated.
     public class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
-        List<Element> m_Elements;
+        Func<IEnumerable<Element>> m_Source;
+        List<Func<Element, bool>> m_Tests = new List<Func<Element, bool>>();
 
-        public FilteredElementCollector(Document document) { m_Elements = document.Elements.ToList(); }
+        public FilteredElementCollector(Document document) { m_Source = () => document.Elements; }
         // The elements that the view shows: model elements not hidden in it, and the view's own annotations.
         public FilteredElementCollector(Document document, ElementId viewId)
         {
             View view = (View)document.GetElement(viewId);
-            m_Elements = document.Elements.Where(e => !(e is ElementType || e is View || e is Level || e is Family || e is Material
+            m_Source = () => document.Elements.Where(e => !(e is ElementType || e is View || e is Level || e is Family || e is Material
                 || e is GraphicsStyle || e is ProjectLocation || e is Plumbing.PipingSystemType || e is Segment)
-                && (e.OwnerViewId == ElementId.InvalidElementId || e.OwnerViewId == viewId) && !e.IsHidden(view)).ToList();
+                && (e.OwnerViewId == ElementId.InvalidElementId || e.OwnerViewId == viewId) && !e.IsHidden(view));
         }
-        FilteredElementCollector Keep(Func<Element, bool> test) { m_Elements = m_Elements.Where(test).ToList(); return this; }
+        FilteredElementCollector Keep(Func<Element, bool> test) { m_Tests.Add(test); return this; }
+        List<Element> Elements() { return m_Source().Where(e => m_Tests.All(t => t(e))).ToList(); }
         public FilteredElementCollector OfClass(Type type) { return Keep(new ElementClassFilter(type).Passes); }
         public FilteredElementCollector OfCategory(BuiltInCategory category) { return Keep(new ElementCategoryFilter(category).Passes); }
         public FilteredElementCollector WherePasses(ElementFilter filter) { return Keep(filter.Passes); }
         public FilteredElementCollector WhereElementIsNotElementType() { return Keep(e => !(e is ElementType)); }
         public FilteredElementCollector WhereElementIsElementType() { return Keep(e => e is ElementType); }
         public FilteredElementCollector Excluding(ICollection<ElementId> ids) { return Keep(e => !ids.Contains(e.Id)); }
-        public ICollection<ElementId> ToElementIds() { return m_Elements.Select(e => e.Id).ToList(); }
-        public IList<Element> ToElements() { return m_Elements.ToList(); }
-        public Element FirstElement() { return m_Elements.FirstOrDefault(); }
-        public ElementId FirstElementId() { return m_Elements.Count == 0 ? ElementId.InvalidElementId : m_Elements[0].Id; }
-        public FilteredElementIterator GetElementIterator() { return new FilteredElementIterator(m_Elements.ToList()); }
-        public IEnumerator<Element> GetEnumerator() { return m_Elements.ToList().GetEnumerator(); }
+        public ICollection<ElementId> ToElementIds() { return Elements().Select(e => e.Id).ToList(); }
+        public IList<Element> ToElements() { return Elements(); }
+        public Element FirstElement() { return Elements().FirstOrDefault(); }
+        public ElementId FirstElementId() { Element e = FirstElement(); return e == null ? ElementId.InvalidElementId : e.Id; }
+        public FilteredElementIterator GetElementIterator() { return new FilteredElementIterator(Elements()); }
+        public IEnumerator<Element> GetEnumerator() { return Elements().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         public void Dispose() { }
     }
@@ -257,6 +280,7 @@ namespace Autodesk.Revit.DB
         Document m_Document;
         string m_Name;
         int m_FirstId;
+        View m_ActiveView;
         FailureHandlingOptions m_Options = new FailureHandlingOptions();
         public Transaction(Document document) : this(document, "") { }
         public Transaction(Document document, string name) { m_Document = document; m_Name = name; }
@@ -269,6 +293,7 @@ namespace Autodesk.Revit.DB
                 throw new InvalidOperationException("The transaction has already been started.");
             m_Name = name;
             m_FirstId = m_Document.NextId;
+            m_ActiveView = m_Document.ActiveView;
             return Status = TransactionStatus.Started;
         }
         public TransactionStatus Commit()
@@ -281,7 +306,7 @@ namespace Autodesk.Revit.DB
         {
             if (Status != TransactionStatus.Started)
                 throw new InvalidOperationException("The transaction has not been started.");
-            m_Document.RemoveCreatedSince(m_FirstId);
+            m_Document.RemoveCreatedSince(m_FirstId, m_ActiveView);
             return Status = TransactionStatus.RolledBack;
         }
         public FailureHandlingOptions GetFailureHandlingOptions() { return m_Options; }
@@ -293,11 +318,12 @@ namespace Autodesk.Revit.DB
     {
         Document m_Document;
         int m_FirstId;
+        View m_ActiveView;
         public SubTransaction(Document document) { m_Document = document; }
         public TransactionStatus Status { get; private set; }
-        public TransactionStatus Start() { m_FirstId = m_Document.NextId; return Status = TransactionStatus.Started; }
+        public TransactionStatus Start() { m_FirstId = m_Document.NextId; m_ActiveView = m_Document.ActiveView; return Status = TransactionStatus.Started; }
         public TransactionStatus Commit() { return Status = TransactionStatus.Committed; }
-        public TransactionStatus RollBack() { m_Document.RemoveCreatedSince(m_FirstId); return Status = TransactionStatus.RolledBack; }
+        public TransactionStatus RollBack() { m_Document.RemoveCreatedSince(m_FirstId, m_ActiveView); return Status = TransactionStatus.RolledBack; }
         public void Dispose() { if (Status == TransactionStatus.Started) RollBack(); }
     }
 
@@ -305,10 +331,11 @@ namespace Autodesk.Revit.DB
     {
         Document m_Document;
         int m_FirstId;
+        View m_ActiveView;
         public TransactionGroup(Document document, string name) { m_Document = document; }
         public TransactionStatus Status { get; private set; }
-        public TransactionStatus Start() { m_FirstId = m_Document.NextId; return Status = TransactionStatus.Started; }
-        public TransactionStatus RollBack() { m_Document.RemoveCreatedSince(m_FirstId); return Status = TransactionStatus.RolledBack; }
+        public TransactionStatus Start() { m_FirstId = m_Document.NextId; m_ActiveView = m_Document.ActiveView; return Status = TransactionStatus.Started; }
+        public TransactionStatus RollBack() { m_Document.RemoveCreatedSince(m_FirstId, m_ActiveView); return Status = TransactionStatus.RolledBack; }
         public TransactionStatus Assimilate() { return Status = TransactionStatus.Committed; }
         public TransactionStatus Commit() { return Status = TransactionStatus.Committed; }
         public void Dispose() { if (Status == TransactionStatus.Started) RollBack(); }
@@ -349,17 +376,23 @@ namespace Autodesk.Revit.DB
         public void DeleteWarning(FailureMessageAccessor message) { m_Messages.Remove(message); }
     }
 
+    // The project's parameters: each definition bound to categories, found by its name.
     public class BindingMap
     {
         Dictionary<Definition, Binding> m_Bindings = new Dictionary<Definition, Binding>();
         public bool Insert(Definition definition, Binding binding, BuiltInParameterGroup group)
         {
-            if (m_Bindings.ContainsKey(definition))
+            if (m_Bindings.Keys.Any(d => d.Name == definition.Name))
                 return false;
             m_Bindings[definition] = binding;
             return true;
         }
-        public int Size { get { return m_Bindings.Count; } }
+        // The definitions bound to the element's category: to its types by a type binding, else to its instances.
+        internal IEnumerable<Definition> DefinitionsFor(Element e)
+        {
+            return m_Bindings.Where(b => e.Category != null && (b.Value is TypeBinding) == (e is ElementType)
+                && ((ElementBinding)b.Value).Categories.Cast<Category>().Any(c => c.Id == e.Category.Id)).Select(b => b.Key);
+        }
     }
 
     public abstract class Binding { }
@@ -371,9 +404,25 @@ namespace Autodesk.Revit.DB
     public class InstanceBinding : ElementBinding { public InstanceBinding(CategorySet categories) : base(categories) { } }
     public class TypeBinding : ElementBinding { public TypeBinding(CategorySet categories) : base(categories) { } }
 
-    // The groups of definitions in a shared parameter file.
+    // A shared parameter file, read from Revit's text format: tab-separated GROUP and PARAM lines.
     public class DefinitionFile
     {
+        public DefinitionFile(string fileName)
+        {
+            Dictionary<string, DefinitionGroup> groups = new Dictionary<string, DefinitionGroup>();
+            foreach (string[] f in File.ReadAllLines(fileName).Select(l => l.Split('\t')))
+            {
+                if (f[0] == "GROUP")
+                    Groups.m_Groups.Add(groups[f[1]] = new DefinitionGroup(f[2]));
+                else if (f[0] == "PARAM")
+                    groups[f[5]].Definitions.m_Definitions.Add(new InternalDefinition(f[2], s_Types[f[3]], BuiltInParameterGroup.INVALID));
+            }
+        }
+        static readonly Dictionary<string, ParameterType> s_Types = new Dictionary<string, ParameterType>
+        {
+            { "TEXT", ParameterType.Text }, { "INTEGER", ParameterType.Integer }, { "NUMBER", ParameterType.Number },
+            { "LENGTH", ParameterType.Length }, { "MATERIAL", ParameterType.Material }, { "YESNO", ParameterType.YesNo }
+        };
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
     }
 
@@ -381,7 +430,6 @@ namespace Autodesk.Revit.DB
     {
         internal List<DefinitionGroup> m_Groups = new List<DefinitionGroup>();
         public DefinitionGroup get_Item(string name) { return m_Groups.FirstOrDefault(g => g.Name == name); }
-        public DefinitionGroup Create(string name) { DefinitionGroup g = new DefinitionGroup(name); m_Groups.Add(g); return g; }
         public IEnumerator GetEnumerator() { return m_Groups.GetEnumerator(); }
     }
 
@@ -394,8 +442,7 @@ namespace Autodesk.Revit.DB
 
     public class Definitions : IEnumerable
     {
-        List<Definition> m_Definitions = new List<Definition>();
-        public Definition Create(string name, ParameterType type) { Definition d = new InternalDefinition(name, type, BuiltInParameterGroup.INVALID); m_Definitions.Add(d); return d; }
+        internal List<Definition> m_Definitions = new List<Definition>();
         public IEnumerator GetEnumerator() { return m_Definitions.GetEnumerator(); }
     }
 }

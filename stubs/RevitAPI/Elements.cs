@@ -59,7 +59,8 @@ namespace Autodesk.Revit.DB
         public InternalDefinition(string name, ParameterType type, BuiltInParameterGroup group) { Name = name; ParameterType = type; ParameterGroup = group; }
     }
 
-    // A named value on an element. A parameter made with StorageType.None (a blank family's) takes the type of its first value.
+    // A named value on an element. A parameter made with StorageType.None (a blank family's) takes the type of its first value;
+    // until then it reads as empty.
     public class Parameter
     {
         object m_Value;
@@ -72,7 +73,7 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; private set; }
         public bool HasValue { get { return m_Value != null; } }
-        public string AsString() { return m_Value as string; }
+        public string AsString() { return m_Value as string ?? (StorageType == StorageType.None ? "" : null); }
         public double AsDouble() { return m_Value is double ? (double)m_Value : m_Value is int ? (int)m_Value : 0; }
         public int AsInteger() { return m_Value is int ? (int)m_Value : 0; }
         public ElementId AsElementId() { return m_Value as ElementId ?? ElementId.InvalidElementId; }
@@ -139,12 +140,25 @@ namespace Autodesk.Revit.DB
         public List<ElementId> MaterialIds { get; } = new List<ElementId>();
         // A placeholder family's types and instances answer any parameter name (their content is unknown here).
         public bool AnswersAnyParameter { get; set; }
-        public ParameterSet Parameters { get { return new ParameterSet(m_Parameters); } }
+        public ParameterSet Parameters { get { AddBoundParameters(); return new ParameterSet(m_Parameters); } }
         public ParameterMap ParametersMap { get { return new ParameterMap(this); } }
         public bool IsValidObject { get { return Document != null && Document.GetElement(Id) == this; } }
         public Parameter AddParameter(Parameter p) { m_Parameters.Add(p); return p; }
+        // The project parameters bound to the element's category, where it does not hold them yet.
+        void AddBoundParameters()
+        {
+            if (Document == null)
+                return;
+            foreach (Definition d in Document.ParameterBindings.DefinitionsFor(this).Where(d => !m_Parameters.Any(p => p.Definition.Name == d.Name)).ToList())
+            {
+                StorageType storage = d.ParameterType == ParameterType.Text ? StorageType.String : d.ParameterType == ParameterType.Material ? StorageType.ElementId
+                    : d.ParameterType == ParameterType.Integer || d.ParameterType == ParameterType.YesNo ? StorageType.Integer : StorageType.Double;
+                m_Parameters.Add(new Parameter(d.Name, storage, null, d.ParameterType, d.ParameterGroup));
+            }
+        }
         public Parameter LookupParameter(string name)
         {
+            AddBoundParameters();
             Parameter p = m_Parameters.FirstOrDefault(x => x.Definition.Name == name);
             if (p == null && AnswersAnyParameter)
                 p = AddParameter(new Parameter(name, StorageType.None));

@@ -247,9 +247,6 @@ namespace Autodesk.Revit.DB.Plumbing
             pipe.Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_PipeCurves);
             pipe.AddParameter(new Parameter("Pipe Segment", StorageType.ElementId, ElementId.InvalidElementId));
             pipe.AddParameter(new Parameter(BuiltInParameter.RBS_PIPE_MATERIAL_PARAM.ToString(), StorageType.ElementId, ElementId.InvalidElementId, ParameterType.Material, BuiltInParameterGroup.PG_MATERIALS));
-            pipe.AddParameter(new Parameter("Description", StorageType.String, ""));
-            pipe.AddParameter(new Parameter("Detail Sheet Location", StorageType.String, ""));
-            pipe.AddParameter(new Parameter("Pipe Type", StorageType.String, ""));
             return document.AddElement(pipe);
         }
     }

@@ -108,9 +108,12 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public Creation.Application Create { get; } = new Creation.Application();
         public DocumentSet Documents { get; } = new DocumentSet();
-        // The shared parameter file, if the user has one.
-        public DefinitionFile SharedParameterFile { get; set; }
-        public DefinitionFile OpenSharedParameterFile() { return SharedParameterFile; }
+        // The shared parameter file that Revit's options name, if any; null when it is not there.
+        public string SharedParametersFilename { get; set; } = "";
+        public DefinitionFile OpenSharedParameterFile()
+        {
+            return System.IO.File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
+        }
     }
 }
 
@@ -158,7 +161,9 @@ namespace Autodesk.Revit.Creation
             return flex;
         }
 
-        // A tap fitting, of the first junction rule of the curve's type, connected to 'connector'.
+        // A tap fitting, of the first junction rule of the curve's type, that joins the branch's connector to the curve:
+        // it stands where the branch meets the curve's axis, with a connector on the curve's surface joined to
+        // 'connector', and one joined to a connector of type Curve that the curve gets at that point.
         public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve)
         {
             MEPCurveType type = curve is Pipe ? (MEPCurveType)((Pipe)curve).PipeType : null;
@@ -166,11 +171,19 @@ namespace Autodesk.Revit.Creation
                 : m_Document.GetElement(type.RoutingPreferenceManager.GetRule(RoutingPreferenceRuleGroupType.Junctions, 0).MEPPartId) as FamilySymbol;
             if (symbol == null)
                 throw new InvalidOperationException("No takeoff fitting is defined in the routing preferences.");
-            FamilyInstance fi = NewFamilyInstance(connector.Origin, symbol, DB.Structure.StructuralType.NonStructural);
+            Line axis = (Line)((LocationCurve)curve.Location).Curve;
+            XYZ point = axis.Origin + axis.Direction * (connector.Origin - axis.Origin).DotProduct(axis.Direction);
+            XYZ outward = connector.CoordinateSystem.BasisZ.Negate();
+            FamilyInstance fi = NewFamilyInstance(point, symbol, DB.Structure.StructuralType.NonStructural);
             fi.Category = CategoryOf(BuiltInCategory.OST_PipeFitting);
-            Connector own = new Connector(fi, () => Connector.Frame(connector.Origin, connector.CoordinateSystem.BasisZ.Negate()), () => connector.Radius);
-            fi.MEPModel.ConnectorManager.Connectors.Insert(own);
-            own.ConnectTo(connector);
+            Connector branch = new Connector(fi, () => Connector.Frame(point + outward * (curve.Diameter / 2), outward), () => connector.Radius);
+            Connector main = new Connector(fi, () => Connector.Frame(point, outward.Negate()), () => connector.Radius);
+            Connector tap = new Connector(curve, () => Connector.Frame(point, outward), () => connector.Radius) { ConnectorType = ConnectorType.Curve };
+            fi.MEPModel.ConnectorManager.Connectors.Insert(branch);
+            fi.MEPModel.ConnectorManager.Connectors.Insert(main);
+            curve.ConnectorManager.Connectors.Insert(tap);
+            branch.ConnectTo(connector);
+            main.ConnectTo(tap);
             return fi;
         }
 

@@ -4,9 +4,12 @@
  * which this library links, so that every other ODBC call the driver manager looks up resolves there.
  * An MRV file here is therefore an SQLite database. SQLColAttribute is defined too: for a binary column
  * the SQLite driver reports the concise type SQL_CHAR, where Access reports the binary type that
- * SQLDescribeCol gives, and the callers read binary data only by that type. */
+ * SQLDescribeCol gives, and the callers read binary data only by that type. The Access driver takes a bound
+ * parameter's length at each execution, where the SQLite driver keeps the one it read at the statement's first:
+ * so each execution hands the SQLite driver the parameters bound again, as they are bound then. */
 #include <ctype.h>
 #include <dlfcn.h>
+#include <pthread.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -84,4 +87,95 @@ SQLRETURN SQLColAttributes(SQLHSTMT stmt, SQLUSMALLINT column, SQLUSMALLINT fiel
                            SQLSMALLINT *strLen, SQLLEN *numAttr)
 {
     return ColumnAttribute("SQLColAttributes", stmt, column, field, charAttr, bufLen, strLen, numAttr);
+}
+
+
+/* The parameters bound to each statement, bound again before each execution. */
+typedef SQLRETURN (*bind_parameter_fn)(SQLHSTMT, SQLUSMALLINT, SQLSMALLINT, SQLSMALLINT, SQLSMALLINT, SQLULEN, SQLSMALLINT, void *, SQLLEN, SQLLEN *);
+typedef struct Binding {
+    SQLHSTMT stmt;
+    SQLUSMALLINT number;
+    SQLSMALLINT io, cType, sqlType, digits;
+    SQLULEN size;
+    void *value;
+    SQLLEN max;
+    SQLLEN *ind;
+    struct Binding *next;
+} Binding;
+static Binding *bindings;
+static pthread_mutex_t bindingsLock = PTHREAD_MUTEX_INITIALIZER;
+
+static void Forget(SQLHSTMT stmt)
+{
+    pthread_mutex_lock(&bindingsLock);
+    for (Binding **b = &bindings; *b;) {
+        if ((*b)->stmt == stmt) {
+            Binding *gone = *b;
+            *b = gone->next;
+            free(gone);
+        } else {
+            b = &(*b)->next;
+        }
+    }
+    pthread_mutex_unlock(&bindingsLock);
+}
+
+SQLRETURN SQLBindParameter(SQLHSTMT stmt, SQLUSMALLINT number, SQLSMALLINT io, SQLSMALLINT cType, SQLSMALLINT sqlType, SQLULEN size,
+                           SQLSMALLINT digits, void *value, SQLLEN max, SQLLEN *ind)
+{
+    Binding *b = malloc(sizeof *b);
+    *b = (Binding){ stmt, number, io, cType, sqlType, digits, size, value, max, ind, NULL };
+    pthread_mutex_lock(&bindingsLock);
+    for (Binding **old = &bindings; *old; old = &(*old)->next) {
+        if ((*old)->stmt == stmt && (*old)->number == number) {
+            Binding *gone = *old;
+            *old = gone->next;
+            free(gone);
+            break;
+        }
+    }
+    b->next = bindings;
+    bindings = b;
+    pthread_mutex_unlock(&bindingsLock);
+    return ((bind_parameter_fn)SqliteFunction("SQLBindParameter"))(stmt, number, io, cType, sqlType, size, digits, value, max, ind);
+}
+
+static void BindAgain(SQLHSTMT stmt)
+{
+    bind_parameter_fn bind = (bind_parameter_fn)SqliteFunction("SQLBindParameter");
+    pthread_mutex_lock(&bindingsLock);
+    for (Binding *b = bindings; b; b = b->next)
+        if (b->stmt == stmt)
+            bind(stmt, b->number, b->io, b->cType, b->sqlType, b->size, b->digits, b->value, b->max, b->ind);
+    pthread_mutex_unlock(&bindingsLock);
+}
+
+SQLRETURN SQLExecute(SQLHSTMT stmt)
+{
+    BindAgain(stmt);
+    return ((SQLRETURN (*)(SQLHSTMT))SqliteFunction("SQLExecute"))(stmt);
+}
+
+SQLRETURN SQLExecDirect(SQLHSTMT stmt, SQLCHAR *text, int length)
+{
+    BindAgain(stmt);
+    return ((SQLRETURN (*)(SQLHSTMT, SQLCHAR *, int))SqliteFunction("SQLExecDirect"))(stmt, text, length);
+}
+
+#define SQL_DROP 1
+#define SQL_RESET_PARAMS 3
+#define SQL_HANDLE_STMT 3
+
+SQLRETURN SQLFreeStmt(SQLHSTMT stmt, SQLUSMALLINT option)
+{
+    if (option == SQL_DROP || option == SQL_RESET_PARAMS)
+        Forget(stmt);
+    return ((SQLRETURN (*)(SQLHSTMT, SQLUSMALLINT))SqliteFunction("SQLFreeStmt"))(stmt, option);
+}
+
+SQLRETURN SQLFreeHandle(SQLSMALLINT type, void *handle)
+{
+    if (type == SQL_HANDLE_STMT)
+        Forget(handle);
+    return ((SQLRETURN (*)(SQLSMALLINT, void *))SqliteFunction("SQLFreeHandle"))(type, handle);
 }

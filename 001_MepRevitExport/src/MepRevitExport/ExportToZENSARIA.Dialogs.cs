@@ -208,6 +208,7 @@ namespace MepRevitExport
     {
         private static readonly string[] s_Kinds = { "Elbow", "Cap", "Tee", "Cross", "Flange", "Union", "Valve", "Transition", "Sensor" };
         private Dictionary<string, TextBox> m_Names = new Dictionary<string, TextBox>();
+        private Dictionary<string, string> m_Settings = new Dictionary<string, string>();
 
         public LayerNamesDlg(OdbcConnection conn)
         {
@@ -217,14 +218,13 @@ namespace MepRevitExport
             MinimizeBox = MaximizeBox = false;
             ClientSize = new Size(320, 320);
 
-            Dictionary<string, string> settings = new Dictionary<string, string>();
             try
             {
                 using (OdbcCommand cmd = new OdbcCommand("SELECT VarName, VarValue FROM Settings", conn))
                 using (OdbcDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
-                        settings[reader.GetString(0)] = reader.IsDBNull(1) ? "" : reader.GetString(1);
+                        m_Settings[reader.GetString(0)] = reader.IsDBNull(1) ? "" : reader.GetString(1);
                 }
             }
             catch
@@ -236,8 +236,8 @@ namespace MepRevitExport
             foreach (string sKind in s_Kinds)
             {
                 string sName;
-                settings.TryGetValue("Layer" + sKind, out sName);
-                Controls.Add(new Label { Text = sKind + "s:", Location = new System.Drawing.Point(12, iTop + 3), AutoSize = true });
+                m_Settings.TryGetValue("Layer" + sKind, out sName);
+                Controls.Add(new Label { Text = sKind + (sKind.EndsWith("s") ? "es:" : "s:"), Location = new System.Drawing.Point(12, iTop + 3), AutoSize = true });
                 TextBox box = new TextBox { Name = "Layer" + sKind, Text = sName ?? "", Location = new System.Drawing.Point(110, iTop), Size = new Size(190, 22) };
                 m_Names[sKind] = box;
                 Controls.Add(box);
@@ -246,15 +246,24 @@ namespace MepRevitExport
             ExportOptionsDlg.AddOkCancel(this, 320, 320);
         }
 
-        public string ElbowLayerName() { return m_Names["Elbow"].Text; }
-        public string CapLayerName() { return m_Names["Cap"].Text; }
-        public string TeeLayerName() { return m_Names["Tee"].Text; }
-        public string CrossLayerName() { return m_Names["Cross"].Text; }
-        public string FlangeLayerName() { return m_Names["Flange"].Text; }
-        public string UnionLayerName() { return m_Names["Union"].Text; }
-        public string ValveLayerName() { return m_Names["Valve"].Text; }
-        public string TransitionLayerName() { return m_Names["Transition"].Text; }
-        public string SensorLayerName() { return m_Names["Sensor"].Text; }
+        // The name typed for the kind; after Cancel, the one the Settings table holds.
+        private string LayerName(string sKind)
+        {
+            string sName;
+            if (DialogResult == DialogResult.OK || !m_Settings.TryGetValue("Layer" + sKind, out sName))
+                sName = m_Names[sKind].Text;
+            return sName;
+        }
+
+        public string ElbowLayerName() { return LayerName("Elbow"); }
+        public string CapLayerName() { return LayerName("Cap"); }
+        public string TeeLayerName() { return LayerName("Tee"); }
+        public string CrossLayerName() { return LayerName("Cross"); }
+        public string FlangeLayerName() { return LayerName("Flange"); }
+        public string UnionLayerName() { return LayerName("Union"); }
+        public string ValveLayerName() { return LayerName("Valve"); }
+        public string TransitionLayerName() { return LayerName("Transition"); }
+        public string SensorLayerName() { return LayerName("Sensor"); }
     }
 
     // Lists the elements the export could not write as fittings, by their legacy element id.

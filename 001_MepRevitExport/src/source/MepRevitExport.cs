@@ -238,6 +238,7 @@ namespace MepRevitExport
                 return null;
             }
 
+            vFixtureAxis = exInfo.m_tModelXForm.OfVector(vFixtureAxis);
             oaRow[iCtr++] = iHostID;
             oaRow[iCtr++] = vFixtureAxis.X;
             oaRow[iCtr++] = vFixtureAxis.Y;
@@ -353,7 +354,7 @@ namespace MepRevitExport
             double dEmbodEnergy = 0.0;
             double dEmbodCarbon = 0.0;
 
-            Transform tr = curFitting.GetTransform();
+            Transform tr = exInfo.m_tModelXForm.Multiply(curFitting.GetTransform());
             XYZ BasisX = tr.BasisX;
             XYZ BasisY = tr.BasisY;
             XYZ BasisZ = tr.BasisZ;
@@ -452,7 +453,7 @@ namespace MepRevitExport
             double dEmbodEnergy = 0.0;
             double dEmbodCarbon = 0.0;
 
-            Transform tr = curFitting.GetTransform();
+            Transform tr = exInfo.m_tModelXForm.Multiply(curFitting.GetTransform());
             XYZ xBasisZ = new XYZ(1, 0, 0);
             XYZ zBasis = tr.BasisX.CrossProduct(xBasisZ);
 

@@ -223,6 +223,13 @@ namespace BranoRo
             return new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElementId();
         }
 
+        // The grid type of this name: the one an earlier import made, else a copy of 'source'.
+        private GridType GetOrDuplicateGridType(GridType source, string sName)
+        {
+            return new FilteredElementCollector(m_pDoc).OfClass(typeof(GridType)).FirstOrDefault(e => e.Name == sName) as GridType
+                ?? source.Duplicate(sName) as GridType;
+        }
+
         #endregion
 
         #region Families and connectors

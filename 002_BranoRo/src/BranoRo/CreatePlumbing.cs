@@ -70,6 +70,7 @@ namespace BranoRo
 							DictOfVertexPoints.Add(lParentId, new List<XYZ>(listXyz));
 
 						xyzPrev = null;
+						xyzDir = null;
 						listXyz.Clear();
 						bStartFlex = true;
 					}

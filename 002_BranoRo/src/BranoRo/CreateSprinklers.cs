@@ -221,6 +221,21 @@ namespace BranoRo
                             instance.Location.Rotate(Line.CreateBound(pStart, pStart + new XYZ(0.0, 0.0, 1.0)), dRotationZ);
                             instance.Location.Rotate(Line.CreateBound(pStart, pStart + new XYZ(0.0, 1.0, 0.0)), dRotationY);
                             instance.Location.Rotate(Line.CreateBound(pStart, pStart + new XYZ(1.0, 0.0, 0.0)), dRotationX);
+
+                            // Connect to the pipe the sprinkler meets
+                            Connector pConnectedTo = iConnector1 > 0 ? GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds, iConnector1, pStart) : null;
+                            if (m_pCreationConfig.bConnectElts && pConnectedTo != null)
+                            {
+                                foreach (Connector c in GetConnectors(instance))
+                                {
+                                    if ((!m_pCreationConfig.bStrictConn || c.Origin.IsAlmostEqualTo(pConnectedTo.Origin, FUZZYZERO)) &&
+                                        (pConnectedTo.CoordinateSystem.BasisZ * -1).AngleTo(c.CoordinateSystem.BasisZ) < Autodesk.Revit.DB.Plumbing.PipeSettings.GetPipeSettings(m_pDoc).ConnectorTolerance)
+                                    {
+                                        c.ConnectTo(pConnectedTo);
+                                        break;
+                                    }
+                                }
+                            }
                             SetParameterValueString(instance, "SprTotalLen", TotalLength);
 
                             Parameter pSINParam = instance.LookupParameter("SIN No");

@@ -39,7 +39,7 @@ namespace MepRevitExport
                     {
                         if (d1 == 0)
                         {
-                            bt1NormXYZ = curr.CoordinateSystem.BasisZ;
+                            bt1NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             foreach (Connector u in curr.AllRefs)
                             {
                                 if (curr.IsConnectedTo(u))
@@ -52,7 +52,7 @@ namespace MepRevitExport
                         }
                         else if (d2 == 0)
                         {
-                            bt2NormXYZ = curr.CoordinateSystem.BasisZ;
+                            bt2NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             foreach (Connector u in curr.AllRefs)
                             {
                                 if (curr.IsConnectedTo(u))
@@ -65,7 +65,7 @@ namespace MepRevitExport
                         }
                         else if (d3 == 0)
                         {
-                            mainNormXYZ = curr.CoordinateSystem.BasisZ;
+                            mainNormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             {
                                 foreach (Connector u in curr.AllRefs)
                                 {
@@ -193,7 +193,7 @@ namespace MepRevitExport
 
                         if (d1 == 0)
                         {
-                            pt1NormXYZ = curr.CoordinateSystem.BasisZ;
+                            pt1NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             foreach (Connector u in curr.AllRefs)
                             {
                                 if (curr.IsConnectedTo(u))
@@ -206,7 +206,7 @@ namespace MepRevitExport
                         }
                         else if (d2 == 0)
                         {
-                            pt2NormXYZ = curr.CoordinateSystem.BasisZ;
+                            pt2NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             foreach (Connector u in curr.AllRefs)
                             {
                                 if (curr.IsConnectedTo(u))
@@ -219,7 +219,7 @@ namespace MepRevitExport
                         }
                         else if (d3 == 0)
                         {
-                            pt3NormXYZ = curr.CoordinateSystem.BasisZ;
+                            pt3NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             {
                                 foreach (Connector u in curr.AllRefs)
                                 {
@@ -234,7 +234,7 @@ namespace MepRevitExport
                         }
                         else if (d4 == 0)
                         {
-                            pt4NormXYZ = curr.CoordinateSystem.BasisZ;
+                            pt4NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             {
                                 foreach (Connector u in curr.AllRefs)
                                 {
@@ -405,7 +405,7 @@ namespace MepRevitExport
             }
             string strMaterial = curFitting.StructuralMaterialType.ToString();
             double dwTHeight = 0, dwTWidth = 0, dwTThickness = 0;
-            Transform tf = curFitting.GetTransform();
+            Transform tf = exInfo.m_tModelXForm.Multiply(curFitting.GetTransform());
             XYZ XAxis = tf.BasisX;
             XYZ YAxis = tf.BasisY;
             XYZ ZAxis = tf.BasisZ;
@@ -524,7 +524,7 @@ namespace MepRevitExport
             }
             string strMaterial = curFitting.StructuralMaterialType.ToString();
             double dwTHeight = 0, dwTWidth = 0, dwTThickness = 0;
-            Transform tf = curFitting.GetTransform();
+            Transform tf = exInfo.m_tModelXForm.Multiply(curFitting.GetTransform());
             XYZ XAxis = tf.BasisX;
             XYZ YAxis = tf.BasisY;
             XYZ ZAxis = tf.BasisZ;
@@ -647,7 +647,7 @@ namespace MepRevitExport
             string strMaterial = curFitting.StructuralMaterialType.ToString();
             // Overall HxW
             double dwTHeight = 0, dwTWidth = 0, dwTThickness = 0;
-            Transform tf = curFitting.GetTransform();
+            Transform tf = exInfo.m_tModelXForm.Multiply(curFitting.GetTransform());
             XYZ XAxis = tf.BasisX;
             XYZ YAxis = tf.BasisY;
             XYZ ZAxis = tf.BasisZ;
@@ -769,7 +769,7 @@ namespace MepRevitExport
             }
             string strMaterial = curFitting.StructuralMaterialType.ToString();
             double dwTHeight = 0, dwTWidth = 0, dwTThickness = 0;
-            Transform tf = curFitting.GetTransform();
+            Transform tf = exInfo.m_tModelXForm.Multiply(curFitting.GetTransform());
             XYZ XAxis = tf.BasisX;
             XYZ YAxis = tf.BasisY;
             XYZ ZAxis = tf.BasisZ;
@@ -838,7 +838,7 @@ namespace MepRevitExport
                     {
                         if (d1 == 0)
                         {
-                            pt1NormXYZ = curr.CoordinateSystem.BasisZ;
+                            pt1NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             foreach (Connector u in curr.AllRefs)
                             {
                                 if (curr.IsConnectedTo(u))
@@ -851,7 +851,7 @@ namespace MepRevitExport
                         }
                         else if (d2 == 0)
                         {
-                            pt2NormXYZ = curr.CoordinateSystem.BasisZ;
+                            pt2NormXYZ = exInfo.m_tModelXForm.OfVector(curr.CoordinateSystem.BasisZ);
                             foreach (Connector u in curr.AllRefs)
                             {
                                 if (curr.IsConnectedTo(u))

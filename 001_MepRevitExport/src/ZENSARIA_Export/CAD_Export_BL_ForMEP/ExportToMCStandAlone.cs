@@ -115,7 +115,7 @@ namespace MepRevitExport
                 else
                 {
                     curDocInfo.m_filteredCollector = new FilteredElementCollector(curDocInfo.m_Document).OfClass(typeof(FamilyInstance))
-                .OfCategory(BuiltInCategory.OST_PipeAccessory);
+                .WherePasses(new LogicalOrFilter(new ElementCategoryFilter(BuiltInCategory.OST_PipeFitting), new ElementCategoryFilter(BuiltInCategory.OST_PipeAccessory)));
                 }
             }
 
@@ -494,7 +494,7 @@ namespace MepRevitExport
                             }
                             else
                             {
-                                XAxisOne = CurrentConnector.CoordinateSystem.BasisZ;
+                                XAxisOne = exInfo.m_tModelXForm.OfVector(CurrentConnector.CoordinateSystem.BasisZ);
                                 foreach (Connector CurrentRef in CurrentConnector.AllRefs)
                                 {
                                     if (CurrentConnector.IsConnectedTo(CurrentRef))
@@ -516,7 +516,7 @@ namespace MepRevitExport
                             }
                             else
                             {
-                                XAxisTwo = (CurrentConnector.CoordinateSystem.BasisZ);
+                                XAxisTwo = exInfo.m_tModelXForm.OfVector(CurrentConnector.CoordinateSystem.BasisZ);
                                 foreach (Connector CurrentRef in CurrentConnector.AllRefs)
                                 {
                                     if (CurrentConnector.IsConnectedTo(CurrentRef))
@@ -643,9 +643,9 @@ namespace MepRevitExport
                 {
                     if (CurrentConnector.Domain == Domain.DomainPiping)
                     {
-                        XAxis = CurrentConnector.CoordinateSystem.BasisX;
-                        YAxis = CurrentConnector.CoordinateSystem.BasisY;
-                        ZAxis = CurrentConnector.CoordinateSystem.BasisZ;
+                        XAxis = exInfo.m_tModelXForm.OfVector(CurrentConnector.CoordinateSystem.BasisX);
+                        YAxis = exInfo.m_tModelXForm.OfVector(CurrentConnector.CoordinateSystem.BasisY);
+                        ZAxis = exInfo.m_tModelXForm.OfVector(CurrentConnector.CoordinateSystem.BasisZ);
                         if (dWidth == 0.0)
                         {
                             foreach (Connector CurrentRef in CurrentConnector.AllRefs)

@@ -122,7 +122,7 @@ namespace MepRevitExport
 			double sprinklerRadius = 0;
 			XYZ NearbyAtOwner = new XYZ(0, 0, 0.5);
 
-			Transform TFitScp = curFitting.GetTransform();
+			Transform TFitScp = exInfo.m_tModelXForm.Multiply(curFitting.GetTransform());
 			XYZ curSprinklerBasisX = TFitScp.BasisX;
 			XYZ curSprinklerBasisY = TFitScp.BasisY;
 			XYZ curSprinklerBasisZ = TFitScp.BasisZ;
@@ -137,9 +137,9 @@ namespace MepRevitExport
 				{
 					if (pCon.Domain == Domain.DomainPiping && sprinklerRadius == 0)
 					{
-						curSprinklerBasisZ = curSprinklerBasisXx = pCon.CoordinateSystem.BasisZ;
-						curSprinklerBasisY = curSprinklerBasisYy = pCon.CoordinateSystem.BasisY;
-						curSprinklerBasisX = pCon.CoordinateSystem.BasisX;
+						curSprinklerBasisZ = curSprinklerBasisXx = exInfo.m_tModelXForm.OfVector(pCon.CoordinateSystem.BasisZ);
+						curSprinklerBasisY = curSprinklerBasisYy = exInfo.m_tModelXForm.OfVector(pCon.CoordinateSystem.BasisY);
+						curSprinklerBasisX = exInfo.m_tModelXForm.OfVector(pCon.CoordinateSystem.BasisX);
 
 						foreach (Connector pConTest in pCon.AllRefs)
 						{

@@ -35,6 +35,7 @@ namespace BranoRo
             UpdateProgressDialog();
 
             String lastFittingName = "";
+            ElementId lastFittingId = ElementId.InvalidElementId;
 
             while (readerCouplings.Read() && !m_pCreationConfig.bCancelled && m_pCreationConfig.bImportPipes)
             {
@@ -164,7 +165,7 @@ namespace BranoRo
                     {
                         eltPipe = pPipeTemp as Pipe;
 
-                        if (((PipeType)eltPipe.PipeType).RoutingPreferenceManager.PreferredJunctionType != PreferredJunctionType.Tap || lastFittingName != fsEndPrep.Name)
+                        if (((PipeType)eltPipe.PipeType).RoutingPreferenceManager.PreferredJunctionType != PreferredJunctionType.Tap || lastFittingId != fsEndPrep.Id)
                         {
                             //Try and commit the old one hopefully it works now! 
 
@@ -198,6 +199,7 @@ namespace BranoRo
                                 rule.AddCriterion(sizeCriterion);
                                 ((PipeType)eltPipe.PipeType).RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Junctions, rule, 0);
                                 lastFittingName = fsEndPrep.Name;
+                                lastFittingId = fsEndPrep.Id;
 
                                 try
                                 {
@@ -348,7 +350,7 @@ namespace BranoRo
                                 bool bUpdated = false;
 
                                 BoundingBoxContainsPointFilter filterPointBox = new BoundingBoxContainsPointFilter(((LocationPoint)eltPrep.Location).Point, 10);
-                                if (!eltPrep.Symbol.Name.Equals(fsEndPrep.Name))
+                                if (eltPrep.Symbol.Id != fsEndPrep.Id)
                                 {
                                     eltPrep.Symbol = fsEndPrep;
                                     bUpdated = true;

@@ -455,11 +455,11 @@ namespace BranoRo
                         double dRotation = 0;
                         if (sFamilyName.Contains("Longitudinal"))
                         {
-                            dRotation = -xyzFlat.AngleTo(new XYZ(0, 1, 0));
+                            dRotation = -xyzFlat.AngleOnPlaneTo(new XYZ(0, 1, 0), XYZ.BasisZ);
                         }
                         else
                         {
-                            dRotation = -xyzFlat.AngleTo(new XYZ(-1, 0, 0));
+                            dRotation = -xyzFlat.AngleOnPlaneTo(new XYZ(-1, 0, 0), XYZ.BasisZ);
                         }
 
                         // Create one of the family instances

@@ -527,7 +527,7 @@ arc.XDirection.X, arc.YDirection.Y,-arc.YDirection.X, arc.Normal.X, arc.Normal.Y
                             addDoc.m_tModelXForm = i.GetTransform();
                             addDoc.m_ProcessedIDs = new List<ElementId>();
                             DocumentsForProcessing.Add(addDoc);
-                            DocumentsForProcessing.AddRange(FindRecursiveReferences(addDoc.m_Document));
+                            DocumentsForProcessing.AddRange(FindRecursiveReferences(addDoc.m_Document).Select(n => { n.m_tModelXForm = addDoc.m_tModelXForm.Multiply(n.m_tModelXForm); return n; }));
                         }
                 }
             }

@@ -186,7 +186,7 @@ namespace BranoRo
 
                 if (vInitialGridType1 != null)
                 {
-                    GridType vGridType1 = vInitialGridType1.Duplicate(sBubbleType1) as GridType;
+                    GridType vGridType1 = GetOrDuplicateGridType(vInitialGridType1, sBubbleType1);
                     Parameter pBubbleEnd = vGridType1.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_1);
                     Parameter pIsBend = vGridType1.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_2);
 
@@ -199,7 +199,7 @@ namespace BranoRo
                     pBubbleEnd = null;
 
 
-                    GridType vGridType2 = vInitialGridType1.Duplicate(sBubbleType2) as GridType;
+                    GridType vGridType2 = GetOrDuplicateGridType(vInitialGridType1, sBubbleType2);
                     pBubbleEnd = vGridType2.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_1);
                     pIsBend = vGridType2.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_2);
 
@@ -211,7 +211,7 @@ namespace BranoRo
                     pIsBend = null;
                     pBubbleEnd = null;
 
-                    GridType vGridType3 = vInitialGridType1.Duplicate(sBubbleType3) as GridType;
+                    GridType vGridType3 = GetOrDuplicateGridType(vInitialGridType1, sBubbleType3);
                     pBubbleEnd = vGridType3.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_1);
                     pIsBend = vGridType3.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_2);
 
@@ -223,7 +223,7 @@ namespace BranoRo
                     pIsBend = null;
                     pBubbleEnd = null;
 
-                    GridType vGridType4 = vInitialGridType1.Duplicate(sBubbleType4) as GridType;
+                    GridType vGridType4 = GetOrDuplicateGridType(vInitialGridType1, sBubbleType4);
                     pBubbleEnd = vGridType4.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_1);
                     pIsBend = vGridType4.get_Parameter(BuiltInParameter.GRID_BUBBLE_END_2);
 
