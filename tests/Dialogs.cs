@@ -24,9 +24,15 @@ namespace Tests
         // The caption and text of each dialog answered, in order.
         public List<string> Seen { get; } = new List<string>();
 
-        // Pairs of the text that tells the dialog (caption or message) and its answer.
+        // Before the first form, as the host does.
+        static Dialogs() { RevitHost.Program.InitXlibThreads(); }
+
+        // Pairs of the text that tells the dialog (caption or message) and its answer. The forms of earlier
+        // commands are finalized first: libgdiplus must not free them while the next command's two threads draw.
         public Dialogs(params object[] expected)
         {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             for (int i = 0; i < expected.Length; i += 2)
                 m_Answers.Enqueue(new KeyValuePair<string, Action<Form>>((string)expected[i], (Action<Form>)expected[i + 1]));
             m_Timer = new System.Threading.Timer(s => AnswerOpenForms(), null, 100, System.Threading.Timeout.Infinite);

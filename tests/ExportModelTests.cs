@@ -13,7 +13,7 @@ using Application = Autodesk.Revit.ApplicationServices.Application;
 namespace Tests
 {
     // The export of what is not piping: grid lines, annotations, sprinklers, the other geometry, linked models.
-    public class ExportModelTests
+    public class ExportModelTests : LeavesNothing
     {
         static string Export(Document doc)
         {

@@ -13,9 +13,9 @@ using Application = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Tests
 {
-    public class ExportTests
+    public class ExportTests : LeavesNothing
     {
-        internal static string NewFile() { return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mrv"); }
+        internal static string NewFile() { return Mrv.NewPath(".mrv"); }
 
         internal static Result Export(Document doc, Dialogs dialogs)
         {
@@ -63,7 +63,7 @@ namespace Tests
             Document doc = Scene.NewProject();
             Scene.Pipe(doc, new XYZ(0, 0, 0), new XYZ(5, 0, 0), 0.1);
             string file = NewFile();
-            Assert.Equal(Result.Cancelled, Export(doc, new Dialogs("Save As", Dialogs.Click("Cancel"))));
+            Assert.Equal(Result.Cancelled, Export(doc, new Dialogs("Save As", Dialogs.FileName(file, "Cancel"))));
             Assert.False(File.Exists(file));
         }
 

@@ -5,13 +5,13 @@ using Xunit;
 
 namespace Tests
 {
-    public class HostTests
+    public class HostTests : LeavesNothing
     {
         [Fact]
         public void TheExampleIsImportedThenExported()
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mrv");
+            string file = ExportTests.NewFile();
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);

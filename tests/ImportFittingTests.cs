@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class ImportFittingTests
+    public class ImportFittingTests : LeavesNothing
     {
         // Each fitting kind: a row whose family file is missing is skipped; the next row becomes an instance of its
         // family and type, where the row puts it, with its sizes and data, its colour and the contractor's details,

@@ -13,14 +13,14 @@ using Application = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Tests
 {
-    public class ImportTests
+    public class ImportTests : LeavesNothing
     {
         static string s_FamilyFolder;
 
         // A family folder with blank placeholder families of these file names, where the next imports look for it.
         internal static string FamilyFolder(params string[] files)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "families-" + Guid.NewGuid().ToString("N"));
+            string folder = Mrv.NewPath();
             Directory.CreateDirectory(folder);
             foreach (string file in files)
                 File.WriteAllText(Path.Combine(folder, file), "");
@@ -30,6 +30,7 @@ namespace Tests
         // Runs with the importer's family folder value in Mono's registry set to 'folder' (none when null), then puts back the value found.
         internal static T WithFamilyFolder<T>(string folder, Func<T> run)
         {
+            bool bVendorKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\M.E.P.CAD, Inc.") != null;
             RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015");
             object found = key.GetValue("FAMILYFOLDER");
             Action<object> set = value => { if (value == null) key.DeleteValue("FAMILYFOLDER", false); else key.SetValue("FAMILYFOLDER", value); };
@@ -41,6 +42,8 @@ namespace Tests
             finally
             {
                 set(found);
+                if (!bVendorKey)
+                    Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\M.E.P.CAD, Inc.");
             }
         }
 
@@ -200,7 +203,7 @@ namespace Tests
                 + "INSERT INTO CurvePipes VALUES (20, 0, 10, 30, 0, 10, 1, 41, 'Flexhead', 'Flexhead 1in', '', 'Braided', '', '', 1.3, 1.0);"
                 + "INSERT INTO CurvePipeVertices VALUES (41, 20, 0, 10), (41, 25, 2, 10), (41, 30, 0, 10), (42, 99, 99, 99);"
                 + "INSERT INTO FlexDrops VALUES (51, 0, 0, 'Flexhead Drop', 0.5, 0.6), (52, 0, 0, 'Flexhead Drop', 0.5, 0.6);"
-                + "INSERT INTO FlexDropVerts VALUES (51, 1, 40, 0, 10), (51, 2, 40, 0, 5), (51, 3, 42, 0, 5), (52, 4, 50, 0, 10), (52, 5, 50, 0, 5);");
+                + "INSERT INTO FlexDropVerts VALUES (51, 1, 40, 0, 10), (51, 2, 40, 0, 5), (51, 3, 42, 0, 5), (52, 4, 50, 0, 10), (52, 5, 48, 0, 10);");
 
             Assert.Equal(Result.Succeeded, Import(doc, Answers(file)));
 
@@ -223,7 +226,7 @@ namespace Tests
             Assert.Equal("Flexhead 1in", curve.FlexPipeType.Name);
             // two drops of a flex type the project did not have, each through its own vertices
             FlexPipe[] drops = doc.Elements.OfType<FlexPipe>().Where(f => f.FlexPipeType.Name == "Flexhead Drop").ToArray();
-            Assert.Equal("40 40 42 | 50,0,10 50,0,5", string.Join(" ", drops[0].FlexPoints.Select(p => p.X)) + " | " + string.Join(" ", drops[1].FlexPoints.Select(p => p.X + "," + p.Y + "," + p.Z)));
+            Assert.Equal("40 40 42 | 50,0,10 48,0,10", string.Join(" ", drops[0].FlexPoints.Select(p => p.X)) + " | " + string.Join(" ", drops[1].FlexPoints.Select(p => p.X + "," + p.Y + "," + p.Z)));
             Assert.Equal(1.0 / 12, drops[0].Diameter, 6);
         }
 

@@ -6,16 +6,41 @@ using System.Linq;
 
 namespace Tests
 {
+    // What a test changes beside its project, put back when it ends: the files it wrote, and Mono's file dialog
+    // settings (the family folder value in Mono's registry is put back by ImportTests.WithFamilyFolder).
+    public abstract class LeavesNothing : IDisposable
+    {
+        static readonly string s_DialogSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "mwf_config");
+        readonly string m_DialogSettings = File.Exists(s_DialogSettings) ? File.ReadAllText(s_DialogSettings) : null;
+
+        public void Dispose()
+        {
+            if (Directory.Exists(Mrv.Folder))
+                Directory.Delete(Mrv.Folder, true);
+            if (m_DialogSettings == null)
+                File.Delete(s_DialogSettings);
+            else
+                File.WriteAllText(s_DialogSettings, m_DialogSettings);
+        }
+    }
+
     // MRV files made from the schema, as the CAD program would write them.
     static class Mrv
     {
-        static readonly string s_Folder = Path.Combine(Path.GetTempPath(), "mrv-tests-" + Process.GetCurrentProcess().Id);
+        // Every file a test writes is under this folder, which the test removes when it ends.
+        internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "mrv-tests-" + Process.GetCurrentProcess().Id);
+
+        // A new path in the folder, with this extension (none for a folder).
+        public static string NewPath(string extension = "")
+        {
+            Directory.CreateDirectory(Folder);
+            return Path.Combine(Folder, Guid.NewGuid().ToString("N") + extension);
+        }
 
         // A new MRV file from the schema, then the given SQL (rows, or changes to the schema).
         public static string Create(string sql = "")
         {
-            Directory.CreateDirectory(s_Folder);
-            string file = Path.Combine(s_Folder, Guid.NewGuid().ToString("N") + ".mrv");
+            string file = NewPath(".mrv");
             string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RDataDist.sql"));
             ProcessStartInfo psi = new ProcessStartInfo("sqlite3", "\"" + file + "\"") { RedirectStandardInput = true, UseShellExecute = false };
             using (Process p = Process.Start(psi))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 
 using Autodesk.Revit.ApplicationServices;
@@ -26,6 +27,7 @@ namespace RevitHost
         [STAThread]
         public static int Main(string[] args)
         {
+            InitXlibThreads();
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             SetFamilyFolder(Path.Combine(folder, "families"));
             Dictionary<string, IExternalCommand> commands = LoadCommands(folder);
@@ -50,6 +52,16 @@ namespace RevitHost
                 Console.Write(Describe(doc));
             }
             return 0;
+        }
+
+        // Under X, the add-ins' two WinForms threads (their dialogs and their progress window) call Xlib at once:
+        // Xlib must lock its display, which it does once told so before the display is opened.
+        [DllImport("libX11.so.6")]
+        static extern int XInitThreads();
+        public static void InitXlibThreads()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                XInitThreads();
         }
 
         // As an installer would: the importer's family folder, where it is not set yet.

@@ -127,7 +127,6 @@ namespace Autodesk.Revit.DB
     public class DocumentSet : IEnumerable
     {
         internal List<Document> m_Documents = new List<Document>();
-        public int Size { get { return m_Documents.Count; } }
         public IEnumerator GetEnumerator() { return m_Documents.GetEnumerator(); }
     }
 
@@ -137,7 +136,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() { return m_Elements.GetEnumerator(); }
     }
 
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, Section, ThreeD, DraftingView, Schedule, DrawingSheet }
+    public enum ViewType { FloorPlan = 1, CeilingPlan = 2, ThreeD = 5, DraftingView = 6 }
 
     public class View : Element
     {
@@ -171,7 +170,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Drafting }
+    public enum ViewFamily { ThreeDimensional = 1 }
     public class ViewFamilyType : ElementType { public ViewFamily ViewFamily { get; set; } }
 
     public abstract class ElementFilter
@@ -249,7 +248,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfCategory(BuiltInCategory category) { return Keep(new ElementCategoryFilter(category).Passes); }
         public FilteredElementCollector WherePasses(ElementFilter filter) { return Keep(filter.Passes); }
         public FilteredElementCollector WhereElementIsNotElementType() { return Keep(e => !(e is ElementType)); }
-        public FilteredElementCollector WhereElementIsElementType() { return Keep(e => e is ElementType); }
         public FilteredElementCollector Excluding(ICollection<ElementId> ids) { return Keep(e => !ids.Contains(e.Id)); }
         public ICollection<ElementId> ToElementIds() { return Elements().Select(e => e.Id).ToList(); }
         public IList<Element> ToElements() { return Elements(); }
@@ -270,10 +268,9 @@ namespace Autodesk.Revit.DB
         public bool IsDone() { return m_Index >= m_Elements.Count; }
         public Element Current { get { return IsDone() ? null : m_Elements[m_Index]; } }
         public bool MoveNext() { m_Index++; return !IsDone(); }
-        public void Reset() { m_Index = 0; }
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
+    public enum TransactionStatus { Started = 1, RolledBack = 2, Committed = 3 }
 
     public class Transaction : IDisposable
     {
@@ -285,7 +282,6 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document) : this(document, "") { }
         public Transaction(Document document, string name) { m_Document = document; m_Name = name; }
         public TransactionStatus Status { get; private set; }
-        public string GetName() { return m_Name; }
         public TransactionStatus Start() { return Start(m_Name); }
         public TransactionStatus Start(string name)
         {
@@ -337,12 +333,11 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Start() { m_FirstId = m_Document.NextId; m_ActiveView = m_Document.ActiveView; return Status = TransactionStatus.Started; }
         public TransactionStatus RollBack() { m_Document.RemoveCreatedSince(m_FirstId, m_ActiveView); return Status = TransactionStatus.RolledBack; }
         public TransactionStatus Assimilate() { return Status = TransactionStatus.Committed; }
-        public TransactionStatus Commit() { return Status = TransactionStatus.Committed; }
         public void Dispose() { if (Status == TransactionStatus.Started) RollBack(); }
     }
 
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-    public enum FailureProcessingResult { Continue, ProceedWithRollBack, ProceedWithCommit, WaitForUserInput }
+    public enum FailureSeverity { Error = 2 }
+    public enum FailureProcessingResult { Continue = 0, ProceedWithCommit = 2 }
 
     public interface IFailuresPreprocessor
     {

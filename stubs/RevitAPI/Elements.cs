@@ -28,8 +28,8 @@ namespace Autodesk.Revit.DB
         OST_WallsStructure = -2000026, OST_WallsSubstrate = -2000027, OST_WallsInsulation = -2000028,
         OST_Floors = -2000032, OST_FloorsFinish1 = -2000065, OST_FloorsFinish2 = -2000066, OST_FloorsMembrane = -2000067,
         OST_FloorsStructure = -2000068, OST_FloorsSubstrate = -2000069, OST_FloorsInsulation = -2000070,
-        OST_Lines = -2000051, OST_GenericModel = -2000151, OST_Rooms = -2000160, OST_Grids = -2000220, OST_Levels = -2000240,
-        OST_Dimensions = -2000260, OST_Views = -2000279, OST_TextNotes = -2000300, OST_RoomTags = -2000480,
+        OST_Lines = -2000051, OST_GenericModel = -2000151, OST_Grids = -2000220, OST_Levels = -2000240,
+        OST_Dimensions = -2000260, OST_TextNotes = -2000300, OST_RoomTags = -2000480,
         OST_Materials = -2000700, OST_DetailComponents = -2002000, OST_MEPSpaces = -2003600,
         OST_PipeCurves = -2008044, OST_PipeFitting = -2008049, OST_FlexPipeCurves = -2008050, OST_PipeAccessory = -2008055,
         OST_Sprinklers = -2008099, OST_PipeSchedules = -2008105, OST_PipeSegments = -2008163, OST_PipingSystem = -2008043,
@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameter
     {
-        INVALID = -1, FAMILY_CONTENT_PART_TYPE, GRID_BUBBLE_END_1, GRID_BUBBLE_END_2, RBS_CURVE_DIAMETER_PARAM,
+        FAMILY_CONTENT_PART_TYPE, GRID_BUBBLE_END_1, GRID_BUBBLE_END_2, RBS_CURVE_DIAMETER_PARAM,
         RBS_ELEM_HANGER_ASSEMBLY_FILE_PATH, RBS_ELEM_HANGER_ASSEMBLY_NAME, RBS_FLEXPIPE_DIAMETER, RBS_PIPE_DIAMETER_PARAM,
         RBS_PIPE_MATERIAL_PARAM, TEXT_BOX_VISIBILITY, TEXT_WIDTH_SCALE, VIEW_GRID_BUBBLES_PARAM, VIEW_GRID_BUBBLE_END_PARAM
     }
@@ -77,7 +77,6 @@ namespace Autodesk.Revit.DB
         public double AsDouble() { return m_Value is double ? (double)m_Value : m_Value is int ? (int)m_Value : 0; }
         public int AsInteger() { return m_Value is int ? (int)m_Value : 0; }
         public ElementId AsElementId() { return m_Value as ElementId ?? ElementId.InvalidElementId; }
-        public string AsValueString() { return m_Value == null ? null : Convert.ToString(m_Value, CultureInfo.InvariantCulture); }
         bool Store(StorageType type, object value)
         {
             if (StorageType == StorageType.None)
@@ -113,7 +112,6 @@ namespace Autodesk.Revit.DB
     {
         List<Parameter> m_Parameters;
         internal ParameterSet(List<Parameter> parameters) { m_Parameters = parameters; }
-        public int Size { get { return m_Parameters.Count; } }
         public IEnumerator GetEnumerator() { return m_Parameters.GetEnumerator(); }
     }
 
@@ -230,7 +228,6 @@ namespace Autodesk.Revit.DB
     public class CategoryNameMap : IEnumerable
     {
         internal List<Category> m_Categories = new List<Category>();
-        public int Size { get { return m_Categories.Count; } }
         public IEnumerator GetEnumerator() { return m_Categories.GetEnumerator(); }
     }
 
@@ -360,16 +357,15 @@ namespace Autodesk.Revit.DB
         public CompoundStructure CompoundStructure { get; set; }
         public CompoundStructure GetCompoundStructure() { return CompoundStructure; }
     }
-    public enum WallKind { Unknown = -1, Basic, Curtain, Stacked }
+    public enum WallKind { Basic = 0 }
     public class WallType : HostObjAttributes { public WallKind Kind { get; set; } }
     public class FloorType : HostObjAttributes { }
     public class Wall : HostObject { public WallType WallType { get; set; } }
     public class Floor : HostObject { public FloorType FloorType { get; set; } }
-    public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
+    public enum MaterialFunctionAssignment { Structure = 1, Substrate = 2, Insulation = 3, Finish1 = 4, Finish2 = 5, Membrane = 6 }
 
     public class CompoundStructureLayer
     {
-        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId) { Width = width; Function = function; MaterialId = materialId; }
         public double Width { get; }
         public MaterialFunctionAssignment Function { get; }
         public ElementId MaterialId { get; }
@@ -377,9 +373,7 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructure
     {
-        List<CompoundStructureLayer> m_Layers;
-        public CompoundStructure(IList<CompoundStructureLayer> layers) { m_Layers = layers.ToList(); }
-        public IList<CompoundStructureLayer> GetLayers() { return m_Layers.ToList(); }
+        public IList<CompoundStructureLayer> GetLayers() { return new List<CompoundStructureLayer>(); }
     }
 
     // A room, space or area: its name, as Revit gives it, ends with its number.
@@ -491,7 +485,6 @@ namespace Autodesk.Revit.DB
         internal Transform m_Rotation = Transform.Identity;
         public LocationPoint(XYZ point) { Point = point; }
         public XYZ Point { get; set; }
-        public double Rotation { get { return XYZ.BasisX.AngleOnPlaneTo(m_Rotation.BasisX, XYZ.BasisZ); } }
         public override bool Move(XYZ translation) { Point = Point + translation; return true; }
         // Turns the point and its element's frame (and so its connectors) about the axis.
         public override bool Rotate(Line axis, double angle)

@@ -172,7 +172,6 @@ namespace Autodesk.Revit.DB
         GeometryElement m_Symbol;
         Transform m_Transform;
         public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { m_Symbol = symbolGeometry; m_Transform = transform; }
-        public Transform Transform { get { return m_Transform; } }
         public GeometryElement GetInstanceGeometry() { return (GeometryElement)m_Symbol.Transformed(m_Transform); }
         internal override GeometryObject Transformed(Transform t) { return new GeometryInstance(m_Symbol, t.Multiply(m_Transform)); }
         internal override IEnumerable<XYZ> Points() { return GetInstanceGeometry().Points(); }
@@ -224,7 +223,7 @@ namespace Autodesk.Revit.DB
         public XYZ get_Vertex(int index) { return m_Vertices[index]; }
     }
 
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewDetailLevel { Fine = 3 }
 
     public class Options
     {

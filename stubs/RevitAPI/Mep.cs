@@ -7,9 +7,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum Domain { DomainUndefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
-    public enum ConnectorType { Invalid, End, Curve, Physical, Reference }
-    public enum ConnectorProfileType { Invalid = -1, Round, Rectangular, Oval }
+    public enum Domain { DomainPiping = 3 }
+    public enum ConnectorType { End = 1, Curve = 2, Reference = 4 }
+    public enum ConnectorProfileType { Invalid = -1, Round = 0 }
 
     // An MEP connector. Its frame follows its owner: a curve's end, or an instance's location and rotation.
     public class Connector
@@ -74,11 +74,9 @@ namespace Autodesk.Revit.DB
     {
         List<Connector> m_Connectors = new List<Connector>();
         public int Size { get { return m_Connectors.Count; } }
-        public bool IsEmpty { get { return m_Connectors.Count == 0; } }
         public bool Contains(Connector c) { return m_Connectors.Contains(c); }
         public bool Insert(Connector c) { if (Contains(c)) return false; m_Connectors.Add(c); return true; }
         public bool Erase(Connector c) { return m_Connectors.Remove(c); }
-        public ConnectorSetIterator ForwardIterator() { return new ConnectorSetIterator(m_Connectors.ToList()); }
         public IEnumerator GetEnumerator() { return m_Connectors.ToList().GetEnumerator(); }
     }
 
@@ -165,7 +163,7 @@ namespace Autodesk.Revit.DB
     }
 
 
-    public enum RoutingPreferenceRuleGroupType { Undefined = -1, Segments, Elbows, Junctions, Crosses, Transitions, Unions, MechanicalJoints, Caps }
+    public enum RoutingPreferenceRuleGroupType { Undefined = -1, Segments = 0, Junctions = 2 }
     public enum PreferredJunctionType { Tee, Tap }
 
     public abstract class RoutingCriterionBase { }
@@ -184,7 +182,6 @@ namespace Autodesk.Revit.DB
         public RoutingPreferenceRule(ElementId mepPartId, string description) { MEPPartId = mepPartId; Description = description; }
         public ElementId MEPPartId { get; }
         public string Description { get; }
-        public int NumberOfCriteria { get { return m_Criteria.Count; } }
         public void AddCriterion(RoutingCriterionBase criterion) { m_Criteria.Add(criterion); }
     }
 
@@ -278,6 +275,6 @@ namespace Autodesk.Revit.DB.Architecture
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
-    public enum StructuralMaterialType { Undefined, Steel, Concrete, PrecastConcrete, Wood, Other, Aluminum }
+    public enum StructuralType { NonStructural = 0 }
+    public enum StructuralMaterialType { Undefined = 0 }
 }

@@ -9,7 +9,7 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public = 0, Vendor = 1 }
 
     public class Schema
     {
@@ -44,7 +44,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Entity() { }
         public Entity(Schema schema) { Schema = schema; }
         public Schema Schema { get; }
-        public bool IsValid() { return Schema != null; }
         Type Field(string name)
         {
             Type t;
@@ -76,16 +75,13 @@ namespace Autodesk.Revit.UI.Events { public class IdlingEventArgs : EventArgs { 
 
 namespace Autodesk.Revit.Exceptions
 {
-    public class InternalException : System.Exception
-    {
-        public InternalException(string message) : base(message) { }
-    }
+    public class InternalException : System.Exception { }
 }
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Automatic, Manual, ReadOnly }
-    public enum RegenerationOption { Automatic, Manual }
+    public enum TransactionMode { Manual = 1 }
+    public enum RegenerationOption { Manual = 1 }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class TransactionAttribute : Attribute
@@ -224,7 +220,7 @@ namespace Autodesk.Revit.Creation
 namespace Autodesk.Revit.UI
 {
     public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
-    public enum TaskDialogResult { None, Ok, Cancel }
+    public enum TaskDialogResult { Ok = 1 }
 
     public interface IExternalCommand
     {

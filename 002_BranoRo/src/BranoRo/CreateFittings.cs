@@ -10,16 +10,10 @@ namespace BranoRo
 {
     public partial class CreatePipes : IExternalCommand
     {
-        // Saddles strap onto a pipe with one outlet, as mechanical tees do.
+        // Saddles strap onto a pipe with one outlet, as mechanical tees do; their table has the mechanical tees' columns.
         private long CreateSaddle(OdbcCommand odbcCommandSaddle, XYZ xyzOriginOffset)
         {
-            return CreateTableFittings(odbcCommandSaddle, xyzOriginOffset, "Saddle", (pSymbol, reader) =>
-            {
-                SetParameterValueString(pSymbol, "Ring Width Half", reader.GetDouble(reader.GetOrdinal("RingThickness")) / 2);
-                SetParameterValueString(pSymbol, "Ring Nominal Radius", reader.GetDouble(reader.GetOrdinal("RingRadius")));
-                SetParameterValueString(pSymbol, "Outlet Len 2", reader.GetDouble(reader.GetOrdinal("Outlet1Len")));
-                SetParameterValueString(pSymbol, "Nominal Radius 2", reader.GetDouble(reader.GetOrdinal("NominalRad1")));
-            });
+            return CreateMechTee(odbcCommandSaddle, xyzOriginOffset);
         }
 
         private long CreateUnion(OdbcCommand odbcCommandUnion, XYZ xyzOriginOffset)

@@ -326,11 +326,10 @@ namespace BranoRo
 
         #region Routing preferences
 
-        // Every pipe segment and pipe type of the project.
+        // Every pipe segment of the project.
         private void GetAllPipeInfo(Document doc)
         {
             m_pipeSegments = GetAllPipeSegments(doc);
-            m_pipeTypes = new FilteredElementCollector(doc).OfClass(typeof(PipeType)).Cast<PipeType>().ToList();
         }
 
         private IEnumerable<Segment> GetAllPipeSegments(Document doc)
