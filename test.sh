@@ -5,10 +5,13 @@ cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj -nologo -v:q
 out=tests/bin/Debug/net48
 log=$(mktemp)
+# Mono keeps its registry and its file dialogs' settings under HOME: the tests get one of their own.
+home=$(mktemp -d)
 set +e
-(cd "$out" && ODBCSYSINI="$PWD" MONO_WINFORMS_XIM_STYLE=disabled xvfb-run -a mono runner/xunit.console.exe Tests.dll -noshadow) 2>&1 | tee "$log"
+(cd "$out" && HOME="$home" ODBCSYSINI="$PWD" MONO_WINFORMS_XIM_STYLE=disabled xvfb-run -a mono runner/xunit.console.exe Tests.dll -noshadow) 2>&1 | tee "$log"
 rc=$?
 set -e
+rm -rf "$home"
 summary=$(grep -E "Total: [0-9]+" "$log" | tail -1)
 rm -f "$log"
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')

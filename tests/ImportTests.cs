@@ -30,7 +30,6 @@ namespace Tests
         // Runs with the importer's family folder value in Mono's registry set to 'folder' (none when null), then puts back the value found.
         internal static T WithFamilyFolder<T>(string folder, Func<T> run)
         {
-            bool bVendorKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\M.E.P.CAD, Inc.") != null;
             RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015");
             object found = key.GetValue("FAMILYFOLDER");
             Action<object> set = value => { if (value == null) key.DeleteValue("FAMILYFOLDER", false); else key.SetValue("FAMILYFOLDER", value); };
@@ -42,8 +41,6 @@ namespace Tests
             finally
             {
                 set(found);
-                if (!bVendorKey)
-                    Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\M.E.P.CAD, Inc.");
             }
         }
 

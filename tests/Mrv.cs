@@ -6,21 +6,14 @@ using System.Linq;
 
 namespace Tests
 {
-    // What a test changes beside its project, put back when it ends: the files it wrote, and Mono's file dialog
-    // settings (the family folder value in Mono's registry is put back by ImportTests.WithFamilyFolder).
+    // A test removes the files it wrote when it ends (the family folder value in Mono's registry is put back by
+    // ImportTests.WithFamilyFolder).
     public abstract class LeavesNothing : IDisposable
     {
-        static readonly string s_DialogSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "mwf_config");
-        readonly string m_DialogSettings = File.Exists(s_DialogSettings) ? File.ReadAllText(s_DialogSettings) : null;
-
         public void Dispose()
         {
             if (Directory.Exists(Mrv.Folder))
                 Directory.Delete(Mrv.Folder, true);
-            if (m_DialogSettings == null)
-                File.Delete(s_DialogSettings);
-            else
-                File.WriteAllText(s_DialogSettings, m_DialogSettings);
         }
     }
 
