@@ -105,11 +105,12 @@ typedef struct Binding {
 static Binding *bindings;
 static pthread_mutex_t bindingsLock = PTHREAD_MUTEX_INITIALIZER;
 
-static void Forget(SQLHSTMT stmt)
+/* Forgets the statement's binding of parameter 'number', or all of its bindings where 'number' is 0. */
+static void Forget(SQLHSTMT stmt, SQLUSMALLINT number)
 {
     pthread_mutex_lock(&bindingsLock);
     for (Binding **b = &bindings; *b;) {
-        if ((*b)->stmt == stmt) {
+        if ((*b)->stmt == stmt && (number == 0 || (*b)->number == number)) {
             Binding *gone = *b;
             *b = gone->next;
             free(gone);
@@ -125,15 +126,8 @@ SQLRETURN SQLBindParameter(SQLHSTMT stmt, SQLUSMALLINT number, SQLSMALLINT io, S
 {
     Binding *b = malloc(sizeof *b);
     *b = (Binding){ stmt, number, io, cType, sqlType, digits, size, value, max, ind, NULL };
+    Forget(stmt, number);
     pthread_mutex_lock(&bindingsLock);
-    for (Binding **old = &bindings; *old; old = &(*old)->next) {
-        if ((*old)->stmt == stmt && (*old)->number == number) {
-            Binding *gone = *old;
-            *old = gone->next;
-            free(gone);
-            break;
-        }
-    }
     b->next = bindings;
     bindings = b;
     pthread_mutex_unlock(&bindingsLock);
@@ -169,13 +163,13 @@ SQLRETURN SQLExecDirect(SQLHSTMT stmt, SQLCHAR *text, int length)
 SQLRETURN SQLFreeStmt(SQLHSTMT stmt, SQLUSMALLINT option)
 {
     if (option == SQL_DROP || option == SQL_RESET_PARAMS)
-        Forget(stmt);
+        Forget(stmt, 0);
     return ((SQLRETURN (*)(SQLHSTMT, SQLUSMALLINT))SqliteFunction("SQLFreeStmt"))(stmt, option);
 }
 
 SQLRETURN SQLFreeHandle(SQLSMALLINT type, void *handle)
 {
     if (type == SQL_HANDLE_STMT)
-        Forget(handle);
+        Forget(handle, 0);
     return ((SQLRETURN (*)(SQLSMALLINT, void *))SqliteFunction("SQLFreeHandle"))(type, handle);
 }
