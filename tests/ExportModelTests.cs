@@ -117,12 +117,20 @@ namespace Tests
             box.Geometry.Add(arc);
             Pipe pipe = Scene.Pipe(doc, new XYZ(0, 5, 0), new XYZ(5, 5, 0), 0.1);
             pipe.Geometry.Add(new Solid(new[] { new Face(new[] { new[] { a, b, c } }, red.Id) }));
+            // a wall takes the colour of its type's layer material, whatever its faces say
+            Material blue = doc.AddElement(new Material { Name = "Blue", Color = new Color(0, 0, 200) });
+            WallType wallType = doc.AddElement(new WallType { Name = "Generic - 8\"" });
+            wallType.SetCompoundStructure(CompoundStructure.CreateSimpleCompoundStructure(new[] { new CompoundStructureLayer(0.5, MaterialFunctionAssignment.Structure, blue.Id) }));
+            Wall wall = doc.AddElement(new Wall { WallType = wallType, Category = Category(doc, BuiltInCategory.OST_Walls), LevelId = box.LevelId });
+            wall.Geometry.Add(new Solid(new[] { new Face(new[] { new[] { a, b, c } }, red.Id) }));
 
             string file = Export(doc);
 
-            Assert.Equal(box.Id + "|Level 1\\Generic Models", Mrv.Row(file, "SELECT ParentID, LayerName FROM TriangleDetails, Layers WHERE Layers.rowid = LayerID"));
-            Assert.Equal("0|0|0|1|0|0|1|1|0|" + box.Id, Mrv.Row(file, "SELECT * FROM Triangles"));
-            Assert.Equal("200|0|0", Mrv.Row(file, "SELECT RVal, GVal, BVal FROM Colors WHERE ColorID = (SELECT ColorID FROM TriangleDetails)"));
+            string where = " WHERE ParentID = ";
+            Assert.Equal(box.Id + "|Level 1\\Generic Models", Mrv.Row(file, "SELECT ParentID, LayerName FROM TriangleDetails, Layers WHERE Layers.rowid = LayerID AND ParentID <> " + wall.Id));
+            Assert.Equal("0|0|0|1|0|0|1|1|0|" + box.Id, Mrv.Row(file, "SELECT * FROM Triangles" + where + box.Id));
+            Assert.Equal("200|0|0", Mrv.Row(file, "SELECT RVal, GVal, BVal FROM Colors WHERE ColorID = (SELECT ColorID FROM TriangleDetails" + where + box.Id + ")"));
+            Assert.Equal("0|0|200", Mrv.Row(file, "SELECT RVal, GVal, BVal FROM Colors WHERE ColorID = (SELECT ColorID FROM TriangleDetails" + where + wall.Id + ")"));
             Assert.Equal("0|0|0|1|1|0", Mrv.Row(file, "SELECT StartX, StartY, StartZ, EndX, EndY, EndZ FROM Lines WHERE EltId = " + box.Id));
             Assert.Equal("100|50|3", Mrv.Row(file, "SELECT StartX, StartY, StartZ FROM Lines WHERE EltId = -3"));
             Assert.Equal("0|0|0|2", Mrv.Row(file, "SELECT ROUND(CenterX, 6), ROUND(CenterY, 6), CenterZ, ROUND(Radius, 6) FROM Arcs WHERE EltId = " + box.Id));

@@ -31,6 +31,7 @@ namespace Tests
             string diameter = "(SELECT ROUND(Diameter * 12, 3) FROM Pipes WHERE EltId = {0})";
             Assert.Equal("2|2|1|2|2|1", Mrv.Row(file, "SELECT " + string.Join(", ", new[] { "Tees.Connect1", "Tees.Connect2", "Tees.Connect3",
                 "Elbows.Connect1", "Caps.Connect1", "Sprinklers.Connect1" }.Select(c => string.Format(diameter, c))) + " FROM Tees, Elbows, Caps, Sprinklers"));
+            Assert.Equal(155.0, Convert.ToDouble(Mrv.Scalar(file, "SELECT TempRating FROM Sprinklers")), 6);
         }
     }
 }

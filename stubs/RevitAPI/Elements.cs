@@ -90,7 +90,7 @@ namespace Autodesk.Revit.DB
         public bool Set(int value) { return StorageType == StorageType.Double ? Store(StorageType.Double, (double)value) : Store(StorageType.Integer, value); }
         public bool Set(double value) { return Store(StorageType.Double, value); }
         public bool Set(ElementId value) { return Store(StorageType.ElementId, value); }
-        // Text as the user types it: a number with an optional unit (" is inches, kept in feet as Revit does).
+        // Text as the user types it: a number with an optional unit (" is inches, kept in feet, and °F is kept in kelvin, as Revit does).
         public bool SetValueString(string text)
         {
             if (StorageType == StorageType.String)
@@ -104,6 +104,8 @@ namespace Autodesk.Revit.DB
                 return StorageType == StorageType.None && Set(text);
             if (s.Substring(n).Trim() == "\"")
                 d /= 12.0;
+            else if (s.Substring(n).Trim() == "\u00B0F")
+                d = (d + 459.67) * 5.0 / 9.0;
             return StorageType == StorageType.Integer ? Set((int)d) : Set(d);
         }
     }
@@ -354,8 +356,9 @@ namespace Autodesk.Revit.DB
     public class HostObject : Element { }
     public class HostObjAttributes : ElementType
     {
-        public CompoundStructure CompoundStructure { get; set; }
-        public CompoundStructure GetCompoundStructure() { return CompoundStructure; }
+        CompoundStructure m_Structure;
+        public CompoundStructure GetCompoundStructure() { return m_Structure; }
+        public void SetCompoundStructure(CompoundStructure structure) { m_Structure = structure; }
     }
     public enum WallKind { Basic = 0 }
     public class WallType : HostObjAttributes { public WallKind Kind { get; set; } }
@@ -366,6 +369,12 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructureLayer
     {
+        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
+        {
+            Width = width;
+            Function = function;
+            MaterialId = materialId;
+        }
         public double Width { get; }
         public MaterialFunctionAssignment Function { get; }
         public ElementId MaterialId { get; }
@@ -373,7 +382,10 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructure
     {
-        public IList<CompoundStructureLayer> GetLayers() { return new List<CompoundStructureLayer>(); }
+        List<CompoundStructureLayer> m_Layers;
+        CompoundStructure(IList<CompoundStructureLayer> layers) { m_Layers = new List<CompoundStructureLayer>(layers); }
+        public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) { return new CompoundStructure(layers); }
+        public IList<CompoundStructureLayer> GetLayers() { return new List<CompoundStructureLayer>(m_Layers); }
     }
 
     // A room, space or area: its name, as Revit gives it, ends with its number.
