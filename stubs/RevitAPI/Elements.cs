@@ -102,9 +102,10 @@ namespace Autodesk.Revit.DB
             double d;
             if (!double.TryParse(s.Substring(0, n), NumberStyles.Float, CultureInfo.InvariantCulture, out d))
                 return StorageType == StorageType.None && Set(text);
-            if (s.Substring(n).Trim() == "\"")
+            string unit = s.Substring(n).Trim();
+            if (unit == "\"")
                 d /= 12.0;
-            else if (s.Substring(n).Trim() == "\u00B0F")
+            else if (unit == "\u00B0F")
                 d = (d + 459.67) * 5.0 / 9.0;
             return StorageType == StorageType.Integer ? Set((int)d) : Set(d);
         }
@@ -369,12 +370,7 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructureLayer
     {
-        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
-        {
-            Width = width;
-            Function = function;
-            MaterialId = materialId;
-        }
+        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId) { Width = width; Function = function; MaterialId = materialId; }
         public double Width { get; }
         public MaterialFunctionAssignment Function { get; }
         public ElementId MaterialId { get; }
@@ -383,9 +379,9 @@ namespace Autodesk.Revit.DB
     public class CompoundStructure
     {
         List<CompoundStructureLayer> m_Layers;
-        CompoundStructure(IList<CompoundStructureLayer> layers) { m_Layers = new List<CompoundStructureLayer>(layers); }
+        CompoundStructure(IList<CompoundStructureLayer> layers) { m_Layers = layers.ToList(); }
         public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) { return new CompoundStructure(layers); }
-        public IList<CompoundStructureLayer> GetLayers() { return new List<CompoundStructureLayer>(m_Layers); }
+        public IList<CompoundStructureLayer> GetLayers() { return m_Layers.ToList(); }
     }
 
     // A room, space or area: its name, as Revit gives it, ends with its number.
