@@ -59,6 +59,9 @@ namespace Tests
             FamilyInstance box = Generic(doc, "Riser Box");
             doc.AddElement(new IndependentTag { Category = Category(doc, BuiltInCategory.OST_GenericModelTags), TaggedLocalElementId = box.Id,
                 TagHeadPosition = new XYZ(4, 4, 0), Location = new LocationPoint(new XYZ(4, 4, 0)) });
+            // the tag of an element of a linked model, which the project does not hold
+            doc.AddElement(new IndependentTag { Category = Category(doc, BuiltInCategory.OST_GenericModelTags), TagText = "Linked Box",
+                TagHeadPosition = new XYZ(4, 6, 0), Location = new LocationPoint(new XYZ(4, 6, 0)) });
             Room room = doc.AddElement(new Room { Name = "Office", Number = "101" });
             doc.AddElement(new RoomTag { Room = room, Category = Category(doc, BuiltInCategory.OST_RoomTags), Location = new LocationPoint(new XYZ(8, 8, 0)) });
             doc.AddElement(new TextNote { Text = "SEE DETAIL 3", Coord = new XYZ(1, 2, 0), Height = 0.01, Width = 0.5, BaseDirection = new XYZ(0, 1, 0),
@@ -71,8 +74,9 @@ namespace Tests
 
             Assert.Equal("2\" CM", Mrv.Scalar(file, "SELECT AnnNote FROM Notes WHERE LocationY = 1"));
             Assert.Equal("Riser Box", Mrv.Scalar(file, "SELECT AnnNote FROM Notes WHERE LocationY = 4"));
+            Assert.Equal("Linked Box", Mrv.Scalar(file, "SELECT AnnNote FROM Notes WHERE LocationY = 6"));
             Assert.Equal("Office \n101", Mrv.Scalar(file, "SELECT AnnNote FROM Notes WHERE LocationY = 8"));
-            Assert.Equal("1|2|0|SEE DETAIL 3|1|0|1|0|2|0|0.5", Mrv.Row(file, "SELECT LocationX, LocationY, LocationZ, AnnNote, AnnHeight, VectorX, VectorY, VectorZ, HALIGN, VALIGN, TextWidth FROM Notes WHERE LocationY = 2"));
+            Assert.Equal("1|2|0|SEE DETAIL 3|0.01|0|1|0|2|0|0.5", Mrv.Row(file, "SELECT LocationX, LocationY, LocationZ, AnnNote, AnnHeight, VectorX, VectorY, VectorZ, HALIGN, VALIGN, TextWidth FROM Notes WHERE LocationY = 2"));
             Assert.Equal("0|-2|0|5' - 0\"", Mrv.Row(file, "SELECT LocationX, LocationY, LocationZ, AnnNote FROM Notes WHERE LocationY = -2"));
         }
 
@@ -148,6 +152,9 @@ namespace Tests
             Scene.Fitting(linked, "Elbow", 5, new XYZ(10, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(0, 1, 0));
             Scene.Fitting(linked, "Valve", 20, new XYZ(20, 0, 0), 0.05, new XYZ(-1, 0, 0), new XYZ(1, 0, 0));
             Scene.Pipe(nested, new XYZ(0, 0, 0), new XYZ(2, 0, 0), 0.1);
+            Arc arc = Arc.Create(new XYZ(2, 0, 0), new XYZ(0, -2, 0), new XYZ(0, 2, 0));
+            arc.GraphicsStyleId = linked.AddElement(new GraphicsStyle { Name = "Medium Lines" }).Id;
+            Generic(linked, "Ring").Geometry.Add(arc);
             linked.AddElement(new RevitLinkInstance { LinkDocument = nested, Transform = Transform.CreateTranslation(new XYZ(0, 30, 0)),
                 Category = Category(linked, BuiltInCategory.OST_RvtLinks) });
             Transform turned = Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 2, XYZ.Zero);
@@ -164,6 +171,9 @@ namespace Tests
             Assert.Equal("70|0|70|2", Mrv.Row(file, ends + "StartX BETWEEN 60 AND 80"));
             Assert.Equal("100|10", Mrv.Row(file, "SELECT ROUND(LocationX, 6) + 0, ROUND(LocationY, 6) + 0 FROM Elbows"));
             Assert.Equal("100|20|0|1", Mrv.Row(file, "SELECT ROUND(LocationX, 6) + 0, ROUND(LocationY, 6) + 0, ROUND(BasisXx, 6) + 0, ROUND(BasisXy, 6) + 0 FROM Valves"));
+            // the arc turned with its model: its centre, start direction and normal, and its sweep of three quarters
+            Assert.Equal("100|0|0|1|0|0|0|1|4.712389", Mrv.Row(file, "SELECT ROUND(CenterX, 6) + 0, ROUND(CenterY, 6) + 0, ROUND(XDirX, 6) + 0, ROUND(XDirY, 6) + 0, "
+                + "ROUND(XDirZ, 6) + 0, ROUND(NormalX, 6) + 0, ROUND(NormalY, 6) + 0, ROUND(NormalZ, 6) + 0, ROUND(Period, 6) FROM Arcs"));
         }
     }
 }

@@ -118,6 +118,9 @@ namespace Tests
         {
             Document doc = Scene.NewProject();
             Dictionary<string, FamilyInstance> fittings = FittingOfEachKind(doc);
+            XYZ coupling = ((LocationPoint)fittings["Couplings"].Location).Point;
+            Pipe beyond = Scene.Pipe(doc, coupling + new XYZ(0.25, 0, 0), coupling + new XYZ(3, 0, 0), 0.1);
+            Scene.Connect(fittings["Couplings"], beyond);
             string file = NewFile();
 
             Assert.Equal(Result.Succeeded, Export(doc, Answers(file)));
@@ -127,6 +130,7 @@ namespace Tests
             Pipe pipe = (Pipe)Scene.ConnectorSet(fittings["Elbows"]).Cast<Connector>().First().AllRefs.Cast<Connector>().First().Owner;
             Assert.Equal(pipe.Id.IntegerValue + "|0|0.05|-1|0|0|1|0|0", Mrv.Row(file, "SELECT Connect1, Connect2, NomRad1, OutletDir0x, OutletDir0y, OutletDir0z, OutletDir1x, OutletDir1y, OutletDir1z FROM Elbows"));
             Assert.Equal("Elbows", Mrv.Scalar(file, "SELECT LayerName FROM Layers WHERE rowid = (SELECT LayerID FROM Elbows)"));
+            Assert.Equal(beyond.Id.IntegerValue, Convert.ToInt32(Mrv.Scalar(file, "SELECT Connect2 FROM Couplings")));
             Assert.Equal("Unions", Mrv.Scalar(file, "SELECT LayerName FROM Layers WHERE rowid = (SELECT LayerID FROM Couplings)"));
             Assert.Equal("Sensors", Mrv.Scalar(file, "SELECT LayerName FROM Layers WHERE rowid = (SELECT LayerID FROM FlowDevice)"));
             Assert.Equal(0L, Count(file, "TriangleDetails"));

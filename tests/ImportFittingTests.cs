@@ -13,10 +13,12 @@ namespace Tests
         // Each fitting kind: a row whose family file is missing is skipped; the next row becomes an instance of its
         // family and type, where the row puts it, with its sizes and data, its colour and the contractor's details,
         // connected to the pipe its Connect1 column names. The family's connector faces the pipe once the family is
-        // turned as its kind is (elbows half a turn, pumps a quarter); elbows have a second one; hangers have none.
+        // turned as its kind is (elbows half a turn, pumps a quarter); elbows have a second one; hangers, and a cap of
+        // a family without connectors, have none.
         [Theory]
         [InlineData("Elbows", "NomRad1", 2.0, 1, 0)]
         [InlineData("Caps", "Nominal Radius", 2.0, -1, 0)]
+        [InlineData("Caps", "Nominal Radius", 2.0, 0, 0)]
         [InlineData("Tees", "Nominal Radius 1", 2.0, -1, 0)]
         [InlineData("FDC", "OutletNomRad", 2.0, -1, 0)]
         [InlineData("Bushing", "Nominal Radius 1", 2.0, -1, 0)]

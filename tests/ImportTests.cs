@@ -131,10 +131,10 @@ namespace Tests
             Assert.Equal(Result.Succeeded, Import(doc, dialogs));
             Assert.Equal(before, doc.Elements.Count());
 
-            dialogs = Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + "DROP TABLE tblVersion;"), null, "tblVersion", Dialogs.Click("OK"),
-                "Import Complete.", Dialogs.Click("OK"));
-            Assert.Equal(Result.Succeeded, Import(doc, dialogs));
+            dialogs = Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + "DROP TABLE tblVersion;"), null, "tblVersion", Dialogs.Click("OK"));
+            Assert.Equal(Result.Failed, Import(doc, dialogs));
             Assert.Empty(doc.Elements.OfType<Pipe>());
+            Assert.DoesNotContain(dialogs.Seen, s => s.Contains("Import Complete."));
         }
 
         [Fact]
@@ -189,6 +189,22 @@ namespace Tests
             Assert.Equal("11 1204 3", entry.Get<int>("EltId") + " " + entry.Get<int>("DBCode") + " " + entry.Get<int>("DBSize"));
         }
 
+        // A shared parameter file of the user's own, with the pipe parameters only: those are bound all the same.
+        [Fact]
+        public void ASharedParameterFileWithoutTheFittingGroups()
+        {
+            FamilyFolder();
+            string shared = Mrv.NewPath(".txt");
+            File.WriteAllText(shared, "*META\tVERSION\tMINVERSION\nMETA\t2\t1\n*GROUP\tID\tNAME\nGROUP\t3\tPipes\n"
+                + "*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\n"
+                + "PARAM\t6bf7b957-ae40-4ff8-9a51-fc1b00e33b71\tDetail Sheet Location\tTEXT\t\t3\t1\t\t1\n");
+            Document doc = Scene.NewProject(new Application { SharedParametersFilename = shared });
+
+            Assert.Equal(Result.Succeeded, Import(doc, Answers(Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + "INSERT INTO DetailSheetLocs VALUES (11, 'FP-101');"))));
+
+            Assert.Equal("FP-101", doc.Elements.OfType<Pipe>().Single().LookupParameter("Detail Sheet Location").AsString());
+        }
+
         [Fact]
         public void PipesSuppliesCurvePipesAndFlexDrops()
         {
@@ -197,7 +213,7 @@ namespace Tests
             Scene.Family(doc, "MEP - Cap - Generic", 9, 0, 0.05, new XYZ(1, 0, 0));
             string file = Mrv.Create(FromCad + Pipe(11, 0, 0, 10, 0) + Pipe(12, 10, 0, 20, 0)
                 + "INSERT INTO Supplies VALUES (0, 0, 0, 21, 11, 65, 50, 500, 250, 6);"
-                + "INSERT INTO CurvePipes VALUES (20, 0, 10, 30, 0, 10, 1, 41, 'Flexhead', 'Flexhead 1in', '', 'Braided', '', '', 1.3, 1.0);"
+                + "INSERT INTO CurvePipes VALUES (20, 0, 10, 30, 0, 10, 1, 41, 'Flexhead', 'Flexhead 1in', NULL, 'Braided', NULL, NULL, 1.3, 1.0);"
                 + "INSERT INTO CurvePipeVertices VALUES (41, 20, 0, 10), (41, 25, 2, 10), (41, 30, 0, 10), (42, 99, 99, 99);"
                 + "INSERT INTO FlexDrops VALUES (51, 0, 0, 'Flexhead Drop', 0.5, 0.6), (52, 0, 0, 'Flexhead Drop', 0.5, 0.6);"
                 + "INSERT INTO FlexDropVerts VALUES (51, 1, 40, 0, 10), (51, 2, 40, 0, 5), (51, 3, 42, 0, 5), (52, 4, 50, 0, 10), (52, 5, 48, 0, 10);");
@@ -231,7 +247,7 @@ namespace Tests
         public void SprinklersNotesGridsAndSwayBraces()
         {
             FamilyFolder("Pendent.rfa", "MEP - Sway Brace - Lateral.rfa", "MEP - Sway Brace - Longitudinal.rfa");
-            string file = Mrv.Create(FromCad + Sprinkler
+            string file = Mrv.Create(FromCad + Sprinkler.Replace("'175', 2)", "'175', 130)")
                 + "INSERT INTO Colors (ColorID, RVal, GVal, BVal) VALUES (4, 0, 0, 255);"
                 + "INSERT INTO Notes VALUES (1, 2, 0, 'MAIN RISER', 0.125, 1, 0, 0, 0, 1, 1, 2, 4);"
                 + "INSERT INTO ColumnLines VALUES (0, 0, 0, 0, 40, 0, 1, 'A', 3);"
@@ -247,6 +263,8 @@ namespace Tests
                 + sprinkler.LookupParameter("SIN No").AsString() + "|" + sprinkler.LookupParameter("Node ID").AsDouble());
             Assert.Equal(0.25 / 12, sprinkler.Symbol.LookupParameter("Radius").AsDouble(), 6);
             Assert.NotEmpty(doc.Elements.OfType<FilledRegion>().Where(r => r.OwnerViewId == doc.Elements.First(v => v.Name == "Level 1" && v is Autodesk.Revit.DB.View).Id));
+            // the symbol's filled circle and filled inner triangle, each a closed boundary
+            Assert.Contains(doc.Elements.OfType<FilledRegion>(), r => r.Boundaries.Single().Count() == 3);
 
             TextNote note = doc.Elements.OfType<TextNote>().Single();
             Assert.Equal("MAIN RISER", note.Text);

@@ -50,14 +50,14 @@ namespace BranoRo
 
 				long lEltId = odbcReader.GetInt32( odbcReader.GetOrdinal( "EltId" ) );
 
-				string sManufacturer = odbcReader.GetString( odbcReader.GetOrdinal( "Manuf" ) );
+				string sManufacturer = odbcReader.IsDBNull( odbcReader.GetOrdinal( "Manuf" ) ) ? "" : odbcReader.GetString( odbcReader.GetOrdinal( "Manuf" ) );
 				string sMaterial = odbcReader.GetString( odbcReader.GetOrdinal( "Material" ) );
 
-				string sFinish = odbcReader.GetString( odbcReader.GetOrdinal( "Finish" ) );
-				string sDescription = odbcReader.GetString( odbcReader.GetOrdinal( "Description" ) );
+				string sFinish = odbcReader.IsDBNull( odbcReader.GetOrdinal( "Finish" ) ) ? "" : odbcReader.GetString( odbcReader.GetOrdinal( "Finish" ) );
+				string sDescription = odbcReader.IsDBNull( odbcReader.GetOrdinal( "Description" ) ) ? "" : odbcReader.GetString( odbcReader.GetOrdinal( "Description" ) );
 
-				string sEndPrep1 = odbcReader.GetString( odbcReader.GetOrdinal( "EndPrep1" ) );
-				string sEndPrep2 = odbcReader.GetString( odbcReader.GetOrdinal( "EndPrep2" ) );
+				string sEndPrep1 = odbcReader.IsDBNull( odbcReader.GetOrdinal( "EndPrep1" ) ) ? "" : odbcReader.GetString( odbcReader.GetOrdinal( "EndPrep1" ) );
+				string sEndPrep2 = odbcReader.IsDBNull( odbcReader.GetOrdinal( "EndPrep2" ) ) ? "" : odbcReader.GetString( odbcReader.GetOrdinal( "EndPrep2" ) );
 
 				double outerDiameter = odbcReader.GetDouble( odbcReader.GetOrdinal( "OuterDiameter" ) );
 				double innerDiameter = odbcReader.GetDouble( odbcReader.GetOrdinal( "InnerDiameter" ) );
@@ -130,7 +130,7 @@ namespace BranoRo
 
 					lCount++;
 
-					pipeElement.get_Parameter( BuiltInParameter.RBS_CURVE_DIAMETER_PARAM ).SetValueString( dDiameter.ToString() + "\"" );
+					pipeElement.get_Parameter( BuiltInParameter.RBS_CURVE_DIAMETER_PARAM ).SetValueString( dDiameter.ToString( System.Globalization.CultureInfo.InvariantCulture ) + "\"" );
 
 					FamilySymbol capTypeDefault = GetFamilySymbolAndType( "MEP - Cap - Generic.rfa", "Standard", m_pDoc );
 					SetParameterValueString( capTypeDefault, "Nominal Radius", dDiameter/2 );
@@ -554,6 +554,7 @@ namespace BranoRo
 							detSheetLocParam.Set(m_DetSheetLocs[lEltId]);
 						}
 
+						transSub.Commit();
 						fullTransaction.Commit();
 						if( pipe.IsValidObject == true )
 						{
@@ -597,12 +598,10 @@ namespace BranoRo
 							{
 								m_lConnectedEltIds.Add( lEltId, pipe.Id.IntegerValue );
 							}
-							transSub.Commit();
 						}
 						else
 						{
 							fullTransaction.Start();
-							transSub.Commit();
 						}
 						
 					}
@@ -680,10 +679,10 @@ namespace BranoRo
 					Parameter paramHoseFlow = supplyA.LookupParameter("Outside Hose Flow");
 					Parameter paramFlow = supplyA.LookupParameter("Flow");
 
-					if (paramStaticPressure != null) {paramStaticPressure.SetValueString(staticPressure.ToString()+"psi");}
-					if (paramResidualPressure != null) {paramResidualPressure.SetValueString(residualPressure.ToString()+"psi");}
-					if (paramHoseFlow != null) {paramHoseFlow.SetValueString(outsideHoseFlow.ToString()+"GPM");}
-					if (paramFlow != null) {paramFlow.SetValueString(flow.ToString()+"GPM");}
+					if (paramStaticPressure != null) {paramStaticPressure.SetValueString(staticPressure.ToString(System.Globalization.CultureInfo.InvariantCulture)+"psi");}
+					if (paramResidualPressure != null) {paramResidualPressure.SetValueString(residualPressure.ToString(System.Globalization.CultureInfo.InvariantCulture)+"psi");}
+					if (paramHoseFlow != null) {paramHoseFlow.SetValueString(outsideHoseFlow.ToString(System.Globalization.CultureInfo.InvariantCulture)+"GPM");}
+					if (paramFlow != null) {paramFlow.SetValueString(flow.ToString(System.Globalization.CultureInfo.InvariantCulture)+"GPM");}
 					SetParameterValueString( supplyA, "Radius", marginFittingRadius );
 					
 					if (m_lConnectedEltIds.ContainsKey(lEltId) == false)

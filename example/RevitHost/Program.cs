@@ -67,9 +67,9 @@ namespace RevitHost
         // As an installer would: the importer's family folder, where it is not set yet.
         static void SetFamilyFolder(string families)
         {
-            RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015");
-            if (key.GetValue("FAMILYFOLDER") == null)
-                key.SetValue("FAMILYFOLDER", families);
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\M.E.P.CAD, Inc.\\MEPToRevit\\2015"))
+                if (key.GetValue("FAMILYFOLDER") == null)
+                    key.SetValue("FAMILYFOLDER", families);
         }
 
         // As an installer would: Revit's shared parameter file, where none is set, is the one the import ships.

@@ -55,6 +55,8 @@ namespace Autodesk.Revit.DB
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public IEnumerable<Element> Elements { get { return m_Elements; } }
         internal int NextId { get { return m_NextId; } }
+        // Sub-transactions started and not yet committed or rolled back: Revit commits no transaction while one is open.
+        internal int OpenSubTransactions { get; set; }
 
         // Adds an element to the document under a new id (what Revit does when an element is created).
         public T AddElement<T>(T element) where T : Element
@@ -296,6 +298,8 @@ namespace Autodesk.Revit.DB
         {
             if (Status != TransactionStatus.Started)
                 throw new InvalidOperationException("The transaction has not been started.");
+            if (m_Document.OpenSubTransactions > 0)
+                throw new InvalidOperationException("The transaction has an open sub-transaction.");
             return Status = TransactionStatus.Committed;
         }
         public TransactionStatus RollBack()
@@ -317,10 +321,11 @@ namespace Autodesk.Revit.DB
         View m_ActiveView;
         public SubTransaction(Document document) { m_Document = document; }
         public TransactionStatus Status { get; private set; }
-        public TransactionStatus Start() { m_FirstId = m_Document.NextId; m_ActiveView = m_Document.ActiveView; return Status = TransactionStatus.Started; }
-        public TransactionStatus Commit() { return Status = TransactionStatus.Committed; }
-        public TransactionStatus RollBack() { m_Document.RemoveCreatedSince(m_FirstId, m_ActiveView); return Status = TransactionStatus.RolledBack; }
+        public TransactionStatus Start() { m_FirstId = m_Document.NextId; m_ActiveView = m_Document.ActiveView; m_Document.OpenSubTransactions++; return Status = TransactionStatus.Started; }
+        public TransactionStatus Commit() { Close(); return Status = TransactionStatus.Committed; }
+        public TransactionStatus RollBack() { Close(); m_Document.RemoveCreatedSince(m_FirstId, m_ActiveView); return Status = TransactionStatus.RolledBack; }
         public void Dispose() { if (Status == TransactionStatus.Started) RollBack(); }
+        void Close() { if (Status == TransactionStatus.Started) m_Document.OpenSubTransactions--; }
     }
 
     public class TransactionGroup : IDisposable

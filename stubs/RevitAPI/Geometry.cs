@@ -40,6 +40,7 @@ namespace Autodesk.Revit.DB
             return angle < 0 ? angle + 2 * Math.PI : angle;
         }
         public bool IsAlmostEqualTo(XYZ p) { return IsAlmostEqualTo(p, 1e-9); }
+        public bool IsZeroLength() { return GetLength() < 1e-9; }
         public bool IsAlmostEqualTo(XYZ p, double tolerance) { return p != null && DistanceTo(p) <= tolerance; }
         public static XYZ operator +(XYZ a, XYZ b) { return new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
         public static XYZ operator -(XYZ a, XYZ b) { return new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
@@ -98,7 +99,13 @@ namespace Autodesk.Revit.DB
     public class Line : Curve
     {
         XYZ m_Start, m_End;
-        public static Line CreateBound(XYZ start, XYZ end) { return new Line { m_Start = start, m_End = end }; }
+        // Revit refuses a line shorter than its short curve tolerance.
+        public static Line CreateBound(XYZ start, XYZ end)
+        {
+            if (start.DistanceTo(end) < 1.0 / 384)
+                throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
+            return new Line { m_Start = start, m_End = end };
+        }
         public XYZ Origin { get { return m_Start; } }
         public XYZ Direction { get { return (m_End - m_Start).Normalize(); } }
         public override XYZ GetEndPoint(int index) { return index == 0 ? m_Start : m_End; }

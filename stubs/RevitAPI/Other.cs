@@ -76,6 +76,7 @@ namespace Autodesk.Revit.UI.Events { public class IdlingEventArgs : EventArgs { 
 namespace Autodesk.Revit.Exceptions
 {
     public class InternalException : System.Exception { }
+    public class ArgumentsInconsistentException : System.ArgumentException { public ArgumentsInconsistentException(string message) : base(message) { } }
 }
 
 namespace Autodesk.Revit.Attributes

@@ -104,7 +104,7 @@ namespace MepRevitExport
                     {
                         m_odaCurrentAdaptor = metricDataAdapter;
                         metricDataAdapter.Update(metricDataSet);
-                    } catch { }
+                    } catch (Exception ex) { if (!m_bCancelled) AutoCloseMessageBox(ex.Message); }
             }
             trans.Commit();
             trans.Dispose();
@@ -204,7 +204,8 @@ namespace MepRevitExport
             if (Manuf == "")
             {
                 param = pipeType.LookupParameter("Manufacturer");
-                Manuf = param.AsString();
+                if (param != null)
+                    Manuf = param.AsString();
             }
             string Material = "";
             foreach (Autodesk.Revit.DB.ElementId MaterialID in pipeType.GetMaterialIds(true))
@@ -268,7 +269,7 @@ namespace MepRevitExport
             {
                 int nValue = param.AsInteger();
                 string PipeType = param.AsString();
-                if (conversionDict.ContainsKey(PipeType))
+                if (PipeType != null && conversionDict.ContainsKey(PipeType))
                     PipeTypeGroup = conversionDict[PipeType];
             }
             Parameter paramHangerID = curPipe.get_Parameter(BuiltInParameter.RBS_ELEM_HANGER_ASSEMBLY_NAME);

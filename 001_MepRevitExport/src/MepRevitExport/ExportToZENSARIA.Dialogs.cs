@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 
 using Autodesk.Revit.DB;
+using Form = System.Windows.Forms.Form;
 
 namespace MepRevitExport
 {
@@ -116,6 +117,7 @@ namespace MepRevitExport
             {
                 progBar.Value = Math.Max(0, Math.Min(m_iProgress, progBar.Maximum));
                 textBox.Text = m_sProgress;
+                m_iDotsAdded = 0;
             }
 
             public void CloseProgress()

@@ -35,7 +35,7 @@ namespace MepRevitExport
                 dOutletRadius = 0;
             int iHostID = -1;
             double dCenterToHostDistance = -1;
-            double dTakeoffLength = (curFitting.LookupParameter("Takeoff Length")).AsDouble(); // in feet
+            double dTakeoffLength = curFitting.LookupParameter("Takeoff Length") == null ? 0 : curFitting.LookupParameter("Takeoff Length").AsDouble(); // in feet
 
             // Find the diameter
             // Read the pipe diameter straight from the parameters, don't get it from the connectors
@@ -51,7 +51,7 @@ namespace MepRevitExport
 
             string sOutletType = curFitting.LookupParameter("Type") == null ? "Unknown" : curFitting.LookupParameter("Type").AsString();
 
-            string sSize = curFitting.LookupParameter("Size").AsString();
+            string sSize = curFitting.LookupParameter("Size") == null ? "Unknown" : curFitting.LookupParameter("Size").AsString();
             string sUnit = "Unknown";
             string sModel = "Unknown";
 
@@ -107,7 +107,7 @@ namespace MepRevitExport
                 foreach (Connector cn in cnPrimaryHorizontalConnector.AllRefs)
                 {
                     if (cn.Domain == Domain.DomainPiping && cn.ConnectorType != ConnectorType.End &&
-                        cn.ConnectorType != ConnectorType.Reference && (pipe = cn.Owner as Autodesk.Revit.DB.Plumbing.Pipe) != null)
+                        cn.ConnectorType != ConnectorType.Reference && cn.Owner is Autodesk.Revit.DB.Plumbing.Pipe && (pipe = (Autodesk.Revit.DB.Plumbing.Pipe)cn.Owner) != null)
                     {
                         vFixtureAxis = cnPrimaryVerticalConnector.Origin - cnPrimaryHorizontalConnector.Origin;
                         break;
@@ -534,10 +534,15 @@ namespace MepRevitExport
                     m_odaCurrentAdaptor = LineDataAdapter;
                     LineDataAdapter.Update(lineDataSet);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (!m_bCancelled)
+                        AutoCloseMessageBox(ex.Message);
+                }
             }
             else
             {
+                trans.Dispose();
                 return;
             }
 
@@ -732,7 +737,11 @@ namespace MepRevitExport
                     m_odaCurrentAdaptor = TriDetailDataAdapter;
                     TriDetailDataAdapter.Update(triDetailDataSet);
                 }
-                catch { } // A silent failure for data that doesn't export for unknown reasons
+                catch (Exception ex)
+                {
+                    if (!m_bCancelled)
+                        AutoCloseMessageBox(ex.Message);
+                }
 
                 if (m_bCancelled)
                 {
@@ -765,7 +774,11 @@ namespace MepRevitExport
                     m_odaCurrentAdaptor = SymbolRefDataAdapter;
                     SymbolRefDataAdapter.Update(symbolrefDataSet);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (!m_bCancelled)
+                        AutoCloseMessageBox(ex.Message);
+                }
             }
         }
 

@@ -114,10 +114,10 @@ namespace BranoRo
               Parameter pParamUrl = familySymbol.LookupParameter( "URL" );
               Parameter pParamCost = familySymbol.LookupParameter( "Cost" );
 
-              familySymbol.LookupParameter( "Type" ).Set( sType );
-              familySymbol.LookupParameter( "Size" ).Set( sSize );
-              familySymbol.LookupParameter( "Manufacturer" ).Set( sManuf );
-              familySymbol.LookupParameter( "Description" ).Set( sDescription );
+              familySymbol.LookupParameter( "Type" )?.Set( sType );
+              familySymbol.LookupParameter( "Size" )?.Set( sSize );
+              familySymbol.LookupParameter( "Manufacturer" )?.Set( sManuf );
+              familySymbol.LookupParameter( "Description" )?.Set( sDescription );
 
               var pParamDetSheetLoc = familySymbol.LookupParameter( "Detail Sheet Location" );
 
@@ -280,10 +280,10 @@ namespace BranoRo
               // Inlet Radius F2 // TopFlangeRad
               SetParameterValueString( familySymbol, "Inlet Radius F2", dTopFlange );
 
-              familySymbol.LookupParameter( "Type" ).Set( sType );
-              familySymbol.LookupParameter( "Size" ).Set( sSize );
-              familySymbol.LookupParameter( "Manufacturer" ).Set( sManuf );
-              familySymbol.LookupParameter( "Description" ).Set( sDescription );
+              familySymbol.LookupParameter( "Type" )?.Set( sType );
+              familySymbol.LookupParameter( "Size" )?.Set( sSize );
+              familySymbol.LookupParameter( "Manufacturer" )?.Set( sManuf );
+              familySymbol.LookupParameter( "Description" )?.Set( sDescription );
 
               Parameter pParamUrl = familySymbol.LookupParameter( "URL" );
               Parameter pParamCost = familySymbol.LookupParameter( "Cost" );
@@ -518,10 +518,10 @@ namespace BranoRo
               Parameter pParamLossMethod = familySymbol.LookupParameter( "Loss Method" );
               Parameter pParamDetSheetLoc = familySymbol.LookupParameter( "Detail Sheet Location" );
 
-              familySymbol.LookupParameter( "Type" ).Set( sType );
-              familySymbol.LookupParameter( "Size" ).Set( sSize );
-              familySymbol.LookupParameter( "Manufacturer" ).Set( sManuf );
-              familySymbol.LookupParameter( "Description" ).Set( sDescription );
+              familySymbol.LookupParameter( "Type" )?.Set( sType );
+              familySymbol.LookupParameter( "Size" )?.Set( sSize );
+              familySymbol.LookupParameter( "Manufacturer" )?.Set( sManuf );
+              familySymbol.LookupParameter( "Description" )?.Set( sDescription );
 
               Parameter pParamUrl = familySymbol.LookupParameter( "URL" );
 

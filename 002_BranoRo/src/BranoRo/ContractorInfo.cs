@@ -62,7 +62,7 @@ namespace BranoRo
             if (pAddress2 != null) pAddress2.Set(m_sAddress2);
             if (pAddress3 != null) pAddress3.Set(m_sAddress3);
             if (pContName != null) pContName.Set(m_sContractorName);
-            if (pPhone    != null) pPhone.Set( m_sPhone + " x" + m_sExtension );
+            if (pPhone    != null) pPhone.Set( m_sPhone + (String.IsNullOrEmpty(m_sExtension) ? "" : " x" + m_sExtension) );
             if (pFax      != null) pFax.Set(m_sFAX);
             if (pEmail    != null) pEmail.Set(m_sEmail);
             if (pTitle    != null) pTitle.Set(m_sTitle);

@@ -86,10 +86,10 @@ namespace BranoRo
                     if (pSymbol != null)
                     {
                         setSizes(pSymbol, myOdbcReader);
-                        pSymbol.LookupParameter("Type").Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Type")));
-                        pSymbol.LookupParameter("Size").Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Size")));
-                        pSymbol.LookupParameter("Manufacturer").Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Manuf")));
-                        pSymbol.LookupParameter("Description").Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Description")));
+                        pSymbol.LookupParameter("Type")?.Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Type")));
+                        pSymbol.LookupParameter("Size")?.Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Size")));
+                        pSymbol.LookupParameter("Manufacturer")?.Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Manuf")));
+                        pSymbol.LookupParameter("Description")?.Set(myOdbcReader.GetString(myOdbcReader.GetOrdinal("Description")));
                         Parameter pURLParameter = pSymbol.LookupParameter("URL");
                         Parameter pCostParameter = pSymbol.LookupParameter("Cost");
                         Parameter pLossParameter = pSymbol.LookupParameter("Loss Method");
@@ -110,11 +110,11 @@ namespace BranoRo
                 FamilyInstance pFamInstance = AddAndOrientFamilyInstance(m_pDoc, "Creating " + sKind, sFamilyName, sFamilyTypeName, m_lConnectedEltIds, pointXYZ, iEltId,
                     myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationX")), myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationY")),
                     myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationZ")));
-                iTotalDrawn++;
                 if (pFamInstance == null)
                 {
                     continue;
                 }
+                iTotalDrawn++;
                 m_pContractInfo.SetContractorInfo(ref pFamInstance);
                 ElementId typeID;
                 Parameter pColorParameter = pFamInstance.LookupParameter("ColorMat");

@@ -71,10 +71,10 @@ namespace BranoRo
 						SetParameterValueString(familySymbol, "Nominal Radius 2", radius2);
 						SetParameterValueString(familySymbol, "Length 1", length1);
 						SetParameterValueString(familySymbol, "Length 2", length2);
-						familySymbol.LookupParameter("Type").Set(type);
-						familySymbol.LookupParameter("Size").Set(size);
-						familySymbol.LookupParameter("Manufacturer").Set(manufacturer);
-						familySymbol.LookupParameter("Description").Set(description);
+						familySymbol.LookupParameter("Type")?.Set(type);
+						familySymbol.LookupParameter("Size")?.Set(size);
+						familySymbol.LookupParameter("Manufacturer")?.Set(manufacturer);
+						familySymbol.LookupParameter("Description")?.Set(description);
 						Parameter urlParam = familySymbol.LookupParameter("URL");
 						Parameter costParam = familySymbol.LookupParameter("Cost");
 						Parameter lossMethodParam = familySymbol.LookupParameter("Loss Method");
@@ -307,10 +307,10 @@ namespace BranoRo
 							SetParameterValueString(familySymbol, "InletFlushLen2", inletFlushLen2);
 						}
 
-						familySymbol.LookupParameter("Type").Set(type);
-						familySymbol.LookupParameter("Size").Set(size);
-						familySymbol.LookupParameter("Manufacturer").Set(manufacturer);
-						familySymbol.LookupParameter("Description").Set(description);
+						familySymbol.LookupParameter("Type")?.Set(type);
+						familySymbol.LookupParameter("Size")?.Set(size);
+						familySymbol.LookupParameter("Manufacturer")?.Set(manufacturer);
+						familySymbol.LookupParameter("Description")?.Set(description);
 						Parameter urlParam = familySymbol.LookupParameter("URL");
 						Parameter costParam = familySymbol.LookupParameter("Cost");
 						Parameter lossMethodParam = familySymbol.LookupParameter("Loss Method");
@@ -566,10 +566,10 @@ namespace BranoRo
 						SetParameterValueString(familySymbol, "Length 1", length1);
 						SetParameterValueString(familySymbol, "Length 2", length2);
 						SetParameterValueString(familySymbol, "Length 3", length3);
-						familySymbol.LookupParameter("Type").Set(type);
-						familySymbol.LookupParameter("Size").Set(size);
-						familySymbol.LookupParameter("Manufacturer").Set(manufacturer);
-						familySymbol.LookupParameter("Description").Set(description);
+						familySymbol.LookupParameter("Type")?.Set(type);
+						familySymbol.LookupParameter("Size")?.Set(size);
+						familySymbol.LookupParameter("Manufacturer")?.Set(manufacturer);
+						familySymbol.LookupParameter("Description")?.Set(description);
 						Parameter urlParam = familySymbol.LookupParameter("URL");
 						Parameter costParam = familySymbol.LookupParameter("Cost");
 						Parameter lossMethodParam = familySymbol.LookupParameter("Loss Method");

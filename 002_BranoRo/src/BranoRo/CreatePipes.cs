@@ -90,10 +90,10 @@ namespace BranoRo {
                             SetParameterValueString(pSymbol, "Cpl Length 2", fCplLen2);
                             SetParameterValueString(pSymbol, "Body Length Half", Math.Abs(fBodyLen) / 2);
 
-                            pSymbol.LookupParameter("Type").Set(sRAType);
-                            pSymbol.LookupParameter("Size").Set(sRASize);
-                            pSymbol.LookupParameter("Manufacturer").Set(sRAManuf);
-                            pSymbol.LookupParameter("Description").Set(sRADesc);
+                            pSymbol.LookupParameter("Type")?.Set(sRAType);
+                            pSymbol.LookupParameter("Size")?.Set(sRASize);
+                            pSymbol.LookupParameter("Manufacturer")?.Set(sRAManuf);
+                            pSymbol.LookupParameter("Description")?.Set(sRADesc);
 
                             var pURLParameter = pSymbol.LookupParameter("URL");
                             var pCostParameter = pSymbol.LookupParameter("Cost");
@@ -267,10 +267,10 @@ namespace BranoRo {
                             SetParameterValueString(pSymbol, "Outlet Len 2", fOut1Len);
                             SetParameterValueString(pSymbol, "Nominal Radius 2", fNRad1);
 
-                            pSymbol.LookupParameter("Type").Set(sTType);
-                            pSymbol.LookupParameter("Size").Set(sTSize);
-                            pSymbol.LookupParameter("Manufacturer").Set(sTManuf);
-                            pSymbol.LookupParameter("Description").Set(sTDesc);
+                            pSymbol.LookupParameter("Type")?.Set(sTType);
+                            pSymbol.LookupParameter("Size")?.Set(sTSize);
+                            pSymbol.LookupParameter("Manufacturer")?.Set(sTManuf);
+                            pSymbol.LookupParameter("Description")?.Set(sTDesc);
 
                             var URLParam = pSymbol.LookupParameter("URL");
                             var CostParam = pSymbol.LookupParameter("Cost");
@@ -471,10 +471,10 @@ namespace BranoRo {
                             SetParameterValueString(pSymbol, "Nominal Radius 1", fNRad1);
                             SetParameterValueString(pSymbol, "Nominal Radius 2", fNRad2);
 
-                            pSymbol.LookupParameter("Type").Set(sCType);
-                            pSymbol.LookupParameter("Size").Set(sCSize);
-                            pSymbol.LookupParameter("Manufacturer").Set(sCManuf);
-                            pSymbol.LookupParameter("Description").Set(sCDesc);
+                            pSymbol.LookupParameter("Type")?.Set(sCType);
+                            pSymbol.LookupParameter("Size")?.Set(sCSize);
+                            pSymbol.LookupParameter("Manufacturer")?.Set(sCManuf);
+                            pSymbol.LookupParameter("Description")?.Set(sCDesc);
 
                             var URLParam = pSymbol.LookupParameter("URL");
                             var CostParam = pSymbol.LookupParameter("Cost");

@@ -217,6 +217,8 @@ namespace BranoRo
 								{
 									XYZ xyzCrossProd = xyzDirection.CrossProduct(c.CoordinateSystem.BasisZ);
 									xyzCrossProd = xyzCrossProd.Normalize();
+									if (xyzCrossProd.IsZeroLength())
+										xyzCrossProd = c.CoordinateSystem.BasisX;   // parallel or opposite: any axis across the connector
 
 									double dAngle = xyzDirection.AngleOnPlaneTo(
 										c.CoordinateSystem.BasisZ, xyzCrossProd);
@@ -251,6 +253,8 @@ namespace BranoRo
 								{
 									XYZ xyzCrossProd = xyzDirection.CrossProduct(c.CoordinateSystem.BasisZ);
 									xyzCrossProd = xyzCrossProd.Normalize();
+									if (xyzCrossProd.IsZeroLength())
+										xyzCrossProd = c.CoordinateSystem.BasisX;   // parallel or opposite: any axis across the connector
 
 									double dAngle = xyzDirection.AngleOnPlaneTo(
 										c.CoordinateSystem.BasisZ, xyzCrossProd);
@@ -296,7 +300,7 @@ namespace BranoRo
 						{
 							pCreatedFlex.get_Parameter(
 								BuiltInParameter.RBS_FLEXPIPE_DIAMETER).SetValueString(
-								((dInnerRadius * 2).ToString()) + "\"");
+								((dInnerRadius * 2).ToString(CultureInfo.InvariantCulture)) + "\"");
 						}
 
 						if (CapInstance1 != null || CapInstance2 != null)
@@ -429,10 +433,10 @@ namespace BranoRo
 								SetParameterValueString(pFamilySymbol, "Outside Radius", dFlangeRadius);
 							}
 
-							pFamilySymbol.LookupParameter("Type").Set(sType);
-							pFamilySymbol.LookupParameter("Size").Set(sSize);
-							pFamilySymbol.LookupParameter("Manufacturer").Set(sManufacturer);
-							pFamilySymbol.LookupParameter("Description").Set(sDescription);
+							pFamilySymbol.LookupParameter("Type")?.Set(sType);
+							pFamilySymbol.LookupParameter("Size")?.Set(sSize);
+							pFamilySymbol.LookupParameter("Manufacturer")?.Set(sManufacturer);
+							pFamilySymbol.LookupParameter("Description")?.Set(sDescription);
 							Parameter pURLParam = pFamilySymbol.LookupParameter("URL");
 							Parameter pCostParam = pFamilySymbol.LookupParameter("Cost");
 							Parameter pLossParam = pFamilySymbol.LookupParameter("Loss Method");
@@ -676,10 +680,10 @@ namespace BranoRo
 							SetParameterValueString(pFamilySymbol, "Length 3", dLength3);
 							SetParameterValueString(pFamilySymbol, "Length 4", dLength4);
 
-							pFamilySymbol.LookupParameter("Type").Set(sType);
-							pFamilySymbol.LookupParameter("Size").Set(sSize);
-							pFamilySymbol.LookupParameter("Manufacturer").Set(sManufacturer);
-							pFamilySymbol.LookupParameter("Description").Set(sDescription);
+							pFamilySymbol.LookupParameter("Type")?.Set(sType);
+							pFamilySymbol.LookupParameter("Size")?.Set(sSize);
+							pFamilySymbol.LookupParameter("Manufacturer")?.Set(sManufacturer);
+							pFamilySymbol.LookupParameter("Description")?.Set(sDescription);
 							Parameter pURLParam = pFamilySymbol.LookupParameter("URL");
 							Parameter pCostParam = pFamilySymbol.LookupParameter("Cost");
 							Parameter pLossParam = pFamilySymbol.LookupParameter("Loss Method");

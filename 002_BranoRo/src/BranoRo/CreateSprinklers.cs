@@ -130,10 +130,10 @@ namespace BranoRo
                             FamilySymbol pTypeSource = GetFamilySymbolAndType(sSymbolFamily, sFamilyTypeName, m_pDoc);
                             SetParameterValueString(pTypeSource, "SprTotalLen", TotalLength);
                             SetParameterValueString(pTypeSource, "Radius", dRadius);
-                            pTypeSource.LookupParameter("Type").Set(sTypeName);
-                            pTypeSource.LookupParameter("Size").Set(sSize);
-                            pTypeSource.LookupParameter("Manufacturer").Set(sManufName);
-                            pTypeSource.LookupParameter("Description").Set(sDescription);
+                            pTypeSource.LookupParameter("Type")?.Set(sTypeName);
+                            pTypeSource.LookupParameter("Size")?.Set(sSize);
+                            pTypeSource.LookupParameter("Manufacturer")?.Set(sManufName);
+                            pTypeSource.LookupParameter("Description")?.Set(sDescription);
                             Parameter urlParm = pTypeSource.LookupParameter("URL");
                             Parameter costParm = pTypeSource.LookupParameter("Cost");
                             Parameter orificeParm = pTypeSource.LookupParameter("Orifice");
@@ -161,7 +161,7 @@ namespace BranoRo
                             }
                             if (tempRateParm != null)
                             {
-                                tempRateParm.SetValueString(dTempRating.ToString() + "\u00B0F");
+                                tempRateParm.SetValueString(dTempRating.ToString(CultureInfo.InvariantCulture) + "\u00B0F");
                             }
                             if (responseParm != null)
                             {
@@ -372,13 +372,12 @@ namespace BranoRo
                                 }
                                 if (eRevitSymbol.HasFlag(SHAPE_MASK.SM_FilledInnerTriangle))
                                 {
-                                    Line pLine = Line.CreateBound(xyzPoints[8], xyzPoints[10]);
-                                    pSingleCurveConnectors.Add(pLine);
-                                    pLine = Line.CreateBound(xyzPoints[10], xyzPoints[12]);
-                                    pSingleCurveConnectors.Add(pLine);
-                                    pLine = Line.CreateBound(xyzPoints[12], xyzPoints[8]);
-                                    pSingleCurveConnectors.Add(pLine);
                                     CurveLoop pNewCurveLoop = new CurveLoop();
+                                    Line pLine = Line.CreateBound(xyzPoints[8], xyzPoints[10]);
+                                    pNewCurveLoop.Append(pLine);
+                                    pLine = Line.CreateBound(xyzPoints[10], xyzPoints[12]);
+                                    pNewCurveLoop.Append(pLine);
+                                    pLine = Line.CreateBound(xyzPoints[12], xyzPoints[8]);
                                     pNewCurveLoop.Append(pLine);
                                     pCurveLoopConnectors.Add(pNewCurveLoop);
                                 }

@@ -92,6 +92,10 @@ namespace BranoRo
                 MessageBox.Show(e.Message);
                 return null;
             }
+            finally
+            {
+                appRoot.Close();
+            }
         }
     }
 }

@@ -166,6 +166,7 @@ namespace BranoRo
 
                     m_bInitOk = true;
                 }
+                pReader.Close();
             }
             catch (Exception e)
             {

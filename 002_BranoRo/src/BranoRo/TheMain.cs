@@ -273,8 +273,9 @@ namespace BranoRo
 		    InstanceBinding binding = pApp.Create.NewInstanceBinding(cats);
 	
             // enumerates through all parameters defs in group and adds to sprinkler category
-            foreach (Autodesk.Revit.DB.Definition pDef in pSprinkGroup.Definitions)
-                pDoc.ParameterBindings.Insert(pDef, binding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL );
+            if (pSprinkGroup != null)
+                foreach (Autodesk.Revit.DB.Definition pDef in pSprinkGroup.Definitions)
+                    pDoc.ParameterBindings.Insert(pDef, binding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL );
 
 
 		    // Fitting Parameters
@@ -294,8 +295,9 @@ namespace BranoRo
 		    binding = pApp.Create.NewInstanceBinding(fittingCats);
 
 		    // enumerates through all parameters defs in group and adds to the fitting category
-		    foreach( Autodesk.Revit.DB.Definition pDef in pFittingGroup.Definitions )
-			    pDoc.ParameterBindings.Insert(pDef, binding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL);
+		    if (pFittingGroup != null)
+		        foreach( Autodesk.Revit.DB.Definition pDef in pFittingGroup.Definitions )
+			        pDoc.ParameterBindings.Insert(pDef, binding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL);
 
 
 
@@ -306,8 +308,9 @@ namespace BranoRo
             pipecats.Insert(pDoc.Settings.Categories.get_Item(BuiltInCategory.OST_PipeCurves));       
             InstanceBinding pipeBinding = pApp.Create.NewInstanceBinding(pipecats);
 
-            foreach (Autodesk.Revit.DB.Definition pDef in pPipeGroup.Definitions)
-                pDoc.ParameterBindings.Insert(pDef, pipeBinding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL);
+            if (pPipeGroup != null)
+                foreach (Autodesk.Revit.DB.Definition pDef in pPipeGroup.Definitions)
+                    pDoc.ParameterBindings.Insert(pDef, pipeBinding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL);
 
             // 
             // ACCESSORY PARAMETERS
@@ -324,8 +327,9 @@ namespace BranoRo
             Autodesk.Revit.DB.TypeBinding typeBinding = pApp.Create.NewTypeBinding(accessoryCats);
 
             // enumerates through all parameters defs in group and adds to accessory group
-            foreach (Autodesk.Revit.DB.Definition pDef in accessoryGroup.Definitions)
-                pDoc.ParameterBindings.Insert(pDef, typeBinding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL);
+            if (accessoryGroup != null)
+                foreach (Autodesk.Revit.DB.Definition pDef in accessoryGroup.Definitions)
+                    pDoc.ParameterBindings.Insert(pDef, typeBinding, Autodesk.Revit.DB.BuiltInParameterGroup.PG_MECHANICAL);
 
     
         }

@@ -266,8 +266,10 @@ namespace MepRevitExport
                     m_odaCurrentAdaptor = pipesDataAdapter;
                     pipesDataAdapter.Update(pipesDataSet);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    if (!m_bCancelled)
+                        AutoCloseMessageBox(ex.Message);
                 }
             }
         }

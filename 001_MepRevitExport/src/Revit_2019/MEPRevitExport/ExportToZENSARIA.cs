@@ -456,6 +456,7 @@ namespace MepRevitExport
             XYZ tNewPoint = exInfo.m_tModelXForm.OfPoint(fittingPoint.Point);
 
             int nBranchEltID = 0;
+            int nBranchEltID2 = 0;
             double dLeftRadius = 0;
             double dRightRadius = 1;
 
@@ -481,6 +482,10 @@ namespace MepRevitExport
                         if (curr.IsConnectedTo(u) && nBranchEltID == 0)
                         {
                             nBranchEltID = u.Owner.Id.IntegerValue;
+                        }
+                        else if (curr.IsConnectedTo(u) && nBranchEltID2 == 0)
+                        {
+                            nBranchEltID2 = u.Owner.Id.IntegerValue;
                         }
                     }
                 }
@@ -538,7 +543,7 @@ namespace MepRevitExport
             rowItem[1] = tNewPoint.Y;
             rowItem[2] = tNewPoint.Z;
             rowItem[3] = nBranchEltID;
-            rowItem[4] = nBranchEltID;
+            rowItem[4] = nBranchEltID2;
             rowItem[5] = curFitting.Id.IntegerValue;
             rowItem[6] = strFittingShape;
             rowItem[7] = strMfgFitting;

@@ -132,7 +132,7 @@ namespace MepRevitExport
                     conn.Open ();
                 } catch (Exception e) {
                     AutoCloseMessageBox(e.Message);
-
+                    return;
                 }
                 // check to see if the Settings table exists
                 bool lTableExists;
@@ -168,7 +168,8 @@ namespace MepRevitExport
                         createComand.ExecuteNonQuery ();
                         createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerSensor', 'Sensors')";
                         createComand.ExecuteNonQuery ();
-                    } catch {
+                    } catch (Exception e) {
+                        AutoCloseMessageBox(e.Message);
                     }
                 }
 
@@ -205,7 +206,8 @@ namespace MepRevitExport
                         cmd.CommandText = "UPDATE Settings SET VarValue = ? WHERE VarName = 'LayerSensor'";
                         cmd.Parameters[0].Value = m_LayerNames.SensorLayerName () ?? "";
                         cmd.ExecuteNonQuery ();
-                    } catch {
+                    } catch (Exception e) {
+                        AutoCloseMessageBox(e.Message);
                     }
                 }
 
@@ -275,7 +277,7 @@ namespace MepRevitExport
 
             GetLinkedDocuments(document);
 
-            FilteredElementCollector instCollector = new FilteredElementCollector(document, document.ActiveView.Id);
+            FilteredElementCollector instCollector = document.ActiveView != null ? new FilteredElementCollector(document, document.ActiveView.Id) : new FilteredElementCollector(document);
             instCollector.OfClass(typeof(RevitLinkInstance));
 
             // build the container, starting with the top level model then check for others
@@ -389,7 +391,8 @@ namespace MepRevitExport
                     conn.Open ();
                 } catch (Exception ex) {
                     AutoCloseMessageBox(ex.Message);
-
+                    CloseProgressDialog();
+                    return Result.Failed;
                 }
                 // open a transaction so we don't commit until we're done
                 OdbcTransaction transaction = conn.BeginTransaction ();

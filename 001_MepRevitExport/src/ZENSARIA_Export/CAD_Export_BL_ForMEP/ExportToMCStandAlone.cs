@@ -453,8 +453,10 @@ namespace MepRevitExport
                     m_odaCurrentAdaptor = odaStrainerAdaptor;
                     odaStrainerAdaptor.Update(dsStrainer);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    if (!m_bCancelled)
+                        AutoCloseMessageBox(ex.Message);
                 }
             }
         }
@@ -537,7 +539,7 @@ namespace MepRevitExport
             {
                 string MANU = "";
                 Parameter manuAttribute = curFitting.LookupParameter("Manufacturer");
-                Parameter descAttribute = curFitting.LookupParameter("Manufacturer");
+                Parameter descAttribute = curFitting.LookupParameter("Description");
                 Parameter angleAttribute = curFitting.LookupParameter("Ang");
                 Parameter descAttribute2 = curFitting.LookupParameter("Description");
                 Parameter asslyAttribute = curFitting.LookupParameter("Assembly Code");

@@ -104,9 +104,11 @@ namespace MepRevitExport
 					m_odaCurrentAdaptor = daSprAdapter;
 					daSprAdapter.Update(dsSprites);
 				}
-				catch
+				catch (Exception ex)
 				{
 					// probably was rolled back due to cancellation.
+					if (!m_bCancelled)
+						AutoCloseMessageBox(ex.Message);
 					return;
 				}
 			}
@@ -203,7 +205,7 @@ namespace MepRevitExport
 			Parameter assY = curFitting.LookupParameter("Assembly Code");
 			if (desc != null)
 				strFitDesc = desc.AsString();
-			if (strFitDesc == "")
+			if (String.IsNullOrEmpty(strFitDesc))
 				strFitDesc = curFitting.Symbol.Family.Name;
 
 			string strFitFinish = curFitting.StructuralMaterialType.ToString();
@@ -488,9 +490,11 @@ namespace MepRevitExport
 					m_odaCurrentAdaptor = daColorAdapter;
 					daColorAdapter.Update(dsColors);
 				}
-				catch
+				catch (Exception ex)
 				{
 					// probably was rolled back due to cancellation.
+					if (!m_bCancelled)
+						AutoCloseMessageBox(ex.Message);
 					return;
 				}
 			}
@@ -526,9 +530,11 @@ namespace MepRevitExport
 					m_odaCurrentAdaptor = daLayerAdapter;
 					daLayerAdapter.Update(dsLayers);
 				}
-				catch
+				catch (Exception ex)
 				{
 					// probably was rolled back due to cancellation.
+					if (!m_bCancelled)
+						AutoCloseMessageBox(ex.Message);
 					return;
 				}
 			}

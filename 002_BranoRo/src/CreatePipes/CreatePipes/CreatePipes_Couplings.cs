@@ -121,12 +121,12 @@ namespace BranoRo
                         SetParameterValueString(fsEndPrep, "EndPrepLen", fEndPrepLength);
                         SetParameterValueString(fsEndPrep, "EndPrepRad", fEndPrepRadius);
 
-                        fsEndPrep.LookupParameter("Type").Set(sType);
-                        fsEndPrep.LookupParameter("Size").Set(sSize);
-                        fsEndPrep.LookupParameter("Made-On").Set(sMadeOn);
-                        fsEndPrep.LookupParameter("End Prep").Set(sEndPrep);
-                        fsEndPrep.LookupParameter("Manufacturer").Set(sManuf);
-                        fsEndPrep.LookupParameter("Description").Set(sDescription);
+                        fsEndPrep.LookupParameter("Type")?.Set(sType);
+                        fsEndPrep.LookupParameter("Size")?.Set(sSize);
+                        fsEndPrep.LookupParameter("Made-On")?.Set(sMadeOn);
+                        fsEndPrep.LookupParameter("End Prep")?.Set(sEndPrep);
+                        fsEndPrep.LookupParameter("Manufacturer")?.Set(sManuf);
+                        fsEndPrep.LookupParameter("Description")?.Set(sDescription);
 
                         Parameter pURL = fsEndPrep.LookupParameter("URL");
                         Parameter pLossMethod = fsEndPrep.LookupParameter("Loss Method");
@@ -283,7 +283,7 @@ namespace BranoRo
                             ElementId pipingSystemType = fec.FirstElementId();
                             ElementId level = GetLevelId(m_pDoc);
                             tempPipeCreation = Pipe.Create(m_pDoc, pipingSystemType, eltPipe.PipeType.Id, level, xyzOffsetLocationStart, xyzOffsetLocationEnd);
-                            tempPipeCreation.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).SetValueString((fOutletRadius * 2).ToString() + "\"");
+                            tempPipeCreation.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).SetValueString((fOutletRadius * 2).ToString(CultureInfo.InvariantCulture) + "\"");
 
                             Connector closestPoint = null;
                             Double fTempClosestDist = Double.MaxValue;
@@ -437,7 +437,7 @@ namespace BranoRo
                                         eltRevitClosestConnector = closestConnector;
                                         foreach (Connector c2 in GetConnectors(eltPrep))
                                         {
-                                            if (c2.IsConnected)
+                                            if (c2.IsConnected || eltRevitClosestConnector == null)
                                                 continue;
 
                                             if (xyzClosestPointRef != null)
@@ -598,10 +598,10 @@ namespace BranoRo
                         Double fWidth = fWidthHalf * 2; //Double the width because it is a radius
                         SetParameterValueString(fsSymbol, "Cpl Width", fWidth);
 
-                        fsSymbol.LookupParameter("Type").Set(sType);
-                        fsSymbol.LookupParameter("Size").Set(sSize);
-                        fsSymbol.LookupParameter("Manufacturer").Set(sManuf);
-                        fsSymbol.LookupParameter("Description").Set(sDescription);
+                        fsSymbol.LookupParameter("Type")?.Set(sType);
+                        fsSymbol.LookupParameter("Size")?.Set(sSize);
+                        fsSymbol.LookupParameter("Manufacturer")?.Set(sManuf);
+                        fsSymbol.LookupParameter("Description")?.Set(sDescription);
 
                         Parameter pURL = fsSymbol.LookupParameter("URL");
                         Parameter pCost = fsSymbol.LookupParameter("Cost");

@@ -79,11 +79,11 @@ namespace BranoRo
 
                             SetParameterValueString(pCapFamilySymbol, "Nominal Radius", nominalRadius);
                             SetParameterValueString(pCapFamilySymbol, "Cap Length", capLength);
-                            pCapFamilySymbol.LookupParameter("Type").Set(Type);
-                            pCapFamilySymbol.LookupParameter("Manufacturer").Set(Manuf);
-                            pCapFamilySymbol.LookupParameter("Size").Set(Size);
+                            pCapFamilySymbol.LookupParameter("Type")?.Set(Type);
+                            pCapFamilySymbol.LookupParameter("Manufacturer")?.Set(Manuf);
+                            pCapFamilySymbol.LookupParameter("Size")?.Set(Size);
 
-                            pCapFamilySymbol.LookupParameter("Description").Set(Description);
+                            pCapFamilySymbol.LookupParameter("Description")?.Set(Description);
 
                             Parameter param0 = pCapFamilySymbol.LookupParameter("URL");
                             Parameter param1 = pCapFamilySymbol.LookupParameter("Cost");
@@ -156,7 +156,7 @@ namespace BranoRo
                                         thisconnector = c;
                                     }
 
-                                    if ((!m_pCreationConfig.bStrictConn) || (thisconnector.Origin.IsAlmostEqualTo(connectorConnectedto.Origin, FUZZYZERO)))
+                                    if (thisconnector != null && ((!m_pCreationConfig.bStrictConn) || (thisconnector.Origin.IsAlmostEqualTo(connectorConnectedto.Origin, FUZZYZERO))))
                                     {
                                         double angle = (connectorConnectedto.CoordinateSystem.BasisZ * -1).AngleTo(thisconnector.CoordinateSystem.BasisZ);
                                         if (angle < pipeSettings.ConnectorTolerance)
@@ -222,7 +222,7 @@ namespace BranoRo
                         FamilyName = drElbows.GetString(drElbows.GetOrdinal("FamilyName"));
                     }
                     String FamilyTypeName = "";
-                    if (!drElbows.IsDBNull(drElbows.GetOrdinal("FamilyName")))
+                    if (!drElbows.IsDBNull(drElbows.GetOrdinal("FamilyTypeName")))
                     {
                         FamilyTypeName = drElbows.GetString(drElbows.GetOrdinal("FamilyTypeName"));
                     }
@@ -283,10 +283,10 @@ namespace BranoRo
                             Parameter param0 = pElbowFamilySymbol.LookupParameter("URL");
                             Parameter param1 = pElbowFamilySymbol.LookupParameter("Cost");
 
-                            pElbowFamilySymbol.LookupParameter("Type").Set(Type);
-                            pElbowFamilySymbol.LookupParameter("Size").Set(Size);
-                            pElbowFamilySymbol.LookupParameter("Manufacturer").Set(Manuf);
-                            pElbowFamilySymbol.LookupParameter("Description").Set(Description);
+                            pElbowFamilySymbol.LookupParameter("Type")?.Set(Type);
+                            pElbowFamilySymbol.LookupParameter("Size")?.Set(Size);
+                            pElbowFamilySymbol.LookupParameter("Manufacturer")?.Set(Manuf);
+                            pElbowFamilySymbol.LookupParameter("Description")?.Set(Description);
 
                             Parameter param2 = pElbowFamilySymbol.LookupParameter("Loss Method");
                             Parameter param3 = pElbowFamilySymbol.LookupParameter("Detail Sheet Location");

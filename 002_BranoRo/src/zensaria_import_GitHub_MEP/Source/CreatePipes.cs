@@ -352,7 +352,8 @@ namespace BranoRo
                                             eleIDs.Add(ele.Id);
                                         }
                                     }
-                                    v.HideElements(eleIDs);
+                                    if (eleIDs.Count() != 0)
+                                        v.HideElements(eleIDs);
                                 }
                             }
                         }
@@ -361,11 +362,19 @@ namespace BranoRo
                     {
                         trans.Commit();
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-
+                        tr.RollBack();
+                        CloseProgressDialog();
+                        MessageBox.Show(e.Message);
+                        return Result.Failed;
                     }
                 }
+            }
+            else
+            {
+                tr.RollBack();
+                return Result.Failed;
             }
 
             SetInitialView(commandData);

@@ -95,7 +95,7 @@ namespace MepRevitExport
                       || it.Category.Name == "Wall Tags")
                         rowItems[3] = it.TagText;
                     else
-                        rowItems[3] = el.Name;
+                        rowItems[3] = el != null ? el.Name : it.TagText;
 
                     rowItems[4] = 0.01041666666;
                     rowItems[5] = 1.0;
@@ -181,7 +181,7 @@ namespace MepRevitExport
 
                     // If the name ends with the number, cut the number off and put it on its own line below the name.
                     int pos = newName.LastIndexOf(newNumber);
-                    if (pos >= 0)
+                    if (pos >= 0 && newNumber != "")
                     {
                         newName = newName.Remove(pos);
                         newName = newName + "\n" + newNumber;
@@ -287,7 +287,7 @@ namespace MepRevitExport
                     rowItems[1] = point.Y;
                     rowItems[2] = point.Z;
                     rowItems[3] = it.Text;
-                    rowItems[4] = w;
+                    rowItems[4] = it.Height;
                     rowItems[5] = it.BaseDirection.X;
                     rowItems[6] = it.BaseDirection.Y;
                     rowItems[7] = it.BaseDirection.Z;
@@ -406,7 +406,7 @@ namespace MepRevitExport
             {
                 m_odaCurrentAdaptor = oda;
                 try { oda.Update(ds); }
-                catch { }
+                catch (Exception ex) { if (!m_bCancelled) AutoCloseMessageBox(ex.Message); }
             }
 
         }
@@ -470,8 +470,10 @@ namespace MepRevitExport
                 {
                     oda.Update(ds);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    if (!m_bCancelled)
+                        AutoCloseMessageBox(ex.Message);
                 }
             }
         }

@@ -28,6 +28,7 @@ using System.Data;
 using System.Data.Odbc;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Form = System.Windows.Forms.Form;
 
 using Point = System.Drawing.Point;
 using Line = Autodesk.Revit.DB.Line;
@@ -160,6 +161,8 @@ namespace MepRevitExport
                         XYZ startArc = arcPoints.First<XYZ>();
                         XYZ endArc = arcPoints.Last<XYZ>();
                         XYZ cenArc = arc.Center;
+                        XYZ xDirArc = arc.XDirection;
+                        XYZ normalArc = arc.Normal;
 
                         // Transform for Inplace families
                         if (sFilter == "")
@@ -167,18 +170,20 @@ namespace MepRevitExport
                             startArc = exInfo.m_tModelXForm.OfPoint(arcPoints.First());
                             endArc = exInfo.m_tModelXForm.OfPoint(arcPoints.Last()); ;
                             cenArc = exInfo.m_tModelXForm.OfPoint(arc.Center);
+                            xDirArc = exInfo.m_tModelXForm.OfVector(arc.XDirection);
+                            normalArc = exInfo.m_tModelXForm.OfVector(arc.Normal);
                         }
 
                         XYZ v1 = startArc - cenArc;
                         XYZ v2 = endArc - cenArc;
-                        double rad = v1.AngleTo(v2);
+                        double rad = v1.AngleOnPlaneTo(v2, normalArc);
                         if (FuzzyEquals(v1, v2))
                         {
                             rad = 2 * System.Math.PI;
                         }
 
                         arcsDataRow.ItemArray = new object[]{cenArc.X, cenArc.Y, cenArc.Z,
-arc.XDirection.X, arc.YDirection.Y,-arc.YDirection.X, arc.Normal.X, arc.Normal.Y, arc.Normal.Z, rad, arc.Radius,  eltid.IntegerValue, lColorID};
+xDirArc.X, xDirArc.Y, xDirArc.Z, normalArc.X, normalArc.Y, normalArc.Z, rad, arc.Radius,  eltid.IntegerValue, lColorID};
 
                         arcsDataSet.Tables[0].Rows.Add(arcsDataRow);
                         m_iArcCount++;
@@ -431,6 +436,7 @@ arc.XDirection.X, arc.YDirection.Y,-arc.YDirection.X, arc.Normal.X, arc.Normal.Y
 
                             if (ExportOptions.FastGeometryExport)
                             {
+                                Array.Resize(ref meshBytes, (int)pos);
                                 triangleDataRow["Data"] = meshBytes;
                                 triangleDataSet.Tables[0].Rows.Add(triangleDataRow);
                                 m_iTriCount++;

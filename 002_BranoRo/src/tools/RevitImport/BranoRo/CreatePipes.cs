@@ -315,10 +315,10 @@ namespace BranoRo
                             }
                             SetParameterValueString(pSym, "Run 2 Radius", dRun2Radius);
 
-                            pSym.LookupParameter("Type").Set(sType);
-                            pSym.LookupParameter("Size").Set(sSize);
-                            pSym.LookupParameter("Manufacturer").Set(sManufacturer);
-                            pSym.LookupParameter("Description").Set(sDescription);
+                            pSym.LookupParameter("Type")?.Set(sType);
+                            pSym.LookupParameter("Size")?.Set(sSize);
+                            pSym.LookupParameter("Manufacturer")?.Set(sManufacturer);
+                            pSym.LookupParameter("Description")?.Set(sDescription);
 
                             Parameter isURLParameter = pSym.LookupParameter("URL");
                             Parameter isCostParameter = pSym.LookupParameter("Cost");
@@ -502,7 +502,7 @@ namespace BranoRo
 
                             if (isCrossMemCeLen != null)
                             {
-                                isCrossMemCeLen.SetValueString(dCrossMemberCenLen.ToString() + "\"");
+                                isCrossMemCeLen.SetValueString(dCrossMemberCenLen.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\"");
                             }
                             else
                             {
@@ -512,7 +512,7 @@ namespace BranoRo
 
                             if (isRodVertLen != null)
                             {
-                                isRodVertLen.SetValueString(dRodLen.ToString() + "\"");
+                                isRodVertLen.SetValueString(dRodLen.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\"");
                             }
                             else
                             {
@@ -524,10 +524,10 @@ namespace BranoRo
                             SetParameterValueString(pSym, "FastenerRad", dFastenerRad);
                             SetParameterValueString(pSym, "FastenerHorizOffset", dFastenerHorizOffset);
 
-                            pSym.LookupParameter("Type").SetValueString(sType);
-                            pSym.LookupParameter("Size").SetValueString(sSize);
-                            pSym.LookupParameter("Manufacturer").SetValueString(sManufacturer);
-                            pSym.LookupParameter("Description").SetValueString(sDescription);
+                            pSym.LookupParameter("Type")?.Set(sType);
+                            pSym.LookupParameter("Size")?.Set(sSize);
+                            pSym.LookupParameter("Manufacturer")?.Set(sManufacturer);
+                            pSym.LookupParameter("Description")?.Set(sDescription);
 
                             Parameter isURLParameter = pSym.LookupParameter("URL");
                             Parameter isCostParameter = pSym.LookupParameter("Cost");
@@ -674,10 +674,10 @@ namespace BranoRo
                                 SetParameterValueString(pSym, "Ubolt Radius", dUboltRad);
                             }
 
-                            pSym.LookupParameter("Type").Set(sType);
-                            pSym.LookupParameter("Size").Set(sSize);
-                            pSym.LookupParameter("Manufacturer").Set(sManufacturer);
-                            pSym.LookupParameter("Description").Set(sDescription);
+                            pSym.LookupParameter("Type")?.Set(sType);
+                            pSym.LookupParameter("Size")?.Set(sSize);
+                            pSym.LookupParameter("Manufacturer")?.Set(sManufacturer);
+                            pSym.LookupParameter("Description")?.Set(sDescription);
 
                             Parameter isURLParameter = pSym.LookupParameter("URL");
                             Parameter isCostParameter = pSym.LookupParameter("Cost");

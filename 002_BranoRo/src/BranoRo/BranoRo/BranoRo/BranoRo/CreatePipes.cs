@@ -274,8 +274,11 @@ namespace BranoRo
                                 }
                                 catch
                                 {
+                                    // a name Revit refuses for another reason than a grid having it: the grid keeps its own
+                                    if (!new FilteredElementCollector(m_pDoc).OfClass(typeof(Grid)).Any(g => g.Name == sBubbleText))
+                                        break;
                                     if (lIncrementor > 0)
-                                        sBubbleText = sBubbleText.Remove(sBubbleText.Length - 1);
+                                        sBubbleText = sBubbleText.Remove(sBubbleText.Length - (lIncrementor - 1).ToString().Length);
 
                                     sBubbleText += lIncrementor;
                                     lIncrementor++;
