@@ -1,594 +1,510 @@
-#region Namespaces
-
 using System;
-using System.Data.Odbc;
+using System.Collections.Generic;
+using System.Linq;
+using System.Drawing;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using Element = Autodesk.Revit.DB.Element;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB.Plumbing;
 
-#endregion
+using System.Threading;
+using System.Data.Odbc;
+using System.ComponentModel;
+using System.Collections;
 
-namespace BranoRo {
-    public partial class CreatePipes : IExternalCommand {
-        private long CreateReducerAdapter(OdbcCommand odbcCommandRedAdap, XYZ xyzOriginOffset) {
-            long iTotalReducerAdaptersDrawn = 0;
-            ElementId typeID = null;
 
-            if (m_pCreationConfig.bCancelled) {
-                return -1;
+namespace BranoRo
+{
+	[Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual), Regeneration(Autodesk.Revit.Attributes.RegenerationOption.Manual)]
+	public partial class CreatePipes : IExternalCommand
+    {
+		[DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+		private static extern int SetWindowText(IntPtr hWnd, string lpString);
+		[DllImport("user32.dll", SetLastError = true)]
+		private static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, string lpszClass, string lpszWindow);
+		[DllImport("ODBCCP32.DLL", ExactSpelling = true, CharSet = CharSet.Auto, SetLastError = true)]
+		private static extern bool SQLConfigDataSource(int hwndParent, int fRequest, string lpszDriver, string lpszAttributes);
+		[DllImport("odbccp32", CharSet = CharSet.Auto)]
+		private static extern SQL_RETURN_CODE SQLInstallerError(int iError, ref int pfErrorCode, StringBuilder lpszErrorMsg, int cbErrorMsgMax, ref int pcbErrorMsg);
+
+		public IEnumerable<Segment> m_pipeSegments;
+		public IEnumerable<PipeType> m_pipeTypes;
+
+        private Document m_pDoc;
+        private UIApplication m_pUIApp;
+        private IntPtr m_pRevitHandle;
+        private DateTime m_pDateVersion;
+        private long m_iCurrent;
+        private Dictionary<long, long> m_lConnectedEltIds;
+
+        private ContractorInfo m_pContractInfo;
+
+        private static CreationConfig m_pCreationConfig;
+
+		private ProgressForm m_pProgressDialog;
+		private BackgroundWorker m_pBackgroundWorker;
+		private static string m_sProgress;
+
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            m_pUIApp = commandData.Application;
+            m_pDoc = m_pUIApp.ActiveUIDocument.Document;
+
+            m_iProgress = 0.0f;
+            m_sProgress = "";
+
+            m_pRevitHandle = Process.GetCurrentProcess().MainWindowHandle;
+
+            m_pCreationConfig = new CreationConfig();
+            m_lConnectedEltIds = new Dictionary<long, long>();
+
+            PipeSettings pipeSettings = PipeSettings.GetPipeSettings(m_pDoc);
+
+            // Create cancellation token
+            var cts = new CancellationTokenSource();
+
+            if (!Directory.Exists(m_pCreationConfig.sFamilyFolderPath))
+            {
+                TaskDialog.Show("Missing path", "Could not find the folder " + m_pCreationConfig.sFamilyFolderPath +
+                    " containing the family files");
+
+                return Result.Failed;
             }
 
-            var psSettings = PipeSettings.GetPipeSettings(m_pDoc);
-            var myOdbcReader = odbcCommandRedAdap.ExecuteReader();
-            m_sProgress = "Progress: Starting Reducer/Adapters";
-            SetStatusText(m_pRevitHandle, m_sProgress);
-            UpdateProgressDialog();
-            while (myOdbcReader.Read() && !m_pCreationConfig.bCancelled) {
-                if (myOdbcReader.IsDBNull(myOdbcReader.GetOrdinal("FamilyName")) == false) {
-                    //Element Properties
-                    var fPointX = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationX")) +
-                                  xyzOriginOffset.X;
-                    var fPointY = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationY")) +
-                                  xyzOriginOffset.Y;
-                    var fPointZ = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationZ")) +
-                                  xyzOriginOffset.Z;
+            // check for active project
+            if (m_pUIApp.ActiveUIDocument == null)
+            {
+                TaskDialog.Show("No Project Loaded", "Open a project before running the import command");
 
-                    var iEltId = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("EltId"));
-                    var iColorID = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("ColorID"));
+                return Result.Failed;
+            }
 
-                    //ODBC data must be read sequentially.  Column index do not matter, just order of setting up query statement
-                    var iConnector1 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect1"));
-                    var iConnector2 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect2"));
+            // if there isn't an active level, create one
+            if (m_pDoc.ActiveView.GenLevel == null)
+            {
+                Transaction levelTransaction = new Transaction(m_pDoc, "Create level.");
+                levelTransaction.Start();
 
-                    var sRAType = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Type"));
-                    var sRAManuf = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Manuf"));
-                    myOdbcReader.GetString(myOdbcReader.GetOrdinal("Finish"));
-                    var sRADesc = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Description"));
+                // this creates a level at height 0
+                m_pDoc.Create.NewLevel(0);
 
-                    var sRAFamilyName = myOdbcReader.GetString(myOdbcReader.GetOrdinal("FamilyName"));
-                    var sRAFamilyTypeName =
-                        myOdbcReader.GetString(myOdbcReader.GetOrdinal("FamilyTypeName"));
-                    var sRASize = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Size"));
+                levelTransaction.Commit();
+            }
 
-                    var fRAOrientY = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationX"));
-                    var fRAOrientP = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationY"));
-                    var fRAOrientR = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationZ"));
+            TransactionGroup tr = new TransactionGroup(m_pDoc, "Import AutoSPRINK elements.");
+            tr.Start();
 
-                    //Family instace properties
-                    var fCplLen1 = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("CplLen1"));
-                    var fCplLen2 = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("CplLen2"));
+            // Show the file selection dialog
+            string sDataSource;
+            string sMDBFilename;
+            if (GetFileToImport(out sDataSource, out sMDBFilename) == false)
+            {
+                // They chose to the cancel the File open
+                tr.RollBack();
+                return Result.Cancelled;
+			}
 
-                    var fNRad1 = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("NominalRad1"));
-                    var fNRad2 = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("NominalRad2"));
+			PipeType sprinkleyPipeTypeFirst = (PipeType)(new FilteredElementCollector(m_pDoc).OfClass(typeof(PipeType)).FirstElement() as PipeType);
 
-                    var fBodyLen = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("BodyLen"));
+            // Grab the insertion Point
+            XYZ xyzInsertPt = new XYZ(0, 0, 0);
+            ProjectPosition projectPosition = m_pDoc.ActiveProjectLocation.get_ProjectPosition(xyzInsertPt);
+            XYZ xyzOriginOffset = new Autodesk.Revit.DB.XYZ();
 
-                    var fCost = 0.0;
+            InsertionPointDlg dlgPt = new InsertionPointDlg(
+                UnitFormatUtils.Format(m_pDoc.GetUnits(), UnitType.UT_Length, projectPosition.EastWest, false, false),
+                UnitFormatUtils.Format(m_pDoc.GetUnits(), UnitType.UT_Length, projectPosition.NorthSouth, false, false),
+                UnitFormatUtils.Format(m_pDoc.GetUnits(), UnitType.UT_Length, projectPosition.Elevation, false, false));
 
-                    m_iCurrent++;
-                    m_iProgress = (float) m_iCurrent / m_iTotal * 100;
-                    m_sProgress = "Progress: " + m_iProgress.ToString("##.##", CultureInfo.InvariantCulture) +
-                                  "%   Importing: Reducer/Adapter, ID: " + iEltId;
+            if (dlgPt.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                if (dlgPt.radio_shared.Checked == true)
+                {
+                    xyzOriginOffset = new Autodesk.Revit.DB.XYZ(0, 0, 0);
+                }
+                else
+                {
+                    xyzOriginOffset = new Autodesk.Revit.DB.XYZ(
+                        -projectPosition.EastWest,
+                        -projectPosition.NorthSouth,
+                        -projectPosition.Elevation);
+                }
+
+                m_pCreationConfig.bStrictConn = dlgPt.chk_strict.Checked;
+                m_pCreationConfig.bImportSprinkSybols = dlgPt.chk_sprink_symbols.Checked;
+                m_pCreationConfig.bSuppressErrors = dlgPt.chk_suppress_errors.Checked;
+            }
+
+			FlexPipeType flexPipeType = (FlexPipeType)(new FilteredElementCollector(m_pDoc).OfClass(typeof(Autodesk.Revit.DB.ElementType)).OfCategory(BuiltInCategory.OST_FlexPipeCurves).FirstElement() as FlexPipeType);
+
+            if (flexPipeType == null)
+            {
+				m_pCreationConfig.bImportFlex = false;
+                MessageBox.Show("No default Flex Pipe Type was found. Flex Pipes and Flex Drops will not be imported." +
+                    "\n\nA default Flex Pipe Type can be created by clicking to create a flex pipe (Systems->Plumbing & Piping->Flex Pipe). Hit escape after clicking the Flex Pipe button.");
+            }
+            
+            // Now open the mdb file for data extraction
+            ODBCManager odbcManager = new ODBCManager(sMDBFilename, out m_pDateVersion);
+            if (odbcManager.IsInitOk)
+            {
+                // Wrap this whole thing in a Revit Transaction so they can undo it all together
+				using (Transaction trans = new Transaction(m_pDoc, "Import Fabrikam Elements"))
+				{
+					trans.Start();
+
+                    // If we need to hide warnings, set that up now
+                    FailureHandlingOptions failOpt = null;
+                    if (m_pCreationConfig.bSuppressErrors == true)
+                    {
+                        failOpt = trans.GetFailureHandlingOptions();
+                        failOpt.SetFailuresPreprocessor(new MEPWarningSwallower());
+                        trans.SetFailureHandlingOptions(failOpt);
+                    }
+
+                    View3D uniqueView = GetUniqueView(m_pDoc);
+
+                    // Hide elements existing before from views
+                    FilteredElementCollector col = new FilteredElementCollector(m_pDoc, uniqueView.Id);
+                    col.WherePasses(new LogicalOrFilter(
+                        new ElementIsElementTypeFilter(false),
+                        new ElementIsElementTypeFilter(true)));
+
+                    if (col.Count() != 0)
+                    {
+                        ICollection<ElementId> eleIDs = new List<ElementId>();
+                        foreach (Element ele in col)
+                        {
+                            if (ele.CanBeHidden(uniqueView) == true)
+                            {
+                                eleIDs.Add(ele.Id);
+                            }
+                        }
+                        if(eleIDs.Count() != 0)
+                        {
+                            uniqueView.HideElements(eleIDs);
+                        }
+                    }
+
+                    if (m_pDateVersion >= new DateTime(2013, 6, 26, 10, 53, 20))
+                    {
+                        SetMetricUnits(ref m_pDoc, odbcManager.odbcCommandIsMetric);
+                    }
+
+                    m_pBackgroundWorker = new BackgroundWorker();
+                    m_pBackgroundWorker.WorkerReportsProgress = true;
+                    m_pBackgroundWorker.WorkerSupportsCancellation = true;
+                    m_pBackgroundWorker.DoWork += new DoWorkEventHandler(backgroundWorker_DoWork);
+                    m_pBackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker_RunWorkerCompleted);
+                    m_pBackgroundWorker.ProgressChanged += new ProgressChangedEventHandler(backgroundWorker1_ProgressChanged);
+					m_pBackgroundWorker.RunWorkerAsync();
+					
+                    // Create the Schema that the plugin will use if it doesn't exist
+                    Schema schema1 = GetSchema(m_pDateVersion);
+
+                    // Get any Label data associated with the Project Root Node
+                    m_pContractInfo = GetContractorInfo(odbcManager.odbcCommandContract, m_pDateVersion);
+
+                    // Check the origin of the file
+                    if (GetIsFromZENSARIA(odbcManager.odbcCommandFromZENSARIA) == 0)
+                    {
+                        MessageBox.Show("The file you have selected is not valid for this application. Please open the " +
+                            "selected MRV file in a compatible Fabrikam, Inc. Application.");
+
+                        // Close it all down
+                        odbcManager.Close();
+                        trans.Commit();
+                        tr.RollBack();
+
+                        // Close the Window showing the progress bar
+                       CloseProgressDialog();
+
+                        return Result.Succeeded;
+                    }
+
+                    // Parameters
+                    using (SubTransaction subTrans = new SubTransaction(m_pDoc))
+                    {
+                        subTrans.Start();
+                        ApplyParameters(m_pUIApp.Application, m_pDoc);
+                        subTrans.Commit();
+                    }
+
+                    // Preload Detail Sheet Location
+                    m_DetSheetLocs = GetSheetLocations(odbcManager.odbcCommandDetSheet);
+
+                    // Extract the total number of elements for progress
+                    m_iTotal = GetTotalCount(odbcManager.odbcCommandTotalEnts);
+
+                    // Preload the COLORREFs
+                    CreateColorMaterials(odbcManager.odbcCommandColors);
+
+                    // Create all the supplies, and remember them in the exclusion list
+                    CreateSupplies(odbcManager.odbcCommandSupply, m_pDateVersion, xyzOriginOffset);
+
+                    // Pickup all the pipes
+                    CreateDocumentPipes(odbcManager.odbcCommandPipes, trans, xyzOriginOffset, sprinkleyPipeTypeFirst);
+                    CreateCurvePipes(odbcManager, xyzOriginOffset, flexPipeType);
+
+                    // Ok, now we are going to create a Revit FamilyInstance for each entry.
+					CreateSprinklers(odbcManager.odbcCommandSprinklers, xyzOriginOffset);
+
+					CreateElbows(odbcManager.odbcCommandElbows, xyzOriginOffset);
+
+					CreateCaps(odbcManager.odbcCommandCaps, xyzOriginOffset);
+
+					CreateTees(odbcManager.odbcCommandTees, xyzOriginOffset);
+
+					CreateFdc(odbcManager.odbcCommandFDC, xyzOriginOffset);
+
+					CreateBushings(odbcManager.odbcCommandBushing, xyzOriginOffset);
+
+					CreateCrosses(odbcManager.odbcCommandCross, xyzOriginOffset);
+
+					CreateFlanges(odbcManager.odbcCommandFlange, xyzOriginOffset);
+
+					CreateFlexDrops(odbcManager.odbcCommandFlexDrop, odbcManager.odbcCommandFlexDropVerts, flexPipeType, xyzOriginOffset);
+
+					CreateMechCrosses(odbcManager.odbcCommandMechCross, xyzOriginOffset);
+
+					CreateMechTee(odbcManager.odbcCommandMechTee, xyzOriginOffset);
+
+					CreateReducerAdapter(odbcManager.odbcCommandRedAdap, xyzOriginOffset);
+
+					CreateSaddle(odbcManager.odbcCommandSaddle, xyzOriginOffset);
+
+					CreateUnion(odbcManager.odbcCommandUnion, xyzOriginOffset);
+
+					CreateValves(odbcManager.odbcCommandValve, xyzOriginOffset);
+
+					CreateFlowDevices(odbcManager.odbcCommandFlowDev, xyzOriginOffset);
+
+					CreateHangers(odbcManager.odbcCommandHanger, xyzOriginOffset);
+
+					CreateHoses(odbcManager.odbcCommandHose, xyzOriginOffset);
+
+					CreateNozzles(odbcManager.odbcCommandNozzle, xyzOriginOffset);
+
+					CreateStrainers(odbcManager.odbcCommandStrainer, xyzOriginOffset);
+
+					CreateHydrants(odbcManager.odbcCommandHydrant, xyzOriginOffset);
+
+					CreatePump(odbcManager.odbcCommandPump, xyzOriginOffset);
+
+					CreateCouplings(odbcManager.odbcCommandCouplings, xyzOriginOffset);
+
+					CreatePipeOutlets(odbcManager.odbcCommandPipeOutlet, trans, xyzOriginOffset);
+
+					// Create the notes
+					CreateNotes(odbcManager.odbcCommandNotes, odbcManager.odbcCommandGrids, uniqueView, xyzOriginOffset);
+
+                    CreateSwayBrace(odbcManager.odbcCommandSwayBrace, xyzOriginOffset);
+
+                    // Write Best guess values to our DataStorage
+                    UpdateSchemaValues(odbcManager.odbcCommandTblMEPDBElts, schema1);
+
+					m_pDoc.Regenerate();
+
+                    // Close the MDB file
+                    odbcManager.Close();
+
+                    // Finished because we are done with all input objects
+                    if (!m_pCreationConfig.bCancelled)
+                    {
+                        m_sProgress = "Progress: " + "100%";
+                        SetStatusText(m_pRevitHandle, m_sProgress);
+                        UpdateProgressDialog();
+
+                        SetStatusText(m_pRevitHandle, "");
+
+                        // Hide new elements from new created views
+                        // Shown only in in the unique view created by this add-in
+                        col = new FilteredElementCollector(m_pDoc, uniqueView.Id);
+                        col.WherePasses(new LogicalOrFilter(
+                            new ElementIsElementTypeFilter(false),
+                            new ElementIsElementTypeFilter(true)));
+
+                        if (col.Count() != 0)
+                        {
+
+                            FilteredElementCollector fColView3D = new FilteredElementCollector(m_pDoc);
+                            ICollection<Element> eViews3D = fColView3D.OfClass(typeof(View3D)).ToElements();
+                            foreach (View3D v in eViews3D)
+                            {
+                                if (v.Name.Contains("Import from AutoSPRINK") == true &&
+                                    v.Name != uniqueView.Name)
+                                {
+                                    ICollection<ElementId> eleIDs = new List<ElementId>();
+                                    foreach (Element ele in col)
+                                    {
+                                        if (ele.CanBeHidden(v) == true)
+                                        {
+                                            eleIDs.Add(ele.Id);
+                                        }
+                                    }
+                                    if (eleIDs.Count() != 0)
+                                        v.HideElements(eleIDs);
+                                }
+                            }
+                        }
+                    }
+                    try
+                    {
+                        trans.Commit();
+                    }
+                    catch (Exception e)
+                    {
+                        tr.RollBack();
+                        CloseProgressDialog();
+                        MessageBox.Show(e.Message);
+                        return Result.Failed;
+                    }
+                }
+            }
+            else
+            {
+                tr.RollBack();
+                return Result.Failed;
+            }
+
+            SetInitialView(commandData);
+
+            if (m_pCreationConfig.bCancelled == true)
+            {
+                tr.RollBack();
+                CloseProgressDialog();
+                MessageBox.Show("Import Cancelled.");
+
+				return Result.Cancelled;
+			}
+
+            tr.Assimilate();
+            tr.Dispose();
+
+            // Close the Window showing the progress bar
+            CloseProgressDialog();
+            if (m_pBackgroundWorker != null)
+                m_pBackgroundWorker.CancelAsync();
+
+            MessageBox.Show("Import Complete.");
+
+            return Result.Succeeded;
+		}
+
+        private long CreateSwayBrace(OdbcCommand odbcCommandSwayBrace, XYZ xyzOriginOffset)
+        {
+            long iSwayBraces = 0;
+
+            if (m_pCreationConfig.bCancelled) { return -1; }
+
+            PipeSettings.GetPipeSettings(m_pDoc);
+
+            if (m_pDateVersion >= new DateTime(2015, 6, 2, 9, 18, 28))
+            {
+                OdbcDataReader reader = odbcCommandSwayBrace.ExecuteReader();
+
+                if (reader.HasRows)
+                {
+                    m_sProgress = "Progress: Starting Sway Braces";
                     SetStatusText(m_pRevitHandle, m_sProgress);
                     UpdateProgressDialog();
 
-                    var pointXYZ = new XYZ(fPointX, fPointY, fPointZ);
+                    while (reader.Read() && !m_pCreationConfig.bCancelled)
+                    {
+                        double dStartX = (reader.GetDouble(reader.GetOrdinal("StartX"))) + xyzOriginOffset.X;
+                        double dStartY = (reader.GetDouble(reader.GetOrdinal("StartY"))) + xyzOriginOffset.Y;
+                        double dStartZ = (reader.GetDouble(reader.GetOrdinal("StartZ"))) + xyzOriginOffset.Z;
 
+                        double dEndX = (reader.GetDouble(reader.GetOrdinal("EndX"))) + xyzOriginOffset.X;
+                        double dEndY = (reader.GetDouble(reader.GetOrdinal("EndY"))) + xyzOriginOffset.Y;
+                        double dEndZ = (reader.GetDouble(reader.GetOrdinal("EndZ"))) + xyzOriginOffset.Z;
 
-                    //Set parameters on Revit Family Symbol
-                    using (var t = new SubTransaction(m_pDoc)) {
-                        t.Start();
-                        var pSymbol = GetFamilySymbolAndType(sRAFamilyName, sRAFamilyTypeName, m_pDoc);
-                        if (pSymbol != null) {
-                            SetParameterValueString(pSymbol, "Nominal Radius 1", fNRad1);
-                            SetParameterValueString(pSymbol, "Nominal Radius 2", fNRad2);
-                            SetParameterValueString(pSymbol, "Cpl Length 1", fCplLen1);
-                            SetParameterValueString(pSymbol, "Cpl Length 2", fCplLen2);
-                            SetParameterValueString(pSymbol, "Body Length Half", Math.Abs(fBodyLen) / 2);
+                        double dBraceRad = (reader.GetDouble(reader.GetOrdinal("Size"))) / 2.0;
+                        double dClampRad = (reader.GetDouble(reader.GetOrdinal("ClampSize"))) / 2.0;
 
-                            pSymbol.LookupParameter("Type")?.Set(sRAType);
-                            pSymbol.LookupParameter("Size")?.Set(sRASize);
-                            pSymbol.LookupParameter("Manufacturer")?.Set(sRAManuf);
-                            pSymbol.LookupParameter("Description")?.Set(sRADesc);
+                        long iColorId = (reader.GetInt32(reader.GetOrdinal("ColorID")));
+                        long iEltId = (reader.GetInt32(reader.GetOrdinal("EltId")));
 
-                            var pURLParameter = pSymbol.LookupParameter("URL");
-                            var pCostParameter = pSymbol.LookupParameter("Cost");
-                            var pLossParameter = pSymbol.LookupParameter("Loss Method");
-                            var pDetSheetLocParameter =
-                                pSymbol.LookupParameter("Detail Sheet Location");
+                        string sLabel = (reader.GetString(reader.GetOrdinal("Label")));
+                        string sFamilyName = "MEP - Sway Brace - " + reader.GetString(reader.GetOrdinal("Orientation")) + ".rfa";
 
-                            if (pURLParameter != null) {
-                                pURLParameter.Set(m_pContractInfo.sUrl);
-                            }
+                        m_iCurrent++;
+                        m_iProgress = (float)m_iCurrent / (float)m_iTotal * 100f;
+                        m_sProgress = "Progress: " + m_iProgress.ToString("##.##", CultureInfo.InvariantCulture) + "%   Importing: Sway Braces: " + sLabel;
+                        SetStatusText(m_pRevitHandle, m_sProgress);
+                        UpdateProgressDialog();
 
-                            if (pCostParameter != null) {
-                                pCostParameter.Set(fCost);
-                            }
+                        XYZ xyzStart = new XYZ(dStartX, dStartY, dStartZ);
+                        XYZ xyzCuffTop = xyzStart + new XYZ(0, 0, dClampRad / 2.0);
+                        XYZ xyzEnd = new XYZ(dEndX, dEndY, dEndZ);
 
-                            if (pLossParameter != null) {
-                                pLossParameter.Set(1);
-                            }
-
-                            if (pDetSheetLocParameter != null &&
-                                m_DetSheetLocs.ContainsKey(iEltId)) {
-                                pDetSheetLocParameter.Set(m_DetSheetLocs[iEltId]);
-                            }
+                        using (SubTransaction trans = new SubTransaction(m_pDoc))
+                        {
+                            trans.Start();
+                            // Ensure that the correct family with the correct type is loaded before attempting to place the brace.
+                            GetFamilySymbolAndType(sFamilyName, "Standard", m_pDoc);
+                            trans.Commit();
                         }
 
-                        t.Commit();
-                    }
+                        double dLength = xyzCuffTop.DistanceTo(xyzEnd);
+                        XYZ xyzDir = xyzEnd - xyzCuffTop;
+                        XYZ xyzFlat = xyzDir - new XYZ(0, 0, xyzDir.Z);
+                        double dBraceAngle = Math.PI - xyzDir.AngleTo(xyzFlat);
 
-                    //Create Fitting
-                    var pFamInstance = AddAndOrientFamilyInstance(m_pDoc, "Creating Reducer/Adapter", sRAFamilyName,
-                        sRAFamilyTypeName, m_lConnectedEltIds, pointXYZ, iEltId, fRAOrientY, fRAOrientP, fRAOrientR);
-                    iTotalReducerAdaptersDrawn++;
-                    if (pFamInstance != null) {
-                        m_pContractInfo.SetContractorInfo(ref pFamInstance);
-                        if (m_ColorsMatMap.TryGetValue(iColorID, out typeID)) {
-                            var pColorParameter = pFamInstance.LookupParameter("ColorMat");
-                            if (pColorParameter != null) {
-                                pColorParameter.Set(typeID);
-                            }
+                        double dRotation = 0;
+                        if (sFamilyName.Contains("Longitudinal"))
+                        {
+                            dRotation = -xyzFlat.AngleOnPlaneTo(new XYZ(0, 1, 0), XYZ.BasisZ);
+                        }
+                        else
+                        {
+                            dRotation = -xyzFlat.AngleOnPlaneTo(new XYZ(-1, 0, 0), XYZ.BasisZ);
                         }
 
-                        if (m_pCreationConfig.bConnectElts) {
-                            Connector pWYEConn1 = null;
-                            Connector pWYEConn2 = null;
+                        // Create one of the family instances
+                        FamilyInstance elem = AddAndOrientFamilyInstance(m_pDoc, "Creating Sway Brace", sFamilyName, "Standard", m_lConnectedEltIds,
+                            xyzStart, iEltId, 0, 0, dRotation, 0, 0, 0);
 
-                            if (iConnector1 > 0) {
-                                pWYEConn1 = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds,
-                                    iConnector1, pointXYZ);
-                            }
+                        iSwayBraces++;
 
-                            if (iConnector2 > 0) {
-                                pWYEConn2 = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds,
-                                    iConnector2, pointXYZ);
-                            }
+                        if (elem != null)
+                        {
+                            m_pContractInfo.SetContractorInfo(ref elem);
 
-                            using (var connectorWatch = new SubTransaction(m_pDoc)) {
-                                connectorWatch.Start();
-                                var connectors = GetConnectors(pFamInstance);
-                                foreach (Connector fi_cn in connectors) {
-                                    if (pWYEConn1 != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pWYEConn1.Origin,
-                                                     FUZZYZERO))) {
-                                                if ((pWYEConn1.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    psSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pWYEConn1);
-                                                }
-                                            }
-                                        }
-                                    }
+                            // Adjust sizes
+                            elem.LookupParameter("BraceRad").Set(dBraceRad);
+                            elem.LookupParameter("BraceLength").Set(dLength);
+                            elem.LookupParameter("BraceAngle").Set(dBraceAngle);
+                            elem.LookupParameter("CuffRad").Set(dClampRad + 0.125);
 
-                                    if (pWYEConn2 != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pWYEConn2.Origin,
-                                                     FUZZYZERO))) {
-                                                if ((pWYEConn2.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    psSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pWYEConn2);
-                                                }
-                                            }
-                                        }
-                                    }
+                            ElementId matId;
+                            if (m_ColorsMatMap.TryGetValue(iColorId, out matId))
+                            {
+                                Parameter colorParam = elem.LookupParameter("ColorMat");
+                                if (colorParam != null)
+                                {
+                                    colorParam.Set(matId);
                                 }
-
-                                connectorWatch.Commit();
                             }
                         }
                     }
                 }
+
+                reader.Close();
             }
 
-            myOdbcReader.Close();
-
-            return iTotalReducerAdaptersDrawn;
+            return iSwayBraces;
         }
 
-        private long CreateMechTee(OdbcCommand odbcCommandMechTee, XYZ xyzOriginOffset) {
-            long iTotalTeesDrawn = 0;
-            ElementId typeID = null;
-
-            if (m_pCreationConfig.bCancelled) {
-                return -1;
-            }
-
-            var ppsSettings = PipeSettings.GetPipeSettings(m_pDoc);
-            var myOdbcReader = odbcCommandMechTee.ExecuteReader();
-            m_sProgress = "Progress: Starting Mech Tees";
-            SetStatusText(m_pRevitHandle, m_sProgress);
-            UpdateProgressDialog();
-            while (myOdbcReader.Read() && !m_pCreationConfig.bCancelled) {
-                if (myOdbcReader.IsDBNull(myOdbcReader.GetOrdinal("FamilyName")) == false) {
-                    //Element Properties
-                    var fPointX = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationX")) +
-                                  xyzOriginOffset.X;
-                    var fPointY = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationY")) +
-                                  xyzOriginOffset.Y;
-                    var fPointZ = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationZ")) +
-                                  xyzOriginOffset.Z;
-
-                    var iEltId = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("EltId"));
-                    var iColorID = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("ColorID"));
-
-                    //ODBC data must be read sequentially.  Column index do not matter, just order of setting up query statement
-                    var iConnector1 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect1"));
-                    var iConnector2 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect2"));
-
-                    var sTType = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Type"));
-                    var sTManuf = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Manuf"));
-                    myOdbcReader.GetString(myOdbcReader.GetOrdinal("Finish"));
-                    var sTDesc = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Description"));
-
-                    var sTFamilyName = myOdbcReader.GetString(myOdbcReader.GetOrdinal("FamilyName"));
-                    var sTFamilyTypeName =
-                        myOdbcReader.GetString(myOdbcReader.GetOrdinal("FamilyTypeName"));
-                    var sTSize = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Size"));
-
-                    var fTOrientY = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationX"));
-                    var fTOrientP = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationY"));
-                    var fTOrientR = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationZ"));
-
-                    //Family instace properties
-                    var fRingWidth = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RingThickness"));
-                    var fRingRad = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RingRadius"));
-                    var fOut1Len = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("Outlet1Len"));
-                    var fNRad1 = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("NominalRad1"));
-
-                    var fCost = 0.0;
-
-                    m_iCurrent++;
-                    m_iProgress = (float) m_iCurrent / m_iTotal * 100;
-                    m_sProgress = "Progress: " + m_iProgress.ToString("##.##", CultureInfo.InvariantCulture) +
-                                  "%   Importing: Mech Tee, ID: " + iEltId;
-                    SetStatusText(m_pRevitHandle, m_sProgress);
-                    UpdateProgressDialog();
-
-                    var xyzPoint = new XYZ(fPointX, fPointY, fPointZ);
-
-                    //Set parameters on Revit Family Symbol
-                    using (var t = new SubTransaction(m_pDoc)) {
-                        t.Start();
-                        FamilySymbol pSymbol = GetFamilySymbolAndType(sTFamilyName, sTFamilyTypeName, m_pDoc);
-                        if (pSymbol != null) {
-                            SetParameterValueString(pSymbol, "Ring Width Half", fRingWidth / 2);
-                            SetParameterValueString(pSymbol, "Ring Nominal Radius", fRingRad);
-                            SetParameterValueString(pSymbol, "Outlet Len 2", fOut1Len);
-                            SetParameterValueString(pSymbol, "Nominal Radius 2", fNRad1);
-
-                            pSymbol.LookupParameter("Type")?.Set(sTType);
-                            pSymbol.LookupParameter("Size")?.Set(sTSize);
-                            pSymbol.LookupParameter("Manufacturer")?.Set(sTManuf);
-                            pSymbol.LookupParameter("Description")?.Set(sTDesc);
-
-                            var URLParam = pSymbol.LookupParameter("URL");
-                            var CostParam = pSymbol.LookupParameter("Cost");
-                            var LossParam = pSymbol.LookupParameter("Loss Method");
-                            var DetSheetParam = pSymbol.LookupParameter("Detail Sheet Location");
-
-                            if (URLParam != null) {
-                                URLParam.Set(m_pContractInfo.sUrl);
-                            }
-
-                            if (CostParam != null) {
-                                CostParam.Set(fCost);
-                            }
-
-                            if (LossParam != null) {
-                                LossParam.Set(1);
-                            }
-
-                            if (DetSheetParam != null && m_DetSheetLocs.ContainsKey(iEltId)) {
-                                DetSheetParam.Set(m_DetSheetLocs[iEltId]);
-                            }
-                        }
-
-                        t.Commit();
-                    }
-
-                    //Create Fitting
-                    var fam_inst = AddAndOrientFamilyInstance(m_pDoc, "Creating Mechanical Tee", sTFamilyName,
-                        sTFamilyTypeName, m_lConnectedEltIds, xyzPoint, iEltId, fTOrientY, fTOrientP, fTOrientR);
-                    iTotalTeesDrawn++;
-                    if (fam_inst != null) {
-                        m_pContractInfo.SetContractorInfo(ref fam_inst);
-                        if (m_ColorsMatMap.TryGetValue(iColorID, out typeID)) {
-                            var pColorParameter = fam_inst.LookupParameter("ColorMat");
-                            if (pColorParameter != null) {
-                                pColorParameter.Set(typeID);
-                            }
-                        }
-
-                        if (m_pCreationConfig.bConnectElts) {
-                            Connector pTeeConn = null;
-                            Connector pTeeConn2 = null;
-
-                            if (iConnector1 > 0) {
-                                pTeeConn = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds, iConnector1,
-                                    xyzPoint);
-                            }
-
-                            if (iConnector2 > 0) {
-                                pTeeConn2 = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds, iConnector2,
-                                    xyzPoint);
-                            }
-
-                            using (var connectorWatch = new SubTransaction(m_pDoc)) {
-                                connectorWatch.Start();
-                                var connectors = GetConnectors(fam_inst);
-                                foreach (Connector fi_cn in connectors) {
-                                    if (pTeeConn != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pTeeConn.Origin, FUZZYZERO))) {
-                                                if ((pTeeConn.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    ppsSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pTeeConn);
-                                                }
-                                            }
-                                        }
-                                    }
-
-                                    if (pTeeConn2 != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pTeeConn2.Origin, FUZZYZERO))) {
-                                                if ((pTeeConn2.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    ppsSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pTeeConn2);
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-
-                                connectorWatch.Commit();
-                            }
-                        }
-                    }
-                }
-            }
-
-            myOdbcReader.Close();
-
-            return iTotalTeesDrawn;
-        }
-
-        private long CreateMechCrosses(OdbcCommand odbcCommandMechCross, XYZ xyzOriginOffset) {
-            long iTotalMechCrossesDrawn = 0;
-            ElementId typeID = null;
-
-            if (m_pCreationConfig.bCancelled) {
-                return -1;
-            }
-
-            var ppsSettings = PipeSettings.GetPipeSettings(m_pDoc);
-            var myOdbcReader = odbcCommandMechCross.ExecuteReader();
-            m_sProgress = "Progress: Starting Mech Crosses";
-            SetStatusText(m_pRevitHandle, m_sProgress);
-            UpdateProgressDialog();
-            while (myOdbcReader.Read() && !m_pCreationConfig.bCancelled) {
-                if (myOdbcReader.IsDBNull(myOdbcReader.GetOrdinal("FamilyName")) == false) {
-                    //Element Properties
-                    var fPointX = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationX")) +
-                                  xyzOriginOffset.X;
-                    var fPointY = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationY")) +
-                                  xyzOriginOffset.Y;
-                    var fPointZ = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("LocationZ")) +
-                                  xyzOriginOffset.Z;
-
-                    var iEltId = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("EltId"));
-                    var iColorID = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("ColorID"));
-
-                    //ODBC data must be read sequentially.  Column index do not matter, just order of setting up query statement
-                    var iConnector1 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect1"));
-                    var iConnector2 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect2"));
-                    var iConnector3 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect3"));
-                    var iConnector4 = myOdbcReader.GetInt32(myOdbcReader.GetOrdinal("Connect4"));
-
-                    var sCType = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Type"));
-                    var sCManuf = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Manuf"));
-                    myOdbcReader.GetString(myOdbcReader.GetOrdinal("Finish"));
-                    var sCDesc = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Description"));
-
-                    var sCFamilyName = myOdbcReader.GetString(myOdbcReader.GetOrdinal("FamilyName"));
-                    var sCFamilyTypeName =
-                        myOdbcReader.GetString(myOdbcReader.GetOrdinal("FamilyTypeName"));
-                    var sCSize = myOdbcReader.GetString(myOdbcReader.GetOrdinal("Size"));
-
-                    var fCOrientY = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationX"));
-                    var fCOrientP = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationY"));
-                    var fCOrientR = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RotationZ"));
-
-                    //Family instace properties
-                    var fRingWidth = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RingThickness"));
-                    var fRingRad = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("RingRadius"));
-                    var fOut1Len = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("Outlet1Len"));
-                    var fOut2Len = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("Outlet2Len"));
-                    var fNRad1 = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("NominalRad1"));
-                    var fNRad2 = myOdbcReader.GetDouble(myOdbcReader.GetOrdinal("NominalRad2"));
-
-                    var fCost = 0.0;
-
-                    m_iCurrent++;
-                    m_iProgress = (float) m_iCurrent / m_iTotal * 100;
-                    m_sProgress = "Progress: " + m_iProgress.ToString("##.##", CultureInfo.InvariantCulture) +
-                                  "%   Importing: Mech Cross, ID: " + iEltId;
-                    SetStatusText(m_pRevitHandle, m_sProgress);
-                    UpdateProgressDialog();
-
-                    var xyzPoint = new XYZ(fPointX, fPointY, fPointZ);
-
-                    Connector pCrossConn1 = null;
-                    Connector pCrossConn2 = null;
-                    Connector pCrossConn3 = null;
-                    Connector pCrossConn4 = null;
-
-                    if (iConnector1 > 0) {
-                        pCrossConn1 = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds, iConnector1,
-                            xyzPoint);
-                    }
-
-                    if (iConnector2 > 0) {
-                        pCrossConn2 = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds, iConnector2,
-                            xyzPoint);
-                    }
-
-                    if (iConnector3 > 0) {
-                        pCrossConn3 = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds, iConnector3,
-                            xyzPoint);
-                    }
-
-                    if (iConnector4 > 0) {
-                        pCrossConn4 = GetClosestConnectedConnector(ref m_pDoc, ref m_lConnectedEltIds, iConnector4,
-                            xyzPoint);
-                    }
-
-                    //Set parameters on Revit Family Symbol
-                    using (var t = new SubTransaction(m_pDoc)) {
-                        t.Start();
-                        FamilySymbol pSymbol = GetFamilySymbolAndType(sCFamilyName, sCFamilyTypeName, m_pDoc);
-                        if (pSymbol != null) {
-                            SetParameterValueString(pSymbol, "Ring Width Half", fRingWidth / 2);
-                            SetParameterValueString(pSymbol, "Ring Nominal Radius", fRingRad);
-                            SetParameterValueString(pSymbol, "Outlet Len 1", fOut1Len);
-                            SetParameterValueString(pSymbol, "Outlet Len 2", fOut2Len);
-                            SetParameterValueString(pSymbol, "Nominal Radius 1", fNRad1);
-                            SetParameterValueString(pSymbol, "Nominal Radius 2", fNRad2);
-
-                            pSymbol.LookupParameter("Type")?.Set(sCType);
-                            pSymbol.LookupParameter("Size")?.Set(sCSize);
-                            pSymbol.LookupParameter("Manufacturer")?.Set(sCManuf);
-                            pSymbol.LookupParameter("Description")?.Set(sCDesc);
-
-                            var URLParam = pSymbol.LookupParameter("URL");
-                            var CostParam = pSymbol.LookupParameter("Cost");
-                            var LossParam = pSymbol.LookupParameter("Loss Method");
-                            var DetSheetParam = pSymbol.LookupParameter("Detail Sheet Location");
-
-                            if (URLParam != null) {
-                                URLParam.Set(m_pContractInfo.sUrl);
-                            }
-
-                            if (CostParam != null) {
-                                CostParam.Set(fCost);
-                            }
-
-                            if (LossParam != null) {
-                                LossParam.Set(1);
-                            }
-
-                            if (DetSheetParam != null && m_DetSheetLocs.ContainsKey(iEltId)) {
-                                DetSheetParam.Set(m_DetSheetLocs[iEltId]);
-                            }
-                        }
-
-                        t.Commit();
-                    }
-
-                    //Create Fitting
-                    var fam_inst = AddAndOrientFamilyInstance(m_pDoc, "Creating Mech Cross", sCFamilyName,
-                        sCFamilyTypeName, m_lConnectedEltIds, xyzPoint, iEltId, fCOrientY, fCOrientP, fCOrientR);
-                    iTotalMechCrossesDrawn++;
-                    if (fam_inst != null) {
-                        m_pContractInfo.SetContractorInfo(ref fam_inst);
-
-                        if (m_ColorsMatMap.TryGetValue(iColorID, out typeID)) {
-                            var pColorParameter = fam_inst.LookupParameter("ColorMat");
-                            if (pColorParameter != null) {
-                                pColorParameter.Set(typeID);
-                            }
-                        }
-
-                        if (m_pCreationConfig.bConnectElts) {
-                            using (var connectorWatch = new SubTransaction(m_pDoc)) {
-                                connectorWatch.Start();
-                                var connectors = GetConnectors(fam_inst);
-                                foreach (Connector fi_cn in connectors) {
-                                    if (pCrossConn1 != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pCrossConn1.Origin, FUZZYZERO))) {
-                                                if ((pCrossConn1.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    ppsSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pCrossConn1);
-                                                }
-                                            }
-                                        }
-                                    }
-
-                                    if (pCrossConn2 != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pCrossConn2.Origin, FUZZYZERO))) {
-                                                if ((pCrossConn2.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    ppsSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pCrossConn2);
-                                                }
-                                            }
-                                        }
-                                    }
-
-                                    if (pCrossConn3 != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pCrossConn3.
-                                                     Origin, FUZZYZERO))) {
-                                                if ((pCrossConn3.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    ppsSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pCrossConn3);
-                                                }
-                                            }
-                                        }
-                                    }
-
-                                    if (pCrossConn4 != null) {
-                                        if (fi_cn.IsConnected == false) {
-                                            if ((m_pCreationConfig.bStrictConn == false) ||
-                                                (m_pCreationConfig.bStrictConn &&
-                                                 fi_cn.Origin.IsAlmostEqualTo(pCrossConn4.
-                                                     Origin, FUZZYZERO))) {
-                                                if ((pCrossConn4.CoordinateSystem.BasisZ * -1.0).AngleTo(
-                                                        fi_cn.CoordinateSystem.BasisZ) <
-                                                    ppsSettings.ConnectorTolerance) {
-                                                    fi_cn.ConnectTo(pCrossConn4);
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-
-                                connectorWatch.Commit();
-                            }
-                        }
-                    }
-                }
-            }
-
-            myOdbcReader.Close();
-
-            return iTotalMechCrossesDrawn;
-        }
     }
 }
