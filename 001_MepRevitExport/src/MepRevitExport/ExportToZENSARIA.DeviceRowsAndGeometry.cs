@@ -592,14 +592,9 @@ namespace MepRevitExport
                         }
                     }
 
-                    if (el is ImportInstance)
-                    {
-                        ImportInstance imp = (ImportInstance)el;
-                    }
-
                     m_iCur++;
                     m_iProgress = (int)(((double)m_iCur / (double)m_iTotal) * 100);
-                    m_sProgress = "Progress: " + m_iProgress.ToString() + "%   Exporting: " + el.Category.Name.ToString() + ", ID: " + el.Id;
+                    m_sProgress = "Progress: " + m_iProgress.ToString() + "%   Exporting: " + el.Category.Name + ", ID: " + el.Id;
                     SetStatusText(m_revitHandle, m_sProgress);
                     UpdateProgressDialog();
                     
@@ -816,7 +811,7 @@ namespace MepRevitExport
 
             // Start a thread to handle timing.
             AutoResetEvent autoEvent = new AutoResetEvent(false);
-            TimerCallback tcb = this.timer_tickC;
+            TimerCallback tcb = this.timer_Tick;
             m_threadTimer = new System.Threading.Timer(tcb, autoEvent, 0, 1000);
         }
 

@@ -158,9 +158,9 @@ namespace MepRevitExport
                     if (curFitting.Symbol.Family.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE) != null)
                     {
                         int catID = curFitting.Category.Id.IntegerValue;
-                        Parameter prmAngle = curFitting.Symbol.Family.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
+                        Parameter prmPartType = curFitting.Symbol.Family.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
                         if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeElbow)
+                            && prmPartType.AsInteger() == PartCodeElbow)
                         {
                             if (ExportOptions.ExportingElbows() == false)
                             {
@@ -185,7 +185,7 @@ namespace MepRevitExport
                             }
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeCap)
+                            && prmPartType.AsInteger() == PartCodeCap)
                         {
                             if (ExportOptions.ExportingCaps() == false)
                             {
@@ -206,7 +206,7 @@ namespace MepRevitExport
                             dsCap.Tables[0].Rows.Add(capRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeTee)
+                            && prmPartType.AsInteger() == PartCodeTee)
                         {
                             if (ExportOptions.ExportingTees() == false)
                             {
@@ -227,7 +227,7 @@ namespace MepRevitExport
                             dsTee.Tables[0].Rows.Add(teeRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeCross)
+                            && prmPartType.AsInteger() == PartCodeCross)
                         {
                             if (ExportOptions.ExportingCrosses() == false)
                             {
@@ -248,7 +248,7 @@ namespace MepRevitExport
                             dsCross.Tables[0].Rows.Add(xRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeFlange)
+                            && prmPartType.AsInteger() == PartCodeFlange)
                         {
                             if (ExportOptions.ExportingFlanges() == false)
                             {
@@ -269,7 +269,7 @@ namespace MepRevitExport
                             dsFlange.Tables[0].Rows.Add(flangeRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeUnion)
+                            && prmPartType.AsInteger() == PartCodeUnion)
                         {
                             if (ExportOptions.ExportingUnions() == false)
                             {
@@ -297,7 +297,7 @@ namespace MepRevitExport
                             }
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeValve)
+                            && prmPartType.AsInteger() == PartCodeValve)
                         {
                             if (ExportOptions.ExportingValves() == false)
                             {
@@ -318,7 +318,7 @@ namespace MepRevitExport
                             dsValve.Tables[0].Rows.Add(valveRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeTransition)
+                            && prmPartType.AsInteger() == PartCodeTransition)
                         {
                             if (ExportOptions.ExportingTransitions() == false)
                             {
@@ -339,7 +339,7 @@ namespace MepRevitExport
                             dsReducer.Tables[0].Rows.Add(rdaRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeFlowDevice)
+                            && prmPartType.AsInteger() == PartCodeFlowDevice)
                         {
                             if (ExportOptions.ExportingSensors() == false)
                             {
@@ -360,7 +360,7 @@ namespace MepRevitExport
                             dsFlowDev.Tables[0].Rows.Add(fdRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && prmAngle.AsInteger() == PartCodeStrainer)
+                            && prmPartType.AsInteger() == PartCodeStrainer)
                         {
                             m_sProgress = "Progress: " + m_iProgress + "%   " + "Exporting: Strainer, ID: " + curFitting.Id;
                             SetStatusText(m_revitHandle, m_sProgress);
@@ -371,7 +371,7 @@ namespace MepRevitExport
                             dsStrainer.Tables[0].Rows.Add(strRow);
                         }
                         else if ((catID == (int)BuiltInCategory.OST_PipeFitting || catID == (int)BuiltInCategory.OST_PipeAccessory)
-                            && (prmAngle.AsInteger() == PartCodeDiffuser || prmAngle.AsInteger() == PartCodeGrille))
+                            && (prmPartType.AsInteger() == PartCodeDiffuser || prmPartType.AsInteger() == PartCodeGrille))
                         {
                             m_sProgress = "Progress: " + m_iProgress + "%   " + "Exporting: Pipe Outlet, ID: " + curFitting.Id;
                             SetStatusText(m_revitHandle, m_sProgress);
@@ -402,10 +402,10 @@ namespace MepRevitExport
                             SetStatusText(m_revitHandle, m_sProgress);
                             UpdateProgressDialog();
 
-                            DataSet odnconnectionSet = null;
-                            DataSet odnparameterSet = null;
+                            DataSet lineDataSet = null;
+                            DataSet arcsDataSet = null;
 
-                            ExportInstanceTriangles(curFitting, curDocInfo, Conn, 0L, lLayerID, tTransaction, ref triDetailDataSet, ref triDataSet, ref symbolrefDataSet, ref odnconnectionSet, ref odnparameterSet, DocumentsForProcessing);
+                            ExportInstanceTriangles(curFitting, curDocInfo, Conn, 0L, lLayerID, tTransaction, ref triDetailDataSet, ref triDataSet, ref symbolrefDataSet, ref lineDataSet, ref arcsDataSet, DocumentsForProcessing);
                         }
 
                         ExportDBElts(ref tblMEPDBEltsDataSet, curFitting);
@@ -542,7 +542,7 @@ namespace MepRevitExport
                 Parameter descAttribute = curFitting.LookupParameter("Description");
                 Parameter angleAttribute = curFitting.LookupParameter("Ang");
                 Parameter descAttribute2 = curFitting.LookupParameter("Description");
-                Parameter asslyAttribute = curFitting.LookupParameter("Assembly Code");
+                Parameter assemblyAttribute = curFitting.LookupParameter("Assembly Code");
                 MANU = manuAttribute == null ? "" : manuAttribute.AsString();
                 string DESC = (descAttribute == null) ? "" : descAttribute.AsString();
                 string DESC2 = "";
@@ -562,10 +562,10 @@ namespace MepRevitExport
                 {
                     angle = 45;
                 }
-                string assmlyCode = "";
-                if (asslyAttribute != null)
+                string assemblyCode = "";
+                if (assemblyAttribute != null)
                 {
-                    assmlyCode = asslyAttribute.AsString();
+                    assemblyCode = assemblyAttribute.AsString();
                 }
                 string nominalSize = curFitting.StructuralMaterialType.ToString();
                 double d1 = 0, d2 = 0, d3 = 0;
@@ -601,7 +601,7 @@ namespace MepRevitExport
                     XAxisTwo.Y,
                     XAxisTwo.Z,
                     lLayerID,
-                    assmlyCode,
+                    assemblyCode,
                 };
             }
             else
@@ -666,7 +666,7 @@ namespace MepRevitExport
             string MANU = "";
             Parameter manuAttribute = curFitting.LookupParameter("Manufacturer");
             Parameter descAttribute = curFitting.LookupParameter("Description");
-            Parameter asslyAttribute = curFitting.LookupParameter("Assembly Code");
+            Parameter assemblyAttribute = curFitting.LookupParameter("Assembly Code");
             MANU = manuAttribute == null ? "" : manuAttribute.AsString();
             string DESC = "";
             string DESC2 = "";
@@ -680,11 +680,11 @@ namespace MepRevitExport
             {
                 DESC2 = curFitting.Symbol.Family.Name;
             }
-            string assmlyCode = "";
+            string assemblyCode = "";
 
-            if (asslyAttribute != null)
+            if (assemblyAttribute != null)
             {
-                assmlyCode = asslyAttribute.AsString();
+                assemblyCode = assemblyAttribute.AsString();
             }
             string nominalSize = curFitting.StructuralMaterialType.ToString();
 
@@ -709,7 +709,7 @@ namespace MepRevitExport
                     YAxis.X, YAxis.Y, YAxis.Z,   // Y axis of connector
                     ZAxis.X, ZAxis.Y, ZAxis.Z,   // Z axis of connector
                     lLayerID,
-                    assmlyCode,
+                    assemblyCode,
                 };
         }
     }

@@ -186,16 +186,16 @@ namespace MepRevitExport
             if ((pnt2Connection != null) && ((pnt2Connection - pnt1).Normalize()).DistanceTo(segDir) < 0.35)
                 pnt2 = pnt2Connection;
 
-            long piped_id = GetOrCreateLayer("Imported from Revit", Conn, null);
+            long lLayerId = GetOrCreateLayer("Imported from Revit", Conn, null);
             if (curPipe.LevelId != Autodesk.Revit.DB.ElementId.InvalidElementId)
             {
                 if (curPipe.Category != null)
-                    piped_id = GetOrCreateLayer(exInfo.m_Document.GetElement(curPipe.LevelId).Name + "\\" + curPipe.Category.Name, Conn, PipeTrans);
+                    lLayerId = GetOrCreateLayer(exInfo.m_Document.GetElement(curPipe.LevelId).Name + "\\" + curPipe.Category.Name, Conn, PipeTrans);
                 else 
-                    piped_id = GetOrCreateLayer(exInfo.m_Document.GetElement(curPipe.LevelId).Name, Conn, PipeTrans);
+                    lLayerId = GetOrCreateLayer(exInfo.m_Document.GetElement(curPipe.LevelId).Name, Conn, PipeTrans);
             }
             else if (curPipe.Category != null)
-                piped_id = GetOrCreateLayer(curPipe.Category.Name, Conn, PipeTrans);
+                lLayerId = GetOrCreateLayer(curPipe.Category.Name, Conn, PipeTrans);
 
             string Manuf = "";
             Parameter param = curPipe.LookupParameter("Manufacturer");
@@ -267,7 +267,6 @@ namespace MepRevitExport
             param = curPipe.LookupParameter("Pipe Type");
             if (param != null && param.HasValue)
             {
-                int nValue = param.AsInteger();
                 string PipeType = param.AsString();
                 if (PipeType != null && conversionDict.ContainsKey(PipeType))
                     PipeTypeGroup = conversionDict[PipeType];
@@ -289,7 +288,7 @@ namespace MepRevitExport
                 AssemblyCode = param.AsString();
 
             object[] pipeAsRow = { pnt1.X, pnt1.Y, pnt1.Z, pnt2.X, pnt2.Y, pnt2.Z, curPipe.Diameter, curPipe.Id.IntegerValue, 
-                Manuf, Material, Finish, Description, EndPrep1, EndPrep2, PipeClass, piped_id, PipeTypeGroup, AssemblyCode };
+                Manuf, Material, Finish, Description, EndPrep1, EndPrep2, PipeClass, lLayerId, PipeTypeGroup, AssemblyCode };
             return pipeAsRow;
         }
 

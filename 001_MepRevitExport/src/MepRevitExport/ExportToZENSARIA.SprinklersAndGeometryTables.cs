@@ -42,20 +42,20 @@ namespace MepRevitExport
 			var trans = Conn.BeginTransaction();
 
 			OdbcDataAdapter daSprAdapter = new OdbcDataAdapter();
-			DataSet dsSprites = new DataSet();
-			BuildSprinklerTable(daSprAdapter, Conn, trans, dsSprites);
+			DataSet dsSprinklers = new DataSet();
+			BuildSprinklerTable(daSprAdapter, Conn, trans, dsSprinklers);
 
 			foreach (ExportInfoContainer curInfo in DocumentsForProcessing)
 			{
 				curInfo.m_ProcessedIDs = curInfo.m_ProcessedIDs.Union(curInfo.m_filteredCollector.ToElementIds()).ToList();
 
-				FilteredElementIterator tee = curInfo.m_filteredCollector.GetElementIterator();
-				while (tee.IsDone() == false && !m_bCancelled)
+				FilteredElementIterator iter = curInfo.m_filteredCollector.GetElementIterator();
+				while (iter.IsDone() == false && !m_bCancelled)
 				{
-					FamilyInstance curFitting = tee.Current as FamilyInstance;
+					FamilyInstance curFitting = iter.Current as FamilyInstance;
 					if (curFitting.LevelId != ElementId.InvalidElementId && (!IsLevelExported(curFitting.Document.GetElement(curFitting.LevelId).Name, null)))
 					{
-						tee.MoveNext();
+						iter.MoveNext();
 						m_iTotal--;
 						continue;
 					}
@@ -76,14 +76,14 @@ namespace MepRevitExport
 					SetStatusText(m_revitHandle, m_sProgress);
 					UpdateProgressDialog();
 
-					if (curFitting.Category.Id.IntegerValue == -2008099)
+					if (curFitting.Category.Id.IntegerValue == (int)BuiltInCategory.OST_Sprinklers)
 					{
-						DataRow newRow = dsSprites.Tables[0].NewRow();
+						DataRow newRow = dsSprinklers.Tables[0].NewRow();
 						newRow.ItemArray = GetSprinklerAsRowItem(curFitting, curInfo, iFittingLayerID);
-						dsSprites.Tables[0].Rows.Add(newRow);
+						dsSprinklers.Tables[0].Rows.Add(newRow);
 						ExportDBElts(ref tblMEPDBEltsDataSet, curFitting);
 					}
-					tee.MoveNext();
+					iter.MoveNext();
 				}
 				curInfo.m_filteredCollector.Dispose();
 			}
@@ -102,7 +102,7 @@ namespace MepRevitExport
 				try
 				{
 					m_odaCurrentAdaptor = daSprAdapter;
-					daSprAdapter.Update(dsSprites);
+					daSprAdapter.Update(dsSprinklers);
 				}
 				catch (Exception ex)
 				{
@@ -155,9 +155,9 @@ namespace MepRevitExport
 			}
 
 			string strFitModel = "";
-			Parameter g = curFitting.LookupParameter("Manufacturer");
-			if (g != null)
-				strFitModel = g.AsString();
+			Parameter mfg = curFitting.LookupParameter("Manufacturer");
+			if (mfg != null)
+				strFitModel = mfg.AsString();
 
 			string strFamilyName = curFitting.Symbol.Family.Name;
 			string strName = curFitting.Name;
@@ -202,50 +202,50 @@ namespace MepRevitExport
 
 			string strFitDesc = "";
 			Parameter desc = curFitting.LookupParameter("Description");
-			Parameter assY = curFitting.LookupParameter("Assembly Code");
+			Parameter assemblyCode = curFitting.LookupParameter("Assembly Code");
 			if (desc != null)
 				strFitDesc = desc.AsString();
 			if (String.IsNullOrEmpty(strFitDesc))
 				strFitDesc = curFitting.Symbol.Family.Name;
 
 			string strFitFinish = curFitting.StructuralMaterialType.ToString();
-			double dFitningBOP = 0.0;
-			double dFitningTOP = 0.0;
+			double dFittingBOP = 0.0;
+			double dFittingTOP = 0.0;
 			double dFittingInsulationThickness = 0.0;
 
 			string strFittingCode = "";
 			string strAssembly = "";
-			if (assY != null)
-				strAssembly = assY.AsString();
+			if (assemblyCode != null)
+				strAssembly = assemblyCode.AsString();
 
 			int it = 0;
-			object[] one = new object[30];
-			one[it++] = curSprinklerLoc.X;
-			one[it++] = curSprinklerLoc.Y;
-			one[it++] = curSprinklerLoc.Z;
-			one[it++] = ConnectedID;
-			one[it++] = curFitting.Id.IntegerValue;
-			one[it++] = strFitType;
-			one[it++] = strFitModel;
-			one[it++] = strFitFinish;
-			one[it++] = strFitDesc;
-			one[it++] = dFitningBOP;
-			one[it++] = dFitningTOP;
-			one[it++] = dFittingInsulationThickness;
-			one[it++] = strFittingCode;
-			one[it++] = sprinklerRadius;
-			one[it++] = NearbyAtOwner.GetLength();
-			one[it++] = curSprinklerBasisX.X;
-			one[it++] = curSprinklerBasisX.Y;
-			one[it++] = curSprinklerBasisX.Z;
-			one[it++] = curSprinklerBasisY.X;
-			one[it++] = curSprinklerBasisY.Y;
-			one[it++] = curSprinklerBasisY.Z;
-			one[it++] = curSprinklerBasisZ.X;
-			one[it++] = curSprinklerBasisZ.Y;
-			one[it++] = curSprinklerBasisZ.Z;
-			one[it++] = lLayerID;
-			one[it++] = strAssembly;
+			object[] rowItem = new object[30];
+			rowItem[it++] = curSprinklerLoc.X;
+			rowItem[it++] = curSprinklerLoc.Y;
+			rowItem[it++] = curSprinklerLoc.Z;
+			rowItem[it++] = ConnectedID;
+			rowItem[it++] = curFitting.Id.IntegerValue;
+			rowItem[it++] = strFitType;
+			rowItem[it++] = strFitModel;
+			rowItem[it++] = strFitFinish;
+			rowItem[it++] = strFitDesc;
+			rowItem[it++] = dFittingBOP;
+			rowItem[it++] = dFittingTOP;
+			rowItem[it++] = dFittingInsulationThickness;
+			rowItem[it++] = strFittingCode;
+			rowItem[it++] = sprinklerRadius;
+			rowItem[it++] = NearbyAtOwner.GetLength();
+			rowItem[it++] = curSprinklerBasisX.X;
+			rowItem[it++] = curSprinklerBasisX.Y;
+			rowItem[it++] = curSprinklerBasisX.Z;
+			rowItem[it++] = curSprinklerBasisY.X;
+			rowItem[it++] = curSprinklerBasisY.Y;
+			rowItem[it++] = curSprinklerBasisY.Z;
+			rowItem[it++] = curSprinklerBasisZ.X;
+			rowItem[it++] = curSprinklerBasisZ.Y;
+			rowItem[it++] = curSprinklerBasisZ.Z;
+			rowItem[it++] = lLayerID;
+			rowItem[it++] = strAssembly;
 
 			// 4/2014 - Sprinkler Specific Params (these are with a sprinkler symbol, not an instance)
 			Parameter kFactor = curFitting.Symbol.LookupParameter("K-Factor");
@@ -253,62 +253,61 @@ namespace MepRevitExport
 			Parameter tempR = curFitting.Symbol.LookupParameter("Temperature Rating");
 			Parameter respond = curFitting.Symbol.LookupParameter("Response");
 			if (kFactor != null)
-				one[it++] = kFactor.AsDouble();
+				rowItem[it++] = kFactor.AsDouble();
 			else
-				one[it++] = 0;
+				rowItem[it++] = 0;
 
 			if (orifice != null)
-				one[it++] = (orifice.AsDouble() * 12);
+				rowItem[it++] = (orifice.AsDouble() * 12);
 			else
-				one[it++] = 0;
+				rowItem[it++] = 0;
 
 			if (tempR != null)
-				one[it++] = ((tempR.AsDouble() - 255.37222222222223) / 0.5555555555555556);
+				rowItem[it++] = ((tempR.AsDouble() - 255.37222222222223) / 0.5555555555555556);
 			else
-				one[it++] = 0;
+				rowItem[it++] = 0;
 
 			if (respond != null)
 			{
 				if (respond.AsInteger() == 0)
-					one[it++] = "Standard";
+					rowItem[it++] = "Standard";
 				else
-					one[it++] = "Quick";
+					rowItem[it++] = "Quick";
 			}
 			else
-				one[it++] = "Standard";
+				rowItem[it++] = "Standard";
 
-			return one;
+			return rowItem;
 		}
 		private object[] GetLineAsRowItem(Document baseDocument)
 		{
-			XYZ zero0 = new XYZ(0, 0, 0);
-			ProjectLocation projLoc = baseDocument.ActiveProjectLocation;
-			object[] one = new object[8];// => value (Length = 8)
+		ProjectLocation projLoc = baseDocument.ActiveProjectLocation;
+			object[] rowItem = new object[8];// => value (Length = 8)
 			if (projLoc != null)
 			{
-				ProjectPosition projPos = projLoc.get_ProjectPosition(zero0);
+				ProjectPosition projPos = projLoc.get_ProjectPosition(XYZ.Zero);
 
-				one[0] = projPos.EastWest;   // => 1 (double) 
-				one[1] = projPos.NorthSouth;   // => 2 (double) 
-				one[2] = projPos.Elevation;   // => 3 (double) 
-				one[3] = 0;   // => 4 (double)
-				one[4] = 0;  // => 5 (double)
-				one[5] = 0;  // => 6 (double)
-				one[6] = -3; // => 7 (long long) 
-				one[7] = 1;  // => 8 (long)
+				rowItem[0] = projPos.EastWest;   // => 1 (double) 
+				rowItem[1] = projPos.NorthSouth;   // => 2 (double) 
+				rowItem[2] = projPos.Elevation;   // => 3 (double) 
+				rowItem[3] = 0;   // => 4 (double)
+				rowItem[4] = 0;  // => 5 (double)
+				rowItem[5] = 0;  // => 6 (double)
+				rowItem[6] = -3; // => 7 (long long) 
+				rowItem[7] = 1;  // => 8 (long)
 			}
 			else
 			{
-				one[0] = 0;   // => 1 (double) 
-				one[1] = 0;   // => 2 (double) 
-				one[2] = 0;   // => 3 (double) 
-				one[3] = 0;   // => 4 (double)
-				one[4] = 0;  // => 5 (double)
-				one[5] = 0;  // => 6 (double)
-				one[6] = -3; // => 7 (long long) 
-				one[7] = 1;  // => 8 (long)
+				rowItem[0] = 0;   // => 1 (double) 
+				rowItem[1] = 0;   // => 2 (double) 
+				rowItem[2] = 0;   // => 3 (double) 
+				rowItem[3] = 0;   // => 4 (double)
+				rowItem[4] = 0;  // => 5 (double)
+				rowItem[5] = 0;  // => 6 (double)
+				rowItem[6] = -3; // => 7 (long long) 
+				rowItem[7] = 1;  // => 8 (long)
 			}
-			return one;
+			return rowItem;
 		}
 		void BuildTriangleDtlTable(OdbcDataAdapter TriDetailDataAdapter,
 									OdbcConnection Conn,

@@ -44,9 +44,7 @@ using System.Runtime.CompilerServices;
 
 #endregion Namespaces
 
-#region Namespace Declaration
 namespace MepRevitExport
-#endregion Namespace Declaration
 {
     public partial class ExportToZENSARIA : IExternalCommand
     {
@@ -136,9 +134,9 @@ namespace MepRevitExport
             DataRow triangleDetDataRow = triangleDetDataSet.Tables[0].NewRow();
             object[] triangleDetDataObjectArray = new object[4];
             int j = 0;
-            triangleDetDataObjectArray[j++] = ((int)eltid.IntegerValue);
-            triangleDetDataObjectArray[j++] = ((long)lColorID);
-            triangleDetDataObjectArray[j++] = ((long)lLayerID);
+            triangleDetDataObjectArray[j++] = eltid.IntegerValue;
+            triangleDetDataObjectArray[j++] = lColorID;
+            triangleDetDataObjectArray[j++] = lLayerID;
             triangleDetDataObjectArray[j++] = sFilter;
 
             triangleDetDataRow.ItemArray = triangleDetDataObjectArray;

@@ -105,7 +105,7 @@ namespace MepRevitExport
             while (!progressDialog.IsDisposed)
                 System.Threading.Thread.Sleep(10);      // until its thread has taken it down
         }
-        private void timer_tickC(Object stateInfo) {
+        private void timer_Tick(Object stateInfo) {
             AnimateDialogProgress();  
         }
         private void AnimateDialogProgress() {
@@ -117,17 +117,17 @@ namespace MepRevitExport
             }
         }
         private LayerNamesDlg m_LayerNames;
-        private void UpdateSettingsTable (string appPath, Document baseDocument) {
+        private void UpdateSettingsTable (string sTemplatePath, Document baseDocument) {
             // Before accessing the database we need to ensure that the file
             // isn't marked read only, which I don't know why it is, or we
             // will get a failure when we actually check to see if there is a CommandData table.
-            FileAttributes attributes = File.GetAttributes (appPath);               // get the attribute settings for the accdb file
+            FileAttributes attributes = File.GetAttributes (sTemplatePath);               // get the attribute settings for the accdb file
             if ((attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {// If the file is Read Only then 
                 attributes = attributes & ~FileAttributes.ReadOnly;                 // remove Read Only from the file attributes
-                File.SetAttributes (appPath, attributes);                           // set the file attributes
+                File.SetAttributes (sTemplatePath, attributes);                           // set the file attributes
             }
             using (OdbcConnection conn = new OdbcConnection (
-                           "Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + appPath + ";Uid=Admin;Pwd=DB_PASSWORD;")) {
+                           "Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + sTemplatePath + ";Uid=Admin;Pwd=DB_PASSWORD;")) {
                 try {
                     conn.Open ();
                 } catch (Exception e) {
@@ -147,27 +147,27 @@ namespace MepRevitExport
                 // if it doesn't exist create it and set the default names
                 if (!lTableExists) {
                     try {
-                        OdbcCommand createComand = new OdbcCommand ("CREATE TABLE Settings (ID AUTOINCREMENT, VarName VARCHAR(255), VarValue VARCHAR(255), PRIMARY KEY(ID));",
+                        OdbcCommand createCommand = new OdbcCommand ("CREATE TABLE Settings (ID AUTOINCREMENT, VarName VARCHAR(255), VarValue VARCHAR(255), PRIMARY KEY(ID));",
                                                                  conn);
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerElbow', 'Elbows')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerCap', 'Caps')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerTee', 'Tees')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerCross', 'Crosses')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerFlange', 'Flanges')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerUnion', 'Unions')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerValve', 'Valves')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerTransition', 'Transitions')";
-                        createComand.ExecuteNonQuery ();
-                        createComand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerSensor', 'Sensors')";
-                        createComand.ExecuteNonQuery ();
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerElbow', 'Elbows')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerCap', 'Caps')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerTee', 'Tees')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerCross', 'Crosses')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerFlange', 'Flanges')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerUnion', 'Unions')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerValve', 'Valves')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerTransition', 'Transitions')";
+                        createCommand.ExecuteNonQuery ();
+                        createCommand.CommandText = "INSERT INTO Settings (VarName, VarValue) VALUES('LayerSensor', 'Sensors')";
+                        createCommand.ExecuteNonQuery ();
                     } catch (Exception e) {
                         AutoCloseMessageBox(e.Message);
                     }
@@ -309,7 +309,7 @@ namespace MepRevitExport
                 filterCollectorElements = new FilteredElementCollector(document);
                 filterCollectorElements.WherePasses(new LogicalOrFilter(new ElementIsElementTypeFilter(false), new ElementIsElementTypeFilter(true)));
             }
-            m_iTotal += (System.Int64)filterCollectorElements.Count<Element> ();
+            m_iTotal += filterCollectorElements.Count<Element> ();
             foreach (ExportInfoContainer docContainers in referencedDocs) {
                 // create a filter to collect all the ite -ms
                 if (docContainers.m_Document.ActiveView != null) {
@@ -318,7 +318,7 @@ namespace MepRevitExport
                     docContainers.m_filteredCollector = new FilteredElementCollector(docContainers.m_Document);
                     docContainers.m_filteredCollector.WherePasses(new LogicalOrFilter(new ElementIsElementTypeFilter(false), new ElementIsElementTypeFilter(true)));
                 }
-                m_iTotal += (System.Int64)docContainers.m_filteredCollector.Count<Element>();
+                m_iTotal += docContainers.m_filteredCollector.Count<Element>();
             }
             // don't get a divide by zero error
             if (m_iTotal < 1) {
@@ -331,11 +331,9 @@ namespace MepRevitExport
             saveFileDialog.FilterIndex = 1;
             saveFileDialog.RestoreDirectory = false;
             if (saveFileDialog.ShowDialog () == System.Windows.Forms.DialogResult.OK) {
-                string sOutDirectory2 = saveFileDialog.FileName;
-
-                string outFile = sOutDirectory2;            // actual export file we will use
-                string appPath2 = System.IO.Path.GetDirectoryName (Assembly.GetAssembly (typeof(ExportToZENSARIA)).Location);
-                appPath2 = System.IO.Path.Combine (appPath2, "RDataDist.mrv");
+                string outFile = saveFileDialog.FileName;            // actual export file we will use
+                string sTemplatePath = System.IO.Path.GetDirectoryName (Assembly.GetAssembly (typeof(ExportToZENSARIA)).Location);
+                sTemplatePath = System.IO.Path.Combine (sTemplatePath, "RDataDist.mrv");
 
                 // we will limit exporting to the selected levels but we should always export the database entries
 
@@ -354,20 +352,18 @@ namespace MepRevitExport
                     m_levelNames = ExportOptions.CheckedLevelNames;
                 }
 
-                UpdateSettingsTable (appPath2, document);
-                File.Copy(appPath2, sOutDirectory2, true);
+                UpdateSettingsTable (sTemplatePath, document);
+                File.Copy(sTemplatePath, outFile, true);
 
-                FileAttributes attributes = File.GetAttributes(sOutDirectory2);
+                FileAttributes attributes = File.GetAttributes(outFile);
                 if ((attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
                     attributes = attributes & ~FileAttributes.ReadOnly;
-                    File.SetAttributes(sOutDirectory2, attributes);
+                    File.SetAttributes(outFile, attributes);
                 }
             } else {
                 return Result.Cancelled;
             }
-            string sOutDirectory = saveFileDialog.FileName;
-
-            string filename = sOutDirectory;            // actual export file we will use
+            string filename = saveFileDialog.FileName;            // actual export file we will use
 
             // build the connection string
             string connectionString = "Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + filename + ";Uid=Admin;Pwd=DB_PASSWORD;";
@@ -504,10 +500,8 @@ namespace MepRevitExport
             int cbErrorMsgMax,
             ref int pcbErrorMsg);
 
-        #region Building the tables MEPDBElt REvision, Triangles, leader line, and Dimension
         private void tNonGeomExportTime_Elapsed (object sender, System.Timers.ElapsedEventArgs e) {
             m_iTime++;
         }
-        #endregion
     }
 }
