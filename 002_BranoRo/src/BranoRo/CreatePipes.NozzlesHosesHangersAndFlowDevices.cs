@@ -106,7 +106,7 @@ namespace BranoRo
                             Parameter isURLParameter = pSym.LookupParameter("URL");
                             Parameter isCostParameter = pSym.LookupParameter("Cost");
 
-                            Parameter isDetalSheetLoc = pSym.LookupParameter("Detail Sheet Location");
+                            Parameter isDetailSheetLoc = pSym.LookupParameter("Detail Sheet Location");
 
                             if (isTypeParameter != null)
                             {
@@ -136,11 +136,11 @@ namespace BranoRo
                             {
                                 isCostParameter.Set(dCost);
                             }
-                            if (isDetalSheetLoc != null)
+                            if (isDetailSheetLoc != null)
                             {
                                 if (m_DetSheetLocs.ContainsKey(lEltId))
                                 {
-                                    isDetalSheetLoc.Set(m_DetSheetLocs[lEltId]);
+                                    isDetailSheetLoc.Set(m_DetSheetLocs[lEltId]);
                                 }
                             }
                         }
@@ -325,7 +325,7 @@ namespace BranoRo
 
                             Parameter isLossMethod = pSym.LookupParameter("Loss Method");
 
-                            Parameter isDetalSheetLoc = pSym.LookupParameter("Detail Sheet Location");
+                            Parameter isDetailSheetLoc = pSym.LookupParameter("Detail Sheet Location");
 
                             if (isURLParameter != null)
                             {
@@ -339,11 +339,11 @@ namespace BranoRo
                             {
                                 isLossMethod.Set(1);
                             }
-                            if (isDetalSheetLoc != null)
+                            if (isDetailSheetLoc != null)
                             {
                                 if (m_DetSheetLocs.ContainsKey(lEltId))
                                 {
-                                    isDetalSheetLoc.Set(m_DetSheetLocs[lEltId]);
+                                    isDetailSheetLoc.Set(m_DetSheetLocs[lEltId]);
                                 }
                             }
                         }
@@ -534,7 +534,7 @@ namespace BranoRo
 
                             Parameter isLossMethod = pSym.LookupParameter("Loss Method");
 
-                            Parameter isDetalSheetLoc = pSym.LookupParameter("Detail Sheet Location");
+                            Parameter isDetailSheetLoc = pSym.LookupParameter("Detail Sheet Location");
 
                             if (isURLParameter != null)
                             {
@@ -548,11 +548,11 @@ namespace BranoRo
                             {
                                 isLossMethod.Set(1);
                             }
-                            if (isDetalSheetLoc != null)
+                            if (isDetailSheetLoc != null)
                             {
                                 if (m_DetSheetLocs.ContainsKey(lEltId))
                                 {
-                                    isDetalSheetLoc.Set(m_DetSheetLocs[lEltId]);
+                                    isDetailSheetLoc.Set(m_DetSheetLocs[lEltId]);
                                 }
                             }
                         }
@@ -684,7 +684,7 @@ namespace BranoRo
 
                             Parameter isLossMethod = pSym.LookupParameter("Loss Method");
 
-                            Parameter isDetalSheetLoc = pSym.LookupParameter("Detail Sheet Location");
+                            Parameter isDetailSheetLoc = pSym.LookupParameter("Detail Sheet Location");
 
                             if (isURLParameter != null)
                             {
@@ -698,11 +698,11 @@ namespace BranoRo
                             {
                                 isLossMethod.Set(1);
                             }
-                            if (isDetalSheetLoc != null)
+                            if (isDetailSheetLoc != null)
                             {
                                 if (m_DetSheetLocs.ContainsKey(lEltId))
                                 {
-                                    isDetalSheetLoc.Set(m_DetSheetLocs[lEltId]);
+                                    isDetailSheetLoc.Set(m_DetSheetLocs[lEltId]);
                                 }
                             }
                         }

@@ -61,7 +61,7 @@ namespace BranoRo
                     double ty = pReader.GetDouble(pReader.GetOrdinal("LocationY")) + xyzOriginOffset.Y;
                     double tz = pReader.GetDouble(pReader.GetOrdinal("LocationZ")) + xyzOriginOffset.Z;
                     int iConnector1 = pReader.GetInt32(pReader.GetOrdinal("Connect1"));
-                    long iSourceElTId = pReader.GetInt32(pReader.GetOrdinal("EltId"));
+                    long iSourceEltId = pReader.GetInt32(pReader.GetOrdinal("EltId"));
 
                     string sTypeName = pReader.GetString(pReader.GetOrdinal("Type"));
                     string sManufName = pReader.GetString(pReader.GetOrdinal("Manuf"));
@@ -114,7 +114,7 @@ namespace BranoRo
 
                     m_iCurrent++;
                     m_iProgress = ((float)m_iCurrent / (float)m_iTotal) * 100.0f;
-                    m_sProgress = "Progress: " + (m_iProgress).ToString("##.##", CultureInfo.InvariantCulture) + "%   Importing: Sprinkler, ID: " + iSourceElTId;
+                    m_sProgress = "Progress: " + (m_iProgress).ToString("##.##", CultureInfo.InvariantCulture) + "%   Importing: Sprinkler, ID: " + iSourceEltId;
                     SetStatusText(m_pRevitHandle, m_sProgress);
                     UpdateProgressDialog();                                     
                     
@@ -206,9 +206,9 @@ namespace BranoRo
                             }
                             if(DetSheetLocParm != null)
                             {
-                                if(m_DetSheetLocs.ContainsKey(iSourceElTId))
+                                if(m_DetSheetLocs.ContainsKey(iSourceEltId))
                                 {
-                                    DetSheetLocParm.Set(m_DetSheetLocs[iSourceElTId]);
+                                    DetSheetLocParm.Set(m_DetSheetLocs[iSourceEltId]);
                                 }
                             }
 
@@ -254,13 +254,13 @@ namespace BranoRo
                                 pPartNoParam.Set(sPartNumber);
                             }
                             m_pContractInfo.SetContractorInfo(ref instance);                            
-                            if (!m_lConnectedEltIds.ContainsKey(iSourceElTId))
+                            if (!m_lConnectedEltIds.ContainsKey(iSourceEltId))
                             {
-                                m_lConnectedEltIds.Add(iSourceElTId, instance.Id.IntegerValue);
+                                m_lConnectedEltIds.Add(iSourceEltId, instance.Id.IntegerValue);
                             }
 
                             //SPRINKLER SYMBOLS
-                            if (m_pCreationConfig.bImportSprinkSybols)
+                            if (m_pCreationConfig.bImportSprinkSymbols)
                             {
                                 Autodesk.Revit.ApplicationServices.Application pApp = m_pDoc.Application;
 

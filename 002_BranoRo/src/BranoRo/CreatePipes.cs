@@ -70,9 +70,6 @@ namespace BranoRo
 
             PipeSettings pipeSettings = PipeSettings.GetPipeSettings(m_pDoc);
 
-            // Create cancellation token
-            var cts = new CancellationTokenSource();
-
             if (!Directory.Exists(m_pCreationConfig.sFamilyFolderPath))
             {
                 TaskDialog.Show("Missing path", "Could not find the folder " + m_pCreationConfig.sFamilyFolderPath +
@@ -114,7 +111,7 @@ namespace BranoRo
                 return Result.Cancelled;
 			}
 
-			PipeType sprinkleyPipeTypeFirst = (PipeType)(new FilteredElementCollector(m_pDoc).OfClass(typeof(PipeType)).FirstElement() as PipeType);
+			PipeType firstPipeType = new FilteredElementCollector(m_pDoc).OfClass(typeof(PipeType)).FirstElement() as PipeType;
 
             // Grab the insertion Point
             XYZ xyzInsertPt = new XYZ(0, 0, 0);
@@ -141,11 +138,11 @@ namespace BranoRo
                 }
 
                 m_pCreationConfig.bStrictConn = dlgPt.chk_strict.Checked;
-                m_pCreationConfig.bImportSprinkSybols = dlgPt.chk_sprink_symbols.Checked;
+                m_pCreationConfig.bImportSprinkSymbols = dlgPt.chk_sprink_symbols.Checked;
                 m_pCreationConfig.bSuppressErrors = dlgPt.chk_suppress_errors.Checked;
             }
 
-			FlexPipeType flexPipeType = (FlexPipeType)(new FilteredElementCollector(m_pDoc).OfClass(typeof(Autodesk.Revit.DB.ElementType)).OfCategory(BuiltInCategory.OST_FlexPipeCurves).FirstElement() as FlexPipeType);
+			FlexPipeType flexPipeType = new FilteredElementCollector(m_pDoc).OfClass(typeof(Autodesk.Revit.DB.ElementType)).OfCategory(BuiltInCategory.OST_FlexPipeCurves).FirstElement() as FlexPipeType;
 
             if (flexPipeType == null)
             {
@@ -210,7 +207,7 @@ namespace BranoRo
 					m_pBackgroundWorker.RunWorkerAsync();
 					
                     // Create the Schema that the plugin will use if it doesn't exist
-                    Schema schema1 = GetSchema(m_pDateVersion);
+                    Schema schema = GetSchema(m_pDateVersion);
 
                     // Get any Label data associated with the Project Root Node
                     m_pContractInfo = GetContractorInfo(odbcManager.odbcCommandContract, m_pDateVersion);
@@ -253,7 +250,7 @@ namespace BranoRo
                     CreateSupplies(odbcManager.odbcCommandSupply, m_pDateVersion, xyzOriginOffset);
 
                     // Pickup all the pipes
-                    CreateDocumentPipes(odbcManager.odbcCommandPipes, trans, xyzOriginOffset, sprinkleyPipeTypeFirst);
+                    CreateDocumentPipes(odbcManager.odbcCommandPipes, trans, xyzOriginOffset, firstPipeType);
                     CreateCurvePipes(odbcManager, xyzOriginOffset, flexPipeType);
 
                     // Ok, now we are going to create a Revit FamilyInstance for each entry.
@@ -311,7 +308,7 @@ namespace BranoRo
                     CreateSwayBrace(odbcManager.odbcCommandSwayBrace, xyzOriginOffset);
 
                     // Write Best guess values to our DataStorage
-                    UpdateSchemaValues(odbcManager.odbcCommandTblMEPDBElts, schema1);
+                    UpdateSchemaValues(odbcManager.odbcCommandTblMEPDBElts, schema);
 
 					m_pDoc.Regenerate();
 

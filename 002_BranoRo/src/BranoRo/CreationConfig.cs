@@ -19,7 +19,7 @@ namespace BranoRo
 
         public bool bConnectElts;
         public bool bStrictConn;
-        public bool bImportSprinkSybols;
+        public bool bImportSprinkSymbols;
         public bool bSuppressErrors;
 
         // force updating of fittings
@@ -54,7 +54,7 @@ namespace BranoRo
             bStrictConn = true;
 
 	        // set default graphics options for new elements
-	        bImportSprinkSybols     = true;
+	        bImportSprinkSymbols     = true;
 	        bSuppressErrors         = true;
 
 	        // options for the importing
