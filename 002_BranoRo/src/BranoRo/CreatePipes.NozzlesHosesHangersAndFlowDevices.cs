@@ -188,9 +188,9 @@ namespace BranoRo
                                                         ref m_lConnectedEltIds,
                                                         lConnectId, xyzLocation);
                             }
-                            using (SubTransaction trans3 = new SubTransaction(m_pDoc))
+                            using (SubTransaction connectTransaction = new SubTransaction(m_pDoc))
                             {
-                                trans3.Start();
+                                connectTransaction.Start();
 
                                 ConnectorSet connectors = GetConnectors(pInst);
 
@@ -211,7 +211,7 @@ namespace BranoRo
                                         }
                                     }
                                 }
-                                trans3.Commit();
+                                connectTransaction.Commit();
                             }
                         }
                     }
@@ -389,9 +389,9 @@ namespace BranoRo
                                                     ref m_pDoc, ref m_lConnectedEltIds,
                                                     lConnect1, xyzLocation);
                         }
-                        using (SubTransaction trans3 = new SubTransaction(m_pDoc))
+                        using (SubTransaction connectTransaction = new SubTransaction(m_pDoc))
                         {
-                            trans3.Start();
+                            connectTransaction.Start();
 
                             ConnectorSet connectors = GetConnectors(pInst);
 
@@ -411,7 +411,7 @@ namespace BranoRo
                                     }
                                 }
                             }
-                            trans3.Commit();
+                            connectTransaction.Commit();
                         }
                     }
                 }
@@ -750,9 +750,9 @@ namespace BranoRo
                                                     lConnectId, xyzLocation);
                         }
 
-                        using (SubTransaction trans3 = new SubTransaction(m_pDoc))
+                        using (SubTransaction connectTransaction = new SubTransaction(m_pDoc))
                         {
-                            trans3.Start();
+                            connectTransaction.Start();
 
                             ConnectorSet connectors = GetConnectors(pInst);
 
@@ -773,7 +773,7 @@ namespace BranoRo
                                     }
                                 }
                             }
-                            trans3.Commit();
+                            connectTransaction.Commit();
                         }
                     }
                 }

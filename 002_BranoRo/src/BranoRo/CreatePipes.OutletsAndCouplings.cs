@@ -329,21 +329,21 @@ namespace BranoRo
                                 //Color Material ID
                                 Parameter pColorMatId = eltPrep.LookupParameter("ColorMat");
 
-                                ElementId idTemp2 = ElementId.InvalidElementId;
+                                ElementId segmentMatId = ElementId.InvalidElementId;
                                 Parameter pPipeMatId = eltPipe.get_Parameter(BuiltInParameter.RBS_PIPE_MATERIAL_PARAM);
                                 if (pPipeMatId != null)
                                 {
                                     PipeSegment pPipeSeg = (PipeSegment)m_pDoc.GetElement(pPipeMatId.AsElementId());
                                     if (pPipeSeg != null)
                                     {
-                                        idTemp2 = pPipeSeg.MaterialId;
+                                        segmentMatId = pPipeSeg.MaterialId;
                                     }
                                 }
 
-                                if (idTemp2 != ElementId.InvalidElementId && pColorMatId != null)
+                                if (segmentMatId != ElementId.InvalidElementId && pColorMatId != null)
                                 {
-                                    Material mColorMat = (Material)m_pDoc.GetElement(idTemp2);
-                                    pColorMatId.Set(idTemp2);
+                                    Material mColorMat = (Material)m_pDoc.GetElement(segmentMatId);
+                                    pColorMatId.Set(segmentMatId);
                                 }
 
                                 //begin match current loaded family with same name.
@@ -368,10 +368,10 @@ namespace BranoRo
 
                                             pColorMatId = eltPrep.LookupParameter("ColorMat");
 
-                                            if (idTemp2 != ElementId.InvalidElementId && pColorMatId != null)
+                                            if (segmentMatId != ElementId.InvalidElementId && pColorMatId != null)
                                             {
-                                                Material mColorMat = (Material)m_pDoc.GetElement(idTemp2);
-                                                pColorMatId.Set(idTemp2);
+                                                Material mColorMat = (Material)m_pDoc.GetElement(segmentMatId);
+                                                pColorMatId.Set(segmentMatId);
                                             }
                                             break;
                                         }

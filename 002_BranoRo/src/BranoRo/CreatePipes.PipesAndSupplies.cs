@@ -111,18 +111,18 @@ namespace BranoRo
 				using ( SubTransaction transSub = new SubTransaction( m_pDoc ) )
 				{
 					List<XYZ> xyzList = new List<XYZ>();
-					OdbcDataReader odbcReader1 = pDb.GetOdbcCommandCurveVertices( lEltId.ToString() ).ExecuteReader();
+					OdbcDataReader odbcReaderVertices = pDb.GetOdbcCommandCurveVertices( lEltId.ToString() ).ExecuteReader();
 
-					while( odbcReader1.Read() )
+					while( odbcReaderVertices.Read() )
 					{
-						double dX = odbcReader1.GetDouble( odbcReader1.GetOrdinal( "LocationX" ) ) + xyzOriginOffset.X;
-						double dY = odbcReader1.GetDouble( odbcReader1.GetOrdinal( "LocationY" ) ) + xyzOriginOffset.Y;
-						double dZ = odbcReader1.GetDouble( odbcReader1.GetOrdinal( "LocationZ" ) ) + xyzOriginOffset.Z;
+						double dX = odbcReaderVertices.GetDouble( odbcReaderVertices.GetOrdinal( "LocationX" ) ) + xyzOriginOffset.X;
+						double dY = odbcReaderVertices.GetDouble( odbcReaderVertices.GetOrdinal( "LocationY" ) ) + xyzOriginOffset.Y;
+						double dZ = odbcReaderVertices.GetDouble( odbcReaderVertices.GetOrdinal( "LocationZ" ) ) + xyzOriginOffset.Z;
 
 						xyzList.Add( new XYZ( dX, dY, dZ ) );
 					}
 
-					odbcReader1.Close();
+					odbcReaderVertices.Close();
 
 					transSub.Start();
 
