@@ -202,7 +202,7 @@ namespace MepRevitExport
 
 			string strFitDesc = "";
 			Parameter desc = curFitting.LookupParameter("Description");
-			Parameter assemblyCode = curFitting.LookupParameter("Assembly Code");
+			Parameter assemblyAttribute = curFitting.LookupParameter("Assembly Code");
 			if (desc != null)
 				strFitDesc = desc.AsString();
 			if (String.IsNullOrEmpty(strFitDesc))
@@ -215,8 +215,8 @@ namespace MepRevitExport
 
 			string strFittingCode = "";
 			string strAssembly = "";
-			if (assemblyCode != null)
-				strAssembly = assemblyCode.AsString();
+			if (assemblyAttribute != null)
+				strAssembly = assemblyAttribute.AsString();
 
 			int it = 0;
 			object[] rowItem = new object[30];
